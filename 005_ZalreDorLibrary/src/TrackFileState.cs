@@ -1,0 +1,13 @@
+using ZalreDor.Core.Models;
+
+namespace ZalreDor.Library;
+
+/// <summary>
+/// Immutable record with value equality, so two states compare equal when every field matches.
+/// </summary>
+public sealed record TrackFileState(
+    long FileSize,
+    long LastWriteUtcTicks,
+    AnalysisState AnalysisState,
+    bool HasCompleteAnalysis,
+    bool HasCompleteInventory);
