@@ -77,7 +77,7 @@ public sealed class AutomaticTransitionEngine
 
         // Crossfader spans -1 (left) to +1 (right) and always moves away from the source deck's
         // side.
-        var crossfader = sourceDeck == DeckId.Left
+        var crossfader = sourceDeck == DeckId.A
             ? -1 + (2 * crossfaderProgress)
             : 1 - (2 * crossfaderProgress);
         // Lows are exchanged with a 24 dB cut: source ends at -24 dB, target starts at -24 dB.
@@ -122,7 +122,7 @@ public sealed class AutomaticTransitionEngine
             vocalSafeActive);
     }
 
-    public static double GetDeckSide(DeckId deck) => deck == DeckId.Left ? -1 : 1;
+    public static double GetDeckSide(DeckId deck) => deck == DeckId.A ? -1 : 1;
 
     public static string GetStyleLabel(TransitionStyle style) => style switch {
         TransitionStyle.Smooth => "Smooth",

@@ -40,21 +40,21 @@ public sealed class TransitionPlanner : ITransitionPlanner
 
         // Only one target-specific adjustment is applied per request.
         score += request.Target switch {
-            StyleTarget.FasterBpm => ScoreHigherTempo(
+            StyleTarget.HigherTempo => ScoreHigherTempo(
                 request.Current.Bpm,
                 request.Candidate.Bpm,
                 reasons,
                 warnings),
-            StyleTarget.SlowerBpm => ScoreLowerTempo(
+            StyleTarget.LowerTempo => ScoreLowerTempo(
                 request.Current.Bpm,
                 request.Candidate.Bpm,
                 reasons,
                 warnings),
-            StyleTarget.MoreSinging => ScoreMetric(
+            StyleTarget.MoreVocals => ScoreMetric(
                 request.Candidate.VocalShare - request.Current.VocalShare,
                 "mehr Gesang",
                 reasons),
-            StyleTarget.LessSinging => ScoreMetric(
+            StyleTarget.LessVocals => ScoreMetric(
                 request.Current.VocalShare - request.Candidate.VocalShare,
                 "weniger Gesang",
                 reasons),
@@ -62,36 +62,36 @@ public sealed class TransitionPlanner : ITransitionPlanner
                 request.Candidate.Energy - request.Current.Energy,
                 "mehr Energie",
                 reasons),
-            StyleTarget.LessEnergy => ScoreMetric(
+            StyleTarget.Calmer => ScoreMetric(
                 request.Current.Energy - request.Candidate.Energy,
                 "ruhiger",
                 reasons),
-            StyleTarget.GuitarOriented => ScoreGenre(
+            StyleTarget.MoreGuitars => ScoreGenre(
                 request.Candidate.Genre,
                 GuitarGenres,
                 "Gitarren-/Rock-Stil",
                 reasons),
-            StyleTarget.ElectronicOriented => ScoreGenre(
+            StyleTarget.MoreElectronic => ScoreGenre(
                 request.Candidate.Genre,
                 ElectronicGenres,
                 "elektronischer Stil",
                 reasons),
-            StyleTarget.ModernOriented => ScoreGenre(
+            StyleTarget.Modern => ScoreGenre(
                 request.Candidate.Genre,
                 ModernGenres,
                 "moderner Stil",
                 reasons),
-            StyleTarget.ClassicOriented => ScoreGenre(
+            StyleTarget.Classic => ScoreGenre(
                 request.Candidate.Genre,
                 ClassicGenres,
                 "klassischer Stil",
                 reasons),
-            StyleTarget.TargetGenre => ScoreTargetGenre(
+            StyleTarget.Genre => ScoreTargetGenre(
                 request.Candidate.Genre,
                 request.TargetGenre,
                 reasons,
                 warnings),
-            StyleTarget.ControlledCollision => System.Random.Shared.NextDouble() *
+            StyleTarget.Surprise => System.Random.Shared.NextDouble() *
                                                28 - 4,
             _ => 0
         };
@@ -107,22 +107,22 @@ public sealed class TransitionPlanner : ITransitionPlanner
         }
 
         var style = request.Strength switch {
-            TransitionStrength.Calm =>
+            TransitionStrength.Gentle =>
                 "Lange harmonische Überblendung",
-            TransitionStrength.Rhythmic =>
+            TransitionStrength.Noticeable =>
                 "Taktsynchroner Wechsel mit kontrolliertem Bass-Handover",
-            TransitionStrength.Bold =>
+            TransitionStrength.Clear =>
                 "Deutlicher Basswechsel mit Stem-Hook",
-            TransitionStrength.Knockout =>
+            TransitionStrength.Radical =>
                 "Kurzer Wechsel mit markantem Hook oder Drum-Fill",
             _ => "Taktsynchroner Standardübergang"
         };
         // Fixed lengths per strength; unknown strength values get the same 24 s as Rhythmic.
         var length = request.Strength switch {
-            TransitionStrength.Calm => TimeSpan.FromSeconds(32),
-            TransitionStrength.Rhythmic => TimeSpan.FromSeconds(24),
-            TransitionStrength.Bold => TimeSpan.FromSeconds(16),
-            TransitionStrength.Knockout => TimeSpan.FromSeconds(8),
+            TransitionStrength.Gentle => TimeSpan.FromSeconds(32),
+            TransitionStrength.Noticeable => TimeSpan.FromSeconds(24),
+            TransitionStrength.Clear => TimeSpan.FromSeconds(16),
+            TransitionStrength.Radical => TimeSpan.FromSeconds(8),
             _ => TimeSpan.FromSeconds(24)
         };
 

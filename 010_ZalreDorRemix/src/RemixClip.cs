@@ -17,5 +17,5 @@ public sealed record RemixClip(
     string Label,
     double Confidence,
     double GainDb,
-    PlaybackUse Use = PlaybackUse.Beat
+    PlaybackUse Use = PlaybackUse.Sampler
 );

@@ -30,7 +30,7 @@ public sealed class RemixClipPlanner
             : track.Bpm is > 40 and < 240
                 ? track.Bpm.Value
                 : 120;
-        var beatCount = target is StyleTarget.HardDrive or StyleTarget.PublisherSurprise ? 16 : 8;
+        var beatCount = target is StyleTarget.MoreEnergy or StyleTarget.Surprise ? 16 : 8;
         // Example: 128 BPM over 8 beats gives 3.75 s; 16 beats at 60 BPM would be 16 s and clamp
         // to 9 s.
         var duration = TimeSpan.FromSeconds(Math.Clamp((60.0 / bpm) * beatCount, 3.0, 9.0));
@@ -60,14 +60,14 @@ public sealed class RemixClipPlanner
     {
         var preferred = target switch
         {
-            StyleTarget.OldSchool => StemKind.Vocals,
-            StyleTarget.HardStyle => StemKind.Drums,
-            StyleTarget.PopularSummer => StemKind.Guitar,
-            StyleTarget.Uptempo => StemKind.Other,
-            StyleTarget.Emotional => stems.HasStem(StemKind.Piano) ? StemKind.Piano : StemKind.Other,
-            StyleTarget.HardDrive or StyleTarget.PublisherWeird => StemKind.Drums,
-            StyleTarget.PublisherBallad => stems.HasStem(StemKind.Guitar) ? StemKind.Guitar : StemKind.Piano,
-            StyleTarget.PublisherSurprise => SelectSurpriseStem(stems),
+            StyleTarget.Classic => StemKind.Vocals,
+            StyleTarget.MoreElectronic => StemKind.Drums,
+            StyleTarget.MoreGuitars => StemKind.Guitar,
+            StyleTarget.HigherTempo => StemKind.Other,
+            StyleTarget.Calmer => stems.HasStem(StemKind.Piano) ? StemKind.Piano : StemKind.Other,
+            StyleTarget.MoreEnergy => StemKind.Drums,
+            StyleTarget.LessVocals => stems.HasStem(StemKind.Guitar) ? StemKind.Guitar : StemKind.Piano,
+            StyleTarget.Surprise => SelectSurpriseStem(stems),
             _ => stems.HasStem(StemKind.Vocals) ? StemKind.Vocals : StemKind.Drums
         };
 

@@ -8,9 +8,14 @@ namespace ZalreDor.Decks;
 /// </summary>
 public sealed class DeckEngine : IDeckEngine
 {
+    public DeckEngine(DeckId id)
+    {
+        Id = id;
+    }
+
     public DeckId Id { get; }
 
-    public DeckState State { get; private set; } = DeckState.Stopped;
+    public DeckState State { get; private set; } = DeckState.Empty;
     public TrackMetadata? Track { get; private set; }
     public TimeSpan Position { get; private set; } = TimeSpan.Zero;
 
@@ -24,7 +29,7 @@ public sealed class DeckEngine : IDeckEngine
     {
         Track = track;
         Position = TimeSpan.Zero;
-        State = DeckState.Loaded;
+        State = DeckState.Ready;
         return Task.CompletedTask;
     }
 

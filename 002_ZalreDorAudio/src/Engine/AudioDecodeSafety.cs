@@ -1,4 +1,3 @@
-using ZalreDor.Audio.Decoding;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

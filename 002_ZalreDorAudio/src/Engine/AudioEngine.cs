@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalreDor.Audio.Decoding;
 using ZalreDor.Core.Contracts;
 using ZalreDor.Core.Models;
 using NAudio.CoreAudioApi;

@@ -1,5 +1,3 @@
-using ZalreDor.Core.Audio;
-
 namespace ZalreDor.Audio.Visualization
 {
     /// <summary>

@@ -1,47 +1,4 @@
-using System.Collections.Immutable;
-
 namespace ZalreDor.Core.Models;
-
-/// <summary>
-/// Describes an output device; IsCompatible with CompatibilityMessage lets a device be listed even
-/// when it cannot be used.
-/// </summary>
-public sealed record AudioDeviceDescriptor(
-    string Id,
-    string Name,
-    int InputChannels,
-    int OutputChannels,
-    bool IsDefault,
-    bool IsCompatible,
-    string CompatibilityMessage);
-
-/// <summary>
-/// Result of analysis; Bpm and Year stay null when unknown, and the immutable arrays keep waveform
-/// and beat grids shared without copying.
-/// </summary>
-public sealed record TrackMetadata(
-    Guid Id,
-    string FilePath,
-    string FileHash,
-    string Title,
-    string Artist,
-    string Album,
-    string Genre,
-    int? Year,
-    TimeSpan Duration,
-    int SampleRate,
-    int Channels,
-    int? Bpm,
-    string MusicalKey,
-    double IntegratedLufs,
-    double TruePeakDbFs,
-    TrackStartType StartType,
-    TrackEndType EndType,
-    ImmutableArray<double> WaveformPeaks,
-    ImmutableArray<TimeSpan> BeatTimes,
-    ImmutableArray<TimeSpan> DownbeatTimes,
-    AnalysisState Analysis,
-    ImmutableArray<string> AnalysisWarnings);
 
 /// <summary>
 /// Input to planning: Candidate is judged against Current, and TargetGenre applies when Target is
@@ -84,11 +41,3 @@ public sealed record TrackWish(
     string Note,
     DateTimeOffset CreatedAt,
     DateTimeOffset? PlayedAt = null);
-
-public sealed record SessionEventInfo(
-    Guid Id,
-    string Name,
-    string Host,
-    DateTimeOffset StartsAt,
-    TimeSpan Duration,
-    IReadOnlyList<string> MusicRules);
