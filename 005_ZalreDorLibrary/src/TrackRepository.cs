@@ -97,6 +97,17 @@ public sealed class TrackRepository
         await command.ExecuteNonQueryAsync().ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Every upsert already commits; this only moves the WAL contents into the database file.
+    /// </summary>
+    public async Task FlushAsync()
+    {
+        await using var connection = await OpenConnectionAsync(CancellationToken.None).ConfigureAwait(false);
+        using var command = connection.CreateCommand();
+        command.CommandText = "PRAGMA wal_checkpoint(PASSIVE);";
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+    }
+
     public async Task<IReadOnlyDictionary<string, TrackFileState>> GetFileStatesAsync(CancellationToken cancellationToken = default)
     {
         // Keys ignore case, so rows whose paths differ only in case collapse into one entry, and

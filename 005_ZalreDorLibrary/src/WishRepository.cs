@@ -56,7 +56,7 @@ WHERE TrackId=$trackId AND Status NOT IN ($played,$skipped)
 ORDER BY CreatedAt DESC LIMIT 1;
 """;
         lookup.Parameters.AddWithValue("$trackId", track.Id.ToString());
-        lookup.Parameters.AddWithValue("$played", (int)WishStatus.AlreadyPlayed);
+        lookup.Parameters.AddWithValue("$played", (int)WishStatus.Played);
         lookup.Parameters.AddWithValue("$skipped", (int)WishStatus.Skipped);
         await using (var reader = await lookup.ExecuteReaderAsync())
         {
@@ -90,7 +90,7 @@ ORDER BY CreatedAt DESC LIMIT 1;
 
         // CreatedAt is local time with its offset. Bind stores it as round-trip "O" text, which is
         // also the value CreatedAt sorts on.
-        var wish = new TrackWish(Guid.NewGuid(), track.Id, track.Title, track.Artist, EmptyToNull(requestedBy), priority, timing, WishStatus.Requested, 1, null, EmptyToNull(note), DateTimeOffset.Now, null);
+        var wish = new TrackWish(Guid.NewGuid(), track.Id, track.Title, track.Artist, EmptyToNull(requestedBy), priority, timing, WishStatus.Waiting, 1, null, EmptyToNull(note), DateTimeOffset.Now, null);
         var command = connection.CreateCommand();
         command.CommandText = """
 INSERT INTO TrackWishes(Id,TrackId,Title,Artist,RequestedBy,Priority,Timing,Status,Votes,CompatibilityScore,Note,CreatedAt,PlayedAt)
@@ -122,7 +122,7 @@ ORDER BY CASE Status WHEN 6 THEN 2 WHEN 7 THEN 3 ELSE 1 END,
     public async Task<IReadOnlyList<TrackWish>> GetActiveAsync()
     {
         // Filters in memory after the full query, so the order from GetAllAsync is kept.
-        return (await GetAllAsync()).Where(wish => wish.Status is not WishStatus.AlreadyPlayed and not WishStatus.Skipped and not WishStatus.NotFound).ToArray();
+        return (await GetAllAsync()).Where(wish => wish.Status is not WishStatus.Played and not WishStatus.Skipped and not WishStatus.NotFound).ToArray();
     }
 
     public async Task UpdateStatusByTrackIdAsync(Guid trackId, WishStatus status)
@@ -138,10 +138,10 @@ WHERE TrackId=$trackId
   AND Status NOT IN ($alreadyPlayed,$skipped,$notFound);
 """;
         command.Parameters.AddWithValue("$status", (int)status);
-        // PlayedAt is stamped only for AlreadyPlayed. Any other status clears it to null.
-        Add(command, "$played", status == WishStatus.AlreadyPlayed ? DateTimeOffset.Now.ToString("O") : null);
+        // PlayedAt is stamped only for Played. Any other status clears it to null.
+        Add(command, "$played", status == WishStatus.Played ? DateTimeOffset.Now.ToString("O") : null);
         command.Parameters.AddWithValue("$trackId", trackId.ToString());
-        command.Parameters.AddWithValue("$alreadyPlayed", (int)WishStatus.AlreadyPlayed);
+        command.Parameters.AddWithValue("$alreadyPlayed", (int)WishStatus.Played);
         command.Parameters.AddWithValue("$skipped", (int)WishStatus.Skipped);
         command.Parameters.AddWithValue("$notFound", (int)WishStatus.NotFound);
         await command.ExecuteNonQueryAsync();
@@ -156,8 +156,8 @@ WHERE TrackId=$trackId
         command.Parameters.AddWithValue("$status", (int)status);
         // Unlike the update by track, this overwrites the status whatever it currently is,
         // including closed ones. PlayedAt follows the same rule: it is stamped only for
-        // AlreadyPlayed.
-        Add(command, "$played", status == WishStatus.AlreadyPlayed ? DateTimeOffset.Now.ToString("O") : null);
+        // Played.
+        Add(command, "$played", status == WishStatus.Played ? DateTimeOffset.Now.ToString("O") : null);
         command.Parameters.AddWithValue("$id", id.ToString());
         await command.ExecuteNonQueryAsync();
     }

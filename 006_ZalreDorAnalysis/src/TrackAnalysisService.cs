@@ -134,7 +134,7 @@ public sealed partial class TrackAnalysisService : ITrackAnalysisService
             0,
             TrackStartType.Unknown,
             TrackEndType.Unknown,
-            AnalysisState.MetadataOnly,
+            AnalysisState.InventoryOnly,
             null,
             null,
             null,

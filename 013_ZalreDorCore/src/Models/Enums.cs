@@ -25,7 +25,8 @@ public enum AnalysisState
     AnalyzingAudio,
     Ready,
     NeedsReview,
-    Failed
+    Failed,
+    InventoryOnly
 }
 
 /// <summary>
