@@ -210,12 +210,12 @@ public sealed class PlayHistoryLogger : IPlayHistoryLogger
         if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
     }
 
-    private static string FriendlyUse(PlaybackUse use) => use switch
+    internal static string FriendlyUse(PlaybackUse use) => use switch
     {
         PlaybackUse.MainTrack => "Haupttitel",
         PlaybackUse.Teaser => "Teaser",
         PlaybackUse.Hook => "Hook",
-        PlaybackUse.AiLive => "AI-Live-Mashup",
+        PlaybackUse.Mashup => "AI-Live-Mashup",
         PlaybackUse.Sampler => "Sampler",
         _ => use.ToString()
     };
@@ -224,7 +224,7 @@ public sealed class PlayHistoryLogger : IPlayHistoryLogger
     /// Durations of an hour or more show hours, e.g. 1h 2m 5s gives "01:02:05"; hh wraps at 24, and
     /// shorter ones give "mm:ss", e.g. 95 s gives "01:35".
     /// </summary>
-    private static string FormatDuration(TimeSpan duration) => duration.TotalHours >= 1 ? duration.ToString(@"hh\:mm\:ss") : duration.ToString(@"mm\:ss");
+    internal static string FormatDuration(TimeSpan duration) => duration.TotalHours >= 1 ? duration.ToString(@"hh\:mm\:ss") : duration.ToString(@"mm\:ss");
 
     /// <summary>
     /// Quotes every value and doubles inner quotes, e.g. Say "Hi" becomes "Say ""Hi"""; null

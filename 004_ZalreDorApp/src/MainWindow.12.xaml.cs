@@ -199,17 +199,16 @@ public partial class MainWindow : Window
         {
             await _playHistoryTracker.AppendExternalAsync(
                 track,
-                PlaybackUse.Remix,
+                PlaybackUse.Sampler,
                 startedAt,
                 endedAt,
                 endedAt - startedAt,
                 gain,
                 gain,
                 aiSelected: true,
-                sampleSource: "Remix-Engine",
-                remixKind: $"{clip.Stem}: {clip.Label}",
-                offsetMs: 0,
-                ct: _lifetimeCts.Token);
+                source: "Remix-Engine",
+                stemUsage: $"{clip.Stem}: {clip.Label}",
+                cancellationToken: _lifetimeCts.Token);
         }
     }
 
