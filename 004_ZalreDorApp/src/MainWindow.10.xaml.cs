@@ -22,8 +22,8 @@ public partial class MainWindow : Window
         bool vocalSafe,
         CancellationToken token)
     {
-        var sourceEngine = source == DeckId.DeckA ? _deckA : _deckB;
-        var targetEngine = target == DeckId.DeckA ? _deckA : _deckB;
+        var sourceEngine = source == DeckId.A ? _deckA : _deckB;
+        var targetEngine = target == DeckId.A ? _deckA : _deckB;
         var sourceTrack = sourceEngine.Track
             ?? throw new InvalidOperationException("Im laufenden Deck fehlt der Titel.");
         var targetTrack = targetEngine.Track
@@ -71,8 +71,8 @@ public partial class MainWindow : Window
 
         var sourceUsesStems = _audio.HasStemPlayback(source);
 
-        var sourceManualMid = source == DeckId.DeckA ? _manualAMidDb : _manualBMidDb;
-        var sourceManualHigh = source == DeckId.DeckA ? _manualAHighDb : _manualBHighDb;
+        var sourceManualMid = source == DeckId.A ? _manualAMidDb : _manualBMidDb;
+        var sourceManualHigh = source == DeckId.A ? _manualAHighDb : _manualBHighDb;
 
         // Intro-Anker: suche den ersten eindeutigen Bassschlag, statt beliebig
         // im Intro zu starten.
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             drumStemPath,
             TimeSpan.Zero,
             searchWindow,
-            forward: false,
+            requireEnergyRise: true,
             token);
 
         if (!targetDrumStart.HasValue)
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
                 var introFlow = SmoothStep(introProgress);
                 var introMapped = Lerp(sourceSide, bridgeMixPoint, introFlow);
 
-                SetTransitionCrossfader(introMapped, playTarget: false);
+                SetTransitionCrossfader(introMapped, forceVisual: false);
                 // Gains and ratios are re-applied on every 40 ms step, so other code changing them
                 // in between is overridden for the rest of the phase.
                 _audio.SetDrumBridgeSpeedRatio(startSpeedRatio);
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
                 _audio.SetDrumBridgeGain(1.0);
 
                 var rampMapped = Lerp(bridgeMixPoint, rampMixPoint, rampFlow);
-                SetTransitionCrossfader(rampMapped, playTarget: false);
+                SetTransitionCrossfader(rampMapped, forceVisual: false);
                 _audio.SetStemGain(source, StemKind.Drums, 0);
                 // Source Other fades from 0.68 to 0.26 during the ramp, clearing room for the
                 // target before it takes over.
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
                 _audio.SetDrumBridgeGain(1.0);
                 SetTransitionCrossfader(
                     Lerp(rampMixPoint, targetSide, fullFlow),
-                    playTarget: false);
+                    forceVisual: false);
                 _audio.SetStemGain(source, StemKind.Drums, 0);
                 _audio.SetStemGain(source, StemKind.Other, 0.26);
 
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
                 await Task.Delay(40, token);
             }
 
-            SetTransitionCrossfader(targetSide, playTarget: false);
+            SetTransitionCrossfader(targetSide, forceVisual: false);
             _audio.SetStemGain(source, StemKind.Drums, 0);
             _audio.SetStemGain(source, StemKind.Other, 0);
 
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
 
         StartDeckPlayback(target);
 
-        var targetTrack = target == DeckId.DeckA ? _deckA.Track : _deckB.Track;
+        var targetTrack = target == DeckId.A ? _deckA.Track : _deckB.Track;
 
         if (targetTrack is not null)
         {
@@ -426,7 +426,7 @@ public partial class MainWindow : Window
 
             var mix = _automaticTransition.CreateMixSnapshot(source, progress, style, vocalSafe);
 
-            SetTransitionCrossfader(mix.Crossfader, playTarget: false);
+            SetTransitionCrossfader(mix.Crossfader, forceVisual: false);
 
             if (stemLowEndAvailable)
             {
@@ -447,7 +447,7 @@ public partial class MainWindow : Window
             UpdateTransitionVisuals(
                 progress * 100.0,
                 $"{AutomaticTransitionEngine.GetStyleLabel(style)} · {mix.Stage}{vocalText}{bassText} · {progress * 100.0:0}%",
-                pausePlayback: false);
+                force: false);
 
             await Task.Delay(40, token);
         }
@@ -500,7 +500,7 @@ public partial class MainWindow : Window
         // at -100 %.
         var sourceTempoRatio = Math.Max(0.01, 1.0 + _audio.GetTempoPercent(source) / 100.0);
         var targetTempoRatio = Math.Max(0.01, 1.0 + _audio.GetTempoPercent(target) / 100.0);
-        var sourceBpm = (source == DeckId.DeckA ? _deckA.Track : _deckB.Track)?.Bpm;
+        var sourceBpm = (source == DeckId.A ? _deckA.Track : _deckB.Track)?.Bpm;
         // The beat length comes from the track BPM where one exists; otherwise it is derived from
         // the timing, scaled by the source tempo.
         var sourceBeatSeconds = sourceBpm.HasValue && sourceBpm.Value > 0.0
@@ -548,7 +548,7 @@ public partial class MainWindow : Window
         SetCrossfaderForDeck(source);
         StartDeckPlayback(target);
 
-        var targetTrack = target == DeckId.DeckA ? _deckA.Track : _deckB.Track;
+        var targetTrack = target == DeckId.A ? _deckA.Track : _deckB.Track;
 
         if (targetTrack is not null)
         {
@@ -588,7 +588,7 @@ public partial class MainWindow : Window
                 introMixPoint,
                 warmupFlow);
 
-            SetTransitionCrossfader(instrumentalMix, playTarget: false);
+            SetTransitionCrossfader(instrumentalMix, forceVisual: false);
 
             // Den alten Gesang gegen den Crossfader-Pegel auf voller
             // Lautstärke halten.
@@ -623,8 +623,8 @@ public partial class MainWindow : Window
 
         if (!sourceUsesStems)
         {
-            var sourceMid = source == DeckId.DeckA ? _manualAMidDb : _manualBMidDb;
-            var sourceHigh = source == DeckId.DeckA ? _manualAHighDb : _manualBHighDb;
+            var sourceMid = source == DeckId.A ? _manualAMidDb : _manualBMidDb;
+            var sourceHigh = source == DeckId.A ? _manualAHighDb : _manualBHighDb;
             SetAutomatedEq(source, new DeckEqSnapshot(-24.0, sourceMid, sourceHigh));
         }
 
@@ -658,7 +658,7 @@ public partial class MainWindow : Window
             var targetSide = AutomaticTransitionEngine.GetDeckSide(target);
             var mapped = Lerp(introMixPoint, targetSide, flow);
 
-            SetTransitionCrossfader(mapped, playTarget: false);
+            SetTransitionCrossfader(mapped, forceVisual: false);
 
             // The vocal ramp uses the same clock as the phase but is much shorter, so the vocal
             // handover is done early while the crossfader keeps moving.
@@ -687,7 +687,7 @@ public partial class MainWindow : Window
             UpdateTransitionVisuals(
                 55.0 + progress * 45.0,
                 $"{AutomaticTransitionEngine.GetStyleLabel(style)} · {voiceMessage} · Bass/Kick synchron auf Deck {target}",
-                pausePlayback: false);
+                force: false);
 
             await Task.Delay(40, token);
         }
@@ -726,7 +726,7 @@ public partial class MainWindow : Window
         // giving deck B. At the centre both are ≈ 0.707.
         var normalized = (Math.Clamp(crossfader, -1.0, 1.0) + 1.0) * Math.PI / 4.0;
 
-        return deck == DeckId.DeckA ? Math.Cos(normalized) : Math.Sin(normalized);
+        return deck == DeckId.A ? Math.Cos(normalized) : Math.Sin(normalized);
     }
 
     private static double Lerp(double start, double end, double progress)
@@ -748,7 +748,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void EnsureAiPlaylistCandidate(DeckId deck, TrackMetadata current)
     {
-        var playlist = deck == DeckId.DeckA ? DeckAPlaylist : DeckBPlaylist;
+        var playlist = deck == DeckId.A ? DeckAPlaylist : DeckBPlaylist;
 
         if (playlist.Count > 0)
         {

@@ -50,13 +50,13 @@ public partial class MainWindow : Window
             return style;
         }
 
-        return TransitionStyle.Automatic;
+        return TransitionStyle.Club;
     }
 
     private double GetEffectiveBpm(DeckId deck)
     {
         // With an unknown or zero BPM, 120 is used so bar timing still gives a finite length.
-        var track = (deck == DeckId.DeckA ? _deckA : _deckB).Track;
+        var track = (deck == DeckId.A ? _deckA : _deckB).Track;
         if (track?.Bpm is not > 0)
         {
             return 120d;
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
 
         // The idle deck becomes the target; with both decks playing, loading a track there would
         // replace a deck that can be heard.
-        if (_audio.IsPlaying(DeckId.DeckA) && _audio.IsPlaying(DeckId.DeckB))
+        if (_audio.IsPlaying(DeckId.A) && _audio.IsPlaying(DeckId.B))
         {
             MessageBox.Show(this,
                 "Bitte den laufenden manuellen Übergang zuerst beenden. So wird kein hörbares Deck durch den neuen Zieltitel ersetzt.",
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         }
 
         var options = dialog.Options;
-        var current = source == DeckId.DeckA ? _deckA.Track : _deckB.Track;
+        var current = source == DeckId.A ? _deckA.Track : _deckB.Track;
         if (current is null)
         {
             return;
@@ -131,15 +131,14 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var target = source == DeckId.DeckA ? DeckId.DeckB : DeckId.DeckA;
+            var target = source == DeckId.A ? DeckId.B : DeckId.A;
             AiTransitionStatusText.Text = $"Stilwechsel: {candidate.Artist} – {candidate.Title} wird vorbereitet";
 
             // A cached stem set is used first; otherwise stems are prepared. A null result is read
             // as "no vocals" and also skips the hook.
             var targetStems = _stemCache?.TryGetCached(candidate) ?? await PrepareStemSetAsync(candidate, _lifetimeCts.Token);
-            // suppressSync keeps the loaded track from syncing on its own;
-            // ApplyStyleTransitionTempo sets the tempo right after.
-            var loaded = await LoadTrackToDeckAsync(target, candidate, play: false, hasVocals: targetStems is not null, stems: targetStems, suppressSync: true);
+            // The load resets the tempo to 0; ApplyStyleTransitionTempo sets the tempo right after.
+            var loaded = await LoadTrackToDeckAsync(target, candidate, autoPlay: false, preferStems: targetStems is not null, preparedStemSet: targetStems);
             if (!loaded)
             {
                 return;
@@ -150,21 +149,21 @@ public partial class MainWindow : Window
             _aiPreparedDeck = target;
             // A manual switch restarts the count that triggers the next automatic style change.
             _aiTitlesSinceStyleSwitch = 0;
-            await RebuildAiPlaylistsForStyleAsync(candidate, options, replaceFutureTracks: false);
+            await RebuildAiPlaylistsForStyleAsync(candidate, options, automatic: false);
 
             if (options.PlayHook && targetStems is not null)
             {
                 await PlayStyleHookAsync(candidate, targetStems, options.Target, target);
             }
 
-            // A stronger change uses a shorter blend: Soft 32 bars, Hard 4; any other value falls
+            // A stronger change uses a shorter blend: Gentle 32 bars, Radical 4; any other value falls
             // back to the bar count chosen in the UI.
             var bars = options.Strength switch
             {
-                TransitionStrength.Soft => 32,
-                TransitionStrength.Medium => 16,
-                TransitionStrength.Strong => 8,
-                TransitionStrength.Hard => 4,
+                TransitionStrength.Gentle => 32,
+                TransitionStrength.Noticeable => 16,
+                TransitionStrength.Clear => 8,
+                TransitionStrength.Radical => 4,
                 _ => GetSelectedTransitionBars()
             };
             // The timing uses the source deck's tempo after pitch, so the beat grid fits what can
@@ -233,7 +232,7 @@ public partial class MainWindow : Window
             var eased = 1.0 - Math.Pow(1.0 - progress, 2.0);
             var tempo = startPercent * (1.0 - eased);
             _audio.SetTempoPercent(target, tempo);
-            (target == DeckId.DeckA ? _deckA : _deckB).TempoPercent = tempo;
+            (target == DeckId.A ? _deckA : _deckB).TempoPercent = tempo;
             SetTempoSlider(target, tempo);
             // Each step waits duration/36, so the ramp takes about 5 s for tempo targets and 3 s
             // otherwise, plus the time spent on each step.
@@ -243,22 +242,22 @@ public partial class MainWindow : Window
         // The loop already ends at zero on its last step; setting engine, deck model and slider
         // again leaves all three at exactly 0 whatever rounding the curve gave.
         _audio.SetTempoPercent(target, 0.0);
-        (target == DeckId.DeckA ? _deckA : _deckB).TempoPercent = 0.0;
+        (target == DeckId.A ? _deckA : _deckB).TempoPercent = 0.0;
         SetTempoSlider(target, 0.0);
         StatusText.Text = $"Stilwechsel abgeschlossen · {targetTrack.Artist} – {targetTrack.Title} läuft jetzt mit nativen {targetTrack.Bpm?.ToString("0.0") ?? "—"} BPM.";
     }
 
     private DeckId? GetDominantPlayingDeck()
     {
-        var aPlaying = _audio.IsPlaying(DeckId.DeckA);
-        var bPlaying = _audio.IsPlaying(DeckId.DeckB);
-        if (aPlaying && !bPlaying) return DeckId.DeckA;
-        if (bPlaying && !aPlaying) return DeckId.DeckB;
+        var aPlaying = _audio.IsPlaying(DeckId.A);
+        var bPlaying = _audio.IsPlaying(DeckId.B);
+        if (aPlaying && !bPlaying) return DeckId.A;
+        if (bPlaying && !aPlaying) return DeckId.B;
         // When neither deck is playing this returns null.
         if (!aPlaying || !bPlaying) return null;
 
         // Bei manueller Doppelwiedergabe den vom Zuhörer aktuell bevorzugten Sound als Quelle verwenden.
-        return CrossfaderSlider.Value <= 0 ? DeckId.DeckA : DeckId.DeckB;
+        return CrossfaderSlider.Value <= 0 ? DeckId.A : DeckId.B;
     }
 
     private async Task<TrackMetadata> FindStyleSwitchCandidateAsync(
@@ -331,23 +330,23 @@ public partial class MainWindow : Window
     {
         var vocalTransitionMinimum = options.Strength switch
         {
-            TransitionStrength.Soft => 4d,
-            TransitionStrength.Medium => 8d,
-            TransitionStrength.Strong => 12d,
-            TransitionStrength.Hard => 18d,
+            TransitionStrength.Gentle => 4d,
+            TransitionStrength.Noticeable => 8d,
+            TransitionStrength.Clear => 12d,
+            TransitionStrength.Radical => 18d,
             _ => 8d
         };
         // VocalShare is treated as either a 0–1 fraction or a 0–100 percentage: when neither track
-        // exceeds 1.5 the minimum is scaled by 0.01, so Medium asks for a rise of 0.08 instead of
+        // exceeds 1.5 the minimum is scaled by 0.01, so Noticeable asks for a rise of 0.08 instead of
         // 8.
         var vocalScaleMinimum = Math.Max(current.VocalShare, candidate.VocalShare) <= 1.5 ? 0.01 : 1d;
         var vocalMinimumDelta = vocalTransitionMinimum * vocalScaleMinimum;
         var bpmMinimumDelta = options.Strength switch
         {
-            TransitionStrength.Soft => 1d,
-            TransitionStrength.Medium => 3d,
-            TransitionStrength.Strong => 5d,
-            TransitionStrength.Hard => 8d,
+            TransitionStrength.Gentle => 1d,
+            TransitionStrength.Noticeable => 3d,
+            TransitionStrength.Clear => 5d,
+            TransitionStrength.Radical => 8d,
             _ => 3d
         };
 
@@ -356,20 +355,20 @@ public partial class MainWindow : Window
             StyleTarget.HigherTempo => current.Bpm is > 0 && candidate.Bpm is > 0 && candidate.Bpm >= current.Bpm + bpmMinimumDelta,
             StyleTarget.LowerTempo => current.Bpm is > 0 && candidate.Bpm is > 0 && candidate.Bpm <= current.Bpm - bpmMinimumDelta,
             StyleTarget.MoreEnergy => candidate.Energy >= current.Energy + vocalTransitionMinimum,
-            StyleTarget.LessEnergy => candidate.Energy <= current.Energy - vocalTransitionMinimum,
+            StyleTarget.Calmer => candidate.Energy <= current.Energy - vocalTransitionMinimum,
             StyleTarget.MoreVocals => HasUsefulVocalAnalysis(current, candidate)
                                   ? candidate.VocalShare >= current.VocalShare + vocalMinimumDelta
                                   : !ContainsInstrumentalMarker(candidate),
             StyleTarget.LessVocals => HasUsefulVocalAnalysis(current, candidate)
                                   ? candidate.VocalShare <= current.VocalShare - vocalMinimumDelta
                                   : ContainsInstrumentalMarker(candidate),
-            StyleTarget.MoreGuitar => ContainsStyleKeyword(candidate, GuitarStyleKeywords),
+            StyleTarget.MoreGuitars => ContainsStyleKeyword(candidate, GuitarStyleKeywords),
             StyleTarget.MoreElectronic => ContainsStyleKeyword(candidate, ElectronicStyleKeywords),
-            StyleTarget.MoreModern => ContainsStyleKeyword(candidate, ModernStyleKeywords),
-            StyleTarget.MoreClassic => ContainsStyleKeyword(candidate, ClassicStyleKeywords),
-            StyleTarget.SpecificGenre => !string.IsNullOrWhiteSpace(options.TargetGenre)
+            StyleTarget.Modern => ContainsStyleKeyword(candidate, ModernStyleKeywords),
+            StyleTarget.Classic => ContainsStyleKeyword(candidate, ClassicStyleKeywords),
+            StyleTarget.Genre => !string.IsNullOrWhiteSpace(options.TargetGenre)
                                      && ContainsText(candidate.Genre, options.TargetGenre),
-            StyleTarget.Randomize => IsMeaningfullyDifferent(current, candidate),
+            StyleTarget.Surprise => IsMeaningfullyDifferent(current, candidate),
             _ => true
         };
     }
@@ -398,10 +397,10 @@ public partial class MainWindow : Window
             StyleTarget.HigherTempo when anchor.Bpm is > 0 && candidate.Bpm is > 0 => Math.Clamp((candidate.Bpm.Value - anchor.Bpm.Value) * 1.2, -18d, 18d),
             StyleTarget.LowerTempo when anchor.Bpm is > 0 && candidate.Bpm is > 0 => Math.Clamp((anchor.Bpm.Value - candidate.Bpm.Value) * 1.2, -18d, 18d),
             StyleTarget.MoreEnergy => Math.Clamp((candidate.Energy - anchor.Energy) * 0.8, -18d, 20d),
-            StyleTarget.LessEnergy => Math.Clamp((anchor.Energy - candidate.Energy) * 0.8, -18d, 20d),
+            StyleTarget.Calmer => Math.Clamp((anchor.Energy - candidate.Energy) * 0.8, -18d, 20d),
             StyleTarget.MoreVocals => Math.Clamp(NormalizeVocalDelta(candidate.VocalShare - anchor.VocalShare) * 0.7, -16d, 18d),
             StyleTarget.LessVocals => Math.Clamp(NormalizeVocalDelta(anchor.VocalShare - candidate.VocalShare) * 0.7, -16d, 18d),
-            StyleTarget.Randomize => IsMeaningfullyDifferent(anchor, candidate) ? 18d : -10d,
+            StyleTarget.Surprise => IsMeaningfullyDifferent(anchor, candidate) ? 18d : -10d,
             _ => 0d
         };
 
@@ -427,15 +426,15 @@ public partial class MainWindow : Window
             StyleTarget.HigherTempo => candidate.Bpm is > 0 && anchor.Bpm is > 0 && candidate.Bpm >= anchor.Bpm - 3d,
             StyleTarget.LowerTempo => candidate.Bpm is > 0 && anchor.Bpm is > 0 && candidate.Bpm <= anchor.Bpm + 3d,
             StyleTarget.MoreEnergy => candidate.Energy >= anchor.Energy - 8d,
-            StyleTarget.LessEnergy => candidate.Energy <= anchor.Energy + 8d,
+            StyleTarget.Calmer => candidate.Energy <= anchor.Energy + 8d,
             StyleTarget.MoreVocals => candidate.VocalShare >= anchor.VocalShare - GetVocalTolerance(anchor, candidate) || !ContainsInstrumentalMarker(candidate),
             StyleTarget.LessVocals => candidate.VocalShare <= anchor.VocalShare + GetVocalTolerance(anchor, candidate) || ContainsInstrumentalMarker(candidate),
-            StyleTarget.MoreGuitar => ContainsStyleKeyword(candidate, GuitarStyleKeywords),
+            StyleTarget.MoreGuitars => ContainsStyleKeyword(candidate, GuitarStyleKeywords),
             StyleTarget.MoreElectronic => ContainsStyleKeyword(candidate, ElectronicStyleKeywords),
-            StyleTarget.MoreModern => ContainsStyleKeyword(candidate, ModernStyleKeywords),
-            StyleTarget.MoreClassic => ContainsStyleKeyword(candidate, ClassicStyleKeywords),
-            StyleTarget.SpecificGenre => !string.IsNullOrWhiteSpace(options.TargetGenre) && ContainsText(candidate.Genre, options.TargetGenre),
-            StyleTarget.Randomize => IsMeaningfullyDifferent(anchor, candidate),
+            StyleTarget.Modern => ContainsStyleKeyword(candidate, ModernStyleKeywords),
+            StyleTarget.Classic => ContainsStyleKeyword(candidate, ClassicStyleKeywords),
+            StyleTarget.Genre => !string.IsNullOrWhiteSpace(options.TargetGenre) && ContainsText(candidate.Genre, options.TargetGenre),
+            StyleTarget.Surprise => IsMeaningfullyDifferent(anchor, candidate),
             _ => true
         };
     }
@@ -518,7 +517,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            await RebuildAiPlaylistsForStyleAsync(current, options, replaceFutureTracks: true);
+            await RebuildAiPlaylistsForStyleAsync(current, options, automatic: true);
         }
 
         AiTransitionStatusText.Text = $"Automatischer Stilwechsel nach {AutomaticStyleChangeIntervalTitles} Titeln: {GetStyleTargetLabel(options.Target)} · nächste Titel werden neu ausgewählt";

@@ -39,15 +39,15 @@ public partial class MainWindow : Window
 
         StyleTarget[] rotation =
         [
-            StyleTarget.Electronic,
-            StyleTarget.GuitarRock,
-            StyleTarget.MoreVocal,
-            StyleTarget.TempoUp,
-            StyleTarget.LessVocal,
-            StyleTarget.TempoDown,
+            StyleTarget.MoreElectronic,
+            StyleTarget.MoreGuitars,
+            StyleTarget.MoreVocals,
+            StyleTarget.HigherTempo,
+            StyleTarget.LessVocals,
+            StyleTarget.LowerTempo,
             StyleTarget.Modern,
             StyleTarget.Classic,
-            StyleTarget.AutomaticSurprise
+            StyleTarget.Surprise
         ];
         // The rotation starts one step further on each call, so repeated automatic switches cycle
         // through the styles instead of always trying Electronic first.
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         // current track.
         foreach (var target in candidates.Distinct())
         {
-            var options = new StyleSwitchOptions(target, TransitionStrength.Radio, null, false, true);
+            var options = new StyleSwitchOptions(target, TransitionStrength.Noticeable, null, false, true);
             var available = GetAiCandidatePool().Where(track => track.Id != current.Id && IsAiSelectableTrack(track))
                 .Take(2000)
                 .Count(track => MatchesRequiredStyleDirection(current, track, options));
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         }
 
         // If no target has three matches, the surprise switch is the fallback.
-        return new StyleSwitchOptions(StyleTarget.AutomaticSurprise, TransitionStrength.Radio, null, false, true);
+        return new StyleSwitchOptions(StyleTarget.Surprise, TransitionStrength.Noticeable, null, false, true);
     }
 
     private async Task RebuildAiPlaylistsForStyleAsync(TrackMetadata anchor, StyleSwitchOptions options, bool automatic)
@@ -111,18 +111,18 @@ public partial class MainWindow : Window
 
     private static string GetStyleTargetLabel(StyleTarget target) => target switch
     {
-        StyleTarget.TempoUp => "Tempo erhöhen",
-        StyleTarget.TempoDown => "Tempo reduzieren",
+        StyleTarget.HigherTempo => "Tempo erhöhen",
+        StyleTarget.LowerTempo => "Tempo reduzieren",
         StyleTarget.MoreEnergy => "mehr Energie",
         StyleTarget.Calmer => "ruhiger",
-        StyleTarget.MoreVocal => "mehr Gesang",
-        StyleTarget.LessVocal => "weniger Gesang",
-        StyleTarget.GuitarRock => "Gitarren / Rock",
-        StyleTarget.Electronic => "elektronischer",
+        StyleTarget.MoreVocals => "mehr Gesang",
+        StyleTarget.LessVocals => "weniger Gesang",
+        StyleTarget.MoreGuitars => "Gitarren / Rock",
+        StyleTarget.MoreElectronic => "elektronischer",
         StyleTarget.Modern => "moderner",
         StyleTarget.Classic => "klassischer",
-        StyleTarget.DifferentGenre => "Genre wechseln",
-        StyleTarget.AutomaticSurprise => "Überraschungswechsel",
+        StyleTarget.Genre => "Genre wechseln",
+        StyleTarget.Surprise => "Überraschungswechsel",
         _ => target.ToString()
     };
 
@@ -157,10 +157,10 @@ public partial class MainWindow : Window
     {
         var tag = strength switch
         {
-            TransitionStrength.Smooth => "Smooth",
-            TransitionStrength.Radio => "Radio",
-            TransitionStrength.Club => "Club",
-            TransitionStrength.Hard => "Hard",
+            TransitionStrength.Gentle => "Smooth",
+            TransitionStrength.Noticeable => "Radio",
+            TransitionStrength.Clear => "Club",
+            TransitionStrength.Radical => "Hard",
             _ => "Club"
         };
         foreach (var item in TransitionStyleCombo.Items.OfType<ComboBoxItem>())
@@ -489,7 +489,7 @@ public partial class MainWindow : Window
         // Both decks are marked as transition use only while an AI transition runs and both are
         // playing at once.
         PlaybackUse? transitionUse = _aiTransitionRunning && _audio.IsPlaying(DeckId.A) && _audio.IsPlaying(DeckId.B)
-            ? PlaybackUse.Transition
+            ? PlaybackUse.Mashup
             : null;
         await _playHistoryTracker.UpdateAsync(
             deck,

@@ -120,7 +120,7 @@ public partial class MainWindow : Window
             targetDrumPath,
             TimeSpan.Zero,
             targetEntryScanDuration,
-            allowWeakOnset: false,
+            requireEnergyRise: true,
             cancellationToken);
 
         if (firstTargetOnset is null || firstTargetOnset.Value > TimeSpan.FromSeconds(2d))
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
             drumPath,
             searchStart,
             searchWindow,
-            allowWeakOnset: true,
+            requireEnergyRise: false,
             cancellationToken);
 
         if (trackDrumHit is null)
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
         StatusText.Text = $"Inventarisierung startet: {node.FullPath}";
         try
         {
-            await AnalyzeFolderAsync(node.FullPath, saveEditor: true, forceAll: false);
+            await AnalyzeFolderAsync(node.FullPath, inventoryMode: true, normalizationMode: false);
         }
         finally
         {

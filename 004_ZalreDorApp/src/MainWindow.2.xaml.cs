@@ -113,9 +113,9 @@ public partial class MainWindow : Window
             _stemSeparationEnabled = state.Version >= 8 ? state.StemSeparationEnabled : true; // Files before v8 have no stem separation choice; enabled is the default.
             if (state.Version >= 7)
             {
-                // A missing or unknown strength name falls back to Off instead of throwing. The
+                // A missing or unknown strength name falls back to Gentle instead of throwing. The
                 // name is matched without regard to case.
-                _autoEqStrength = Enum.TryParse<AutoEqStrength>(state.AutoEqStrength, true, out var storedStrength) ? storedStrength : AutoEqStrength.Off;
+                _autoEqStrength = Enum.TryParse<AutoEqStrength>(state.AutoEqStrength, true, out var storedStrength) ? storedStrength : AutoEqStrength.Gentle;
                 // Stored values outside 1–5 dB of correction or 0.5–4 s of transition are pulled
                 // to the nearest limit.
                 _autoEqMaxCorrectionDb = Math.Clamp(state.AutoEqMaxCorrectionDb, 1, 5);
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 _autoEqTransitionSeconds = Math.Clamp(state.AutoEqTransitionSeconds, 0.5, 4);
                 AutoEqCheckBox.IsChecked = state.AutoEq;
             }
-            else { _autoEqStrength = AutoEqStrength.Off; _autoEqMaxCorrectionDb = 3; _autoEqOnlyProblemTracks = true; _autoEqTransitionSeconds = 1.5; AutoEqCheckBox.IsChecked = false; } // v6 files predate AutoEQ; turn it off rather than applying a setting the user did not enable
+            else { _autoEqStrength = AutoEqStrength.Gentle; _autoEqMaxCorrectionDb = 3; _autoEqOnlyProblemTracks = true; _autoEqTransitionSeconds = 1.5; AutoEqCheckBox.IsChecked = false; } // v6 files predate AutoEQ; turn it off rather than applying a setting the user did not enable
             // The sliders are set first and the engine is then fed the slider values, so UI and
             // audio agree even when a stored value was clamped. For example, a stored crossfader
             // of 1.7 becomes 1.
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
             await RestoreDeckStateAsync(DeckId.B, state.DeckB);
 
             DrumBridgeCheckBox.IsChecked = state.DrumBridge;
-            ApplyDrumBridgeSelection(animate: false);
+            ApplyDrumBridgeSelection(showStatus: false);
 
             StatusText.Text = $"Letzter Player-Stand wiederhergestellt · Playlist A: {DeckAPlaylist.Count} · Playlist B: {DeckBPlaylist.Count}."; }
         finally
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
         {
             // The saved position is only applied if loading succeeded. A negative position seeks
             // to 0.
-            if (await LoadTrackToDeckAsync(deck, track, autoCue: false, allowBeatGridPromotion: false))
+            if (await LoadTrackToDeckAsync(deck, track, autoPlay: false))
                 _audio.Seek(deck, TimeSpan.FromSeconds(Math.Max(0, state.PositionSeconds)));
         }
 
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
         // An empty folder yields false. A duration of zero or less counts as incomplete, the same
         // as a missing one.
         return GetTracksInFolder(folder).ToArray().Any(track =>
-            track.AnalysisState != AnalysisState.Analyzed
+            track.AnalysisState != AnalysisState.Ready
             || track.IntegratedLufs is null
             || track.TruePeakDbtp is null
             || track.Duration is null
@@ -437,7 +437,7 @@ public partial class MainWindow : Window
         }
 
         StatusText.Text = $"Normalisierung startet: {node.FullPath}";
-        await AnalyzeFolderAsync(node.FullPath, rebuildLibrary: false, forceReanalyze: true);
+        await AnalyzeFolderAsync(node.FullPath, inventoryMode: false, normalizationMode: true);
     }
 
     private async void LibraryFolderRemove_Click(object sender, RoutedEventArgs e)

@@ -562,14 +562,14 @@ public partial class MainWindow : Window
         if (queuedTrack is not null)
         {
             // A loaded target is queued directly, even if it is not in the deck playlist.
-            QueueStemWarmup(queuedTrack, deck, _aiStemCts.Token, allowWhenDeckLoaded: true);
+            QueueStemWarmup(queuedTrack, deck, _aiStemCts.Token, requireAiPlay: true);
             return;
         }
 
         var playlist = deck == DeckId.A ? DeckAPlaylist : DeckBPlaylist;
         if (playlist.Count == 0) return;
         var track = GetTrack(playlist[0].TrackId);
-        if (track is not null) QueueStemWarmup(track, null, _aiStemCts.Token, allowWhenDeckLoaded: true);
+        if (track is not null) QueueStemWarmup(track, null, _aiStemCts.Token, requireAiPlay: true);
     }
 
     private void QueueLoadedDeckStemWarmup(DeckId deck, TrackMetadata track)
@@ -607,7 +607,7 @@ public partial class MainWindow : Window
             // The deck may have received another track or started playing during the wait; then
             // the warmup is dropped.
             if ((deck == DeckId.A ? _deckA : _deckB).Track?.Id != track.Id || _audio.IsPlaying(deck)) return;
-            QueueStemWarmup(track, deck, cancellationToken, allowWhenDeckLoaded: false);
+            QueueStemWarmup(track, deck, cancellationToken, requireAiPlay: false);
         }
         catch (OperationCanceledException)
         {

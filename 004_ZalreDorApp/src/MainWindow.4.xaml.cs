@@ -274,7 +274,7 @@ namespace ZalreDor.App
                 SetDeckCover(DeckBCover, DeckBCoverPlaceholder, DeckBDiscCoverBrush, DeckBDiscPlaceholder, track.CoverPath, track.FilePath, embeddedCoverBytes);
             }
 
-            ClearDeckLoop(deck, refreshSelection: false);
+            ClearDeckLoop(deck, updateStatus: false);
             UpdateHotCueButtons(deck);
             UpdateDeckStemIndicator(deck);
             RefreshNextTrackRecommendations();
@@ -403,7 +403,7 @@ namespace ZalreDor.App
             {
                 localMarkers.Add(WaveformTimelineMarker.Point(
                     marker.TimeSeconds,
-                    marker.Kind == WaveformStructureKind.Drop ? WaveformMarkerKind.Drop : WaveformMarkerKind.Breakdown,
+                    marker.Kind == WaveformStructureKind.Drop ? WaveformMarkerKind.Drop : WaveformMarkerKind.Break,
                     marker.Label,
                     marker.Confidence));
             }
@@ -439,15 +439,15 @@ namespace ZalreDor.App
             var outroStart = stems?.LastVocal?.TotalSeconds;
 
             // An intro shorter than 2 s, or no vocal data at all, falls back to a guess by start
-            // type; e.g. IntroSolo on a 120 s track gives min(18, 12) = 12 s.
+            // type; e.g. AtmosphericStart on a 120 s track gives min(18, 12) = 12 s.
             if (introEnd is not > 2.0)
             {
                 introEnd = track.StartType switch
                 {
-                    TrackStartType.IntroSolo => Math.Min(18.0, durationSeconds * 0.10),
-                    TrackStartType.IntroInstrumental => Math.Min(14.0, durationSeconds * 0.08),
-                    TrackStartType.DrumbreakStart => Math.Min(10.0, durationSeconds * 0.06),
-                    TrackStartType.DropStart => Math.Min(4.0, durationSeconds * 0.025),
+                    TrackStartType.AtmosphericStart => Math.Min(18.0, durationSeconds * 0.10),
+                    TrackStartType.InstrumentalStart => Math.Min(14.0, durationSeconds * 0.08),
+                    TrackStartType.BeatStart => Math.Min(10.0, durationSeconds * 0.06),
+                    TrackStartType.PowerStart => Math.Min(4.0, durationSeconds * 0.025),
                     TrackStartType.VocalStart => 0.0,
                     _ => Math.Min(6.0, durationSeconds * 0.035)
                 };
@@ -473,15 +473,15 @@ namespace ZalreDor.App
             }
             else
             {
-                // The fallback outro length depends on the end type, e.g. Tail on a 200 s track
+                // The fallback outro length depends on the end type, e.g. LongOutro on a 200 s track
                 // starts the outro at 176 s; it is clamped to 0 for short tracks.
                 outroStart = track.EndType switch
                 {
-                    TrackEndType.Tail => Math.Max(0.0, durationSeconds - 24.0),
-                    TrackEndType.OutroInstrumental => Math.Max(0.0, durationSeconds - 16.0),
-                    TrackEndType.OutroSolo => Math.Max(0.0, durationSeconds - 12.0),
-                    TrackEndType.BreakEnd => Math.Max(0.0, durationSeconds - 8.0),
-                    TrackEndType.CutEnd => Math.Max(0.0, durationSeconds - 4.0),
+                    TrackEndType.LongOutro => Math.Max(0.0, durationSeconds - 24.0),
+                    TrackEndType.SoftEnd => Math.Max(0.0, durationSeconds - 16.0),
+                    TrackEndType.FadeOut => Math.Max(0.0, durationSeconds - 12.0),
+                    TrackEndType.BeatEnd => Math.Max(0.0, durationSeconds - 8.0),
+                    TrackEndType.QuickEnd => Math.Max(0.0, durationSeconds - 4.0),
                     _ => Math.Max(0.0, durationSeconds - 7.0)
                 };
             }
@@ -614,20 +614,20 @@ namespace ZalreDor.App
                     markers.Add(WaveformTimelineMarker.Range(
                         plannedStart,
                         Math.Min(outgoingDuration, plannedStart + bridgeBars),
-                        WaveformMarkerKind.DrumAnchor,
+                        WaveformMarkerKind.DrumBridge,
                         "DRUM BRIDGE",
                         1.0));
                 }
 
                 markers.Add(WaveformTimelineMarker.Point(
                     plannedStart,
-                    useDrumBridge ? WaveformMarkerKind.DrumAnchor : WaveformMarkerKind.Mix,
+                    useDrumBridge ? WaveformMarkerKind.DrumBridge : WaveformMarkerKind.TransitionStart,
                     useDrumBridge ? "DRUM" : "MIX",
                     1.0));
 
                 markers.Add(WaveformTimelineMarker.Point(
                     required,
-                    WaveformMarkerKind.Bass,
+                    WaveformMarkerKind.BassSwap,
                     "BASS",
                     1.0));
 
@@ -636,7 +636,7 @@ namespace ZalreDor.App
                 {
                     markers.Add(WaveformTimelineMarker.Point(
                         Math.Min(durationSeconds, lastVocal.Value.TotalSeconds),
-                        WaveformMarkerKind.Voice,
+                        WaveformMarkerKind.VocalHandover,
                         "VOICE",
                         1.0));
                 }
@@ -657,14 +657,14 @@ namespace ZalreDor.App
                     markers.Add(WaveformTimelineMarker.Range(
                         0,
                         Math.Min(durationSeconds, incomingBridgeBars),
-                        WaveformMarkerKind.DrumAnchor,
+                        WaveformMarkerKind.DrumBridge,
                         "DRUM BRIDGE",
                         1.0));
                 }
 
                 markers.Add(WaveformTimelineMarker.Point(
                     incomingStart,
-                    useDrumBridge ? WaveformMarkerKind.DrumAnchor : WaveformMarkerKind.Mix,
+                    useDrumBridge ? WaveformMarkerKind.DrumBridge : WaveformMarkerKind.TransitionStart,
                     useDrumBridge ? "DRUM IN" : "MIX IN",
                     1.0));
 
@@ -673,7 +673,7 @@ namespace ZalreDor.App
                 {
                     markers.Add(WaveformTimelineMarker.Point(
                         Math.Min(durationSeconds, firstVocal.Value.TotalSeconds),
-                        WaveformMarkerKind.Voice,
+                        WaveformMarkerKind.VocalHandover,
                         "VOICE IN",
                         1.0));
 
@@ -682,7 +682,7 @@ namespace ZalreDor.App
                     var incomingBass = incomingStart + timing.TransitionDuration.TotalSeconds * incomingRatio * 0.5;
                     markers.Add(WaveformTimelineMarker.Point(
                         Math.Clamp(incomingBass, incomingStart, durationSeconds),
-                        WaveformMarkerKind.Bass,
+                        WaveformMarkerKind.BassSwap,
                         "BASS IN",
                         1.0));
                 }

@@ -772,7 +772,7 @@ public partial class MainWindow : Window
 
         RemoveAiGeneratedItems(DeckAPlaylist);
         RemoveAiGeneratedItems(DeckBPlaylist);
-        await FillAiPlaylistsAsync(target: AiPlaylistTargetCount);
+        await FillAiPlaylistsAsync(targetCount: AiPlaylistTargetCount);
     }
 
     private void Wishes_Click(object sender, RoutedEventArgs e)
@@ -821,7 +821,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await LoadMonitorCTrackAsync(track, countPlay: false);
+        await LoadMonitorCTrackAsync(track, showErrorDialog: false);
     }
 
     private void LibraryGrid_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
@@ -877,7 +877,7 @@ public partial class MainWindow : Window
     {
         var track = TrackFromDrop(e);
         if (track is null) return;
-        await LoadTrackToDeckAsync(deck, track);
+        await LoadTrackToDeckAsync(deck, track, false);
     }
 
     private void Playlist_Drop(object sender, System.Windows.DragEventArgs e)
@@ -941,6 +941,6 @@ public partial class MainWindow : Window
         }
 
         var deck = deckText == "A" ? DeckId.A : DeckId.B;
-        await LoadPlaylistItemAsync(deck, item);
+        await LoadPlaylistItemAsync(deck, item, false);
     }
 }

@@ -179,8 +179,8 @@ public partial class MainWindow : Window
         // tempo only becomes 56. The clamp keeps the result in 0..99.
         score -= candidate.AnalysisState switch
         {
-            AnalysisState.SongStructureCompleted => 0,
-            AnalysisState.TempoDetected => 4,
+            AnalysisState.Ready => 0,
+            AnalysisState.NeedsReview => 4,
             _ => AiPlaylistTargetCount
         };
 
@@ -258,8 +258,8 @@ public partial class MainWindow : Window
     {
         return track.AnalysisState switch
         {
-            AnalysisState.SongStructureCompleted => 0,
-            AnalysisState.TempoDetected => 1,
+            AnalysisState.Ready => 0,
+            AnalysisState.NeedsReview => 1,
             _ => 2
         };
     }
@@ -618,7 +618,7 @@ public partial class MainWindow : Window
         if (sourceB != null)
             DeckBPlaylist.Remove(sourceB);
 
-        var loaded = await LoadTrackToDeckAsync(target.Value, track);
+        var loaded = await LoadTrackToDeckAsync(target.Value, track, false);
         if (loaded)
         {
             StatusText.Text = $"KI-Vorschlag {recommendation.ScoreText}: {track.Artist} – {track.Title} wurde auf das freie Deck {target} geladen und ist als nächster Titel bereit.";

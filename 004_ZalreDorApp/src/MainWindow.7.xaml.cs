@@ -335,7 +335,7 @@ public partial class MainWindow
             {
                 // Cues beyond the known duration are not drawn.
                 if (cues[index] is not double value || value > durationSeconds) continue;
-                markers.Add(WaveformTimelineMarker.Point(value, WaveformMarkerKind.AutoCue, $"C{index + 1}"));
+                markers.Add(WaveformTimelineMarker.Point(value, WaveformMarkerKind.HotCue, $"C{index + 1}"));
             }
         }
 

@@ -333,8 +333,8 @@ public partial class MainWindow {
             _aiTitlesSinceStyleSwitch = 0;
             _pendingAutomaticStyleOptions = null;
             _pendingAutomaticStyleAnchor = null;
-            ClearDeckLoop(DeckId.A, release: false);
-            ClearDeckLoop(DeckId.B, release: false);
+            ClearDeckLoop(DeckId.A, updateStatus: false);
+            ClearDeckLoop(DeckId.B, updateStatus: false);
             // The previous stem warm-up is cancelled before a new source replaces it.
             _aiStemCts?.Cancel();
             _aiStemCts?.Dispose();
@@ -405,8 +405,8 @@ public partial class MainWindow {
             // StartAutomaticTransitionAsync runs under it.
             _aiPlayEnabled = true;
             KiPlayToggle.IsChecked = true;
-            ClearDeckLoop(DeckId.A, release: false);
-            ClearDeckLoop(DeckId.B, release: false);
+            ClearDeckLoop(DeckId.A, updateStatus: false);
+            ClearDeckLoop(DeckId.B, updateStatus: false);
             _aiStemCts?.Cancel();
             _aiStemCts?.Dispose();
             _aiStemCts = _stemSeparationEnabled
@@ -459,7 +459,7 @@ public partial class MainWindow {
             // same style twice.
             _pendingAutomaticStyleOptions = null;
             _pendingAutomaticStyleAnchor = null;
-            await RebuildAiPlaylistsForStyleAsync(pendingAnchor, pendingStyle, preserveCandidateIndex: true);
+            await RebuildAiPlaylistsForStyleAsync(pendingAnchor, pendingStyle, automatic: true);
         }
         var playingA = _audio.IsPlaying(DeckId.A);
         var playingB = _audio.IsPlaying(DeckId.B);

@@ -380,7 +380,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task WaitForNextBassBeatAsync(DeckId source, AutomaticTransitionTiming timing, CancellationToken cancellationToken)
     {
-        TimeSpan delay = await GetDelayUntilNextBassBeatAsync(source, timing, cancellationToken);
+        TimeSpan delay = await GetRealtimeHardCueDelayAsync(source, timing, cancellationToken);
         if (delay > TimeSpan.Zero)
         {
             await DelayRespectingGlobalPauseAsync(delay, cancellationToken);

@@ -340,7 +340,7 @@ public ObservableCollection<LibraryFolderNode> LibraryFolders { get; } = new();
             // of the two runs.
             if (_recorder.IsRecording)
             {
-                await StopSessionRecordingAsync(removeFromPlaylist: false);
+                await StopSessionRecordingAsync(openReview: false);
             }
             else
             {
@@ -414,7 +414,7 @@ public ObservableCollection<LibraryFolderNode> LibraryFolders { get; } = new();
         _audio.SetHeadphonesGain(HeadphonesGainSlider.Value);
         _audio.SetKeyLock(DeckId.A, DeckAKeyLock.IsChecked == true);
         _audio.SetKeyLock(DeckId.B, DeckBKeyLock.IsChecked == true);
-        ApplyDrumBridgeSelection(refreshImmediately: false);
+        ApplyDrumBridgeSelection(showStatus: false);
         UpdateNormalizationDisplay(DeckId.A, null);
         UpdateNormalizationDisplay(DeckId.B, null);
         UpdatePlayedResetButton();

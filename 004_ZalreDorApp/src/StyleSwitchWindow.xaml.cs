@@ -29,16 +29,16 @@ public partial class StyleSwitchWindow
             new Choice<StyleTarget>(StyleTarget.LessVocals, "Weniger Gesang"),
             new Choice<StyleTarget>(StyleTarget.MoreGuitars, "Mehr Gitarren / Rock"),
             new Choice<StyleTarget>(StyleTarget.MoreElectronic, "Elektronischer"),
-            new Choice<StyleTarget>(StyleTarget.ModernSong, "Moderner"),
-            new Choice<StyleTarget>(StyleTarget.ClassicSong, "Klassischer"),
-            new Choice<StyleTarget>(StyleTarget.TargetGenre, "Gezielter Genrewechsel"),
+            new Choice<StyleTarget>(StyleTarget.Modern, "Moderner"),
+            new Choice<StyleTarget>(StyleTarget.Classic, "Klassischer"),
+            new Choice<StyleTarget>(StyleTarget.Genre, "Gezielter Genrewechsel"),
             new Choice<StyleTarget>(StyleTarget.Surprise, "Überraschungswechsel")
         };
         StrengthCombo.ItemsSource = new[]
         {
             new Choice<TransitionStrength>(TransitionStrength.Gentle, "Sanft"),
             new Choice<TransitionStrength>(TransitionStrength.Noticeable, "Merkbar"),
-            new Choice<TransitionStrength>(TransitionStrength.Distinct, "Deutlich"),
+            new Choice<TransitionStrength>(TransitionStrength.Clear, "Deutlich"),
             new Choice<TransitionStrength>(TransitionStrength.Radical, "Radikal")
         };
     }
@@ -51,7 +51,7 @@ public partial class StyleSwitchWindow
         var genre = string.IsNullOrWhiteSpace(GenreText.Text) ? null : GenreText.Text.Trim();
         // Only a targeted genre change requires a genre; for other targets a typed genre is still
         // passed through.
-        if (target == StyleTarget.TargetGenre && string.IsNullOrWhiteSpace(genre))
+        if (target == StyleTarget.Genre && string.IsNullOrWhiteSpace(genre))
         {
             System.Windows.MessageBox.Show(this, "Bitte das gewünschte Zielgenre eintragen.", "DJ-Play 4.0", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             return;
@@ -59,7 +59,7 @@ public partial class StyleSwitchWindow
 
         Options = new StyleSwitchOptions(
             target,
-            (StrengthCombo.SelectedItem as Choice<TransitionStrength>)?.Value ?? TransitionStrength.Distinct,
+            (StrengthCombo.SelectedItem as Choice<TransitionStrength>)?.Value ?? TransitionStrength.Clear,
             genre,
             HookCheckBox.IsChecked == true,
             PreferWishCheckBox.IsChecked == true);
