@@ -22,9 +22,6 @@ using ZalreDor.Stems;
 using ZalreDor.Intelligence;
 using ZalreDor.Remix;
 using ZalreDor.Remix.AudioEngines.Bungee;
-using Serilog;
-using Serilog.Context;
-using Serilog.Events;
 using ZalreDor.Visuals;
 
 namespace ZalreDor.App
@@ -72,151 +69,9 @@ namespace ZalreDor.App
             }
 
             UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.Preparing, "Streams in Bearbeitung");
-            // Fire-and-forget: exceptions are handled inside WarmStemInBackgroundAsync, so the
-            // returned task is deliberately discarded.
-            _ = WarmStemInBackgroundAsync(track, upgradeDeck, cancellationToken, requireAiPlay);
-        }
-
-        private async Task WarmStemInBackgroundAsync(
-            TrackMetadata track,
-            DeckId? upgradeDeck,
-            CancellationToken cancellationToken,
-            bool requireAiPlay)
-        {
-            if (_stemCache is null) return;
-            // Linking to the lifetime token stops warmup on window shutdown even when the caller's
-            // token never fires.
-            using var warmupLinked = CancellationTokenSource.CreateLinkedTokenSource(
-                cancellationToken, _lifetimeCts.Token);
-            var warmupCts = warmupLinked;
-
-            // The watcher is started before any await so that playback beginning during separation
-            // cancels the work; it is awaited in finally so it never outlives the linked source
-            // disposed by the using.
-            var cancelWhenPlaybackStarts = CancelWarmupWhenTrackStartsPlayingAsync(track.Id, warmupCts);
-
-            try
-            {
-                var result = await _stemCache.EnsureStemsAsync(track, warmupCts.Token).ConfigureAwait(false);
-
-                // Cancellation is checked after each long await because the callee may return a
-                // result instead of throwing; the caller's token is checked too, although the
-                // linked source already reflects it.
-                if (warmupCts.IsCancellationRequested || cancellationToken.IsCancellationRequested)
-                {
-                    UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.None);
-                    return;
-                }
-
-                if (!result.Available || result.Stems is null)
-                {
-                    UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.None);
-                    return;
-                }
-
-                var stems = new StemFile[]
-                {
-                    new(StemType.Vocals, result.Stems.VocalsPath),
-                    new(StemType.Drums, result.Stems.DrumsPath),
-                    new(StemType.Bass, result.Stems.BassPath),
-                    new(StemType.Other, result.Stems.OtherPath)
-                };
-
-                // With AI play the stems are prepared at full volume; otherwise the slider
-                // percentage is mapped to 0..1, e.g. 75 gives 0.75 and values outside 0..100 are
-                // clamped.
-                var volumeScale = _aiPlayEnabled
-                    ? 1d
-                    : Math.Clamp(StemVolumeSlider.Value / 100d, 0d, 1d);
-
-                var prepared = await _stemPlaybackService.PrepareAsync(
-                    track.FilePath,
-                    stems,
-                    instrumentalMode: _vocalToggleMode,
-                    volumeScale: volumeScale,
-                    profile: StemQualityProfile.StableRealtime,
-                    ct: warmupCts.Token).ConfigureAwait(false);
-
-                if (warmupCts.IsCancellationRequested || cancellationToken.IsCancellationRequested)
-                {
-                    UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.None);
-                    return;
-                }
-
-                // The AI-play condition is re-read after the long prepare because the mode may
-                // have changed meanwhile. The prepared set is disposed here since no deck takes
-                // ownership of it on this path.
-                if (requireAiPlay
-                    && (!_aiPlayEnabled || !_intelligence.IsEnabled(DeckId.A) || _intelligence.IsEnabled(DeckId.B)))
-                {
-                    prepared.Dispose();
-                    UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.None);
-                    return;
-                }
-
-                // The waveform preparation result is not used further; only cancellation decides
-                // what follows.
-                var prepareDone = await _stemCache.TryPrepareWaveformAsync(track, result.Stems, warmupCts.Token)
-                    .ConfigureAwait(false);
-
-                if (warmupCts.IsCancellationRequested || cancellationToken.IsCancellationRequested)
-                {
-                    UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.None);
-                    return;
-                }
-
-                // Deck membership is re-read after all awaits, since the user may have loaded
-                // another track while separation ran.
-                var deckA = _deckA.Track?.Id == track.Id;
-                var deckB = _deckB.Track?.Id == track.Id;
-
-                if (deckA)
-                {
-                    // The same prepared instance is handed to both decks when both hold this
-                    // track.
-                    var updated = _audio.UpgradePreparedStemSet(DeckId.A, track.Id, prepared);
-                    UpdateDeckStemIndicator(DeckId.A, forceState: StemIndicatorState.Ready);
-                    // The transport display is refreshed through the dispatcher because this code
-                    // resumes on a pool thread after ConfigureAwait(false).
-                    if (updated && _audio.IsPlaying(DeckId.A))
-                        _ = Dispatcher.InvokeAsync(UpdateTransport);
-                }
-
-                if (deckB)
-                {
-                    var updated = _audio.UpgradePreparedStemSet(DeckId.B, track.Id, prepared);
-                    UpdateDeckStemIndicator(DeckId.B, forceState: StemIndicatorState.Ready);
-                    if (updated && _audio.IsPlaying(DeckId.B))
-                        _ = Dispatcher.InvokeAsync(UpdateTransport);
-                }
-
-                // A track on neither deck, such as a library pre-warm, is still marked ready so
-                // the library shows its stems.
-                if (!deckA && !deckB)
-                    UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.Ready, "Streams bereit");
-            }
-            catch (OperationCanceledException)
-            {
-                UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.None);
-            }
-            catch (Exception error)
-            {
-                Log.Warning(error, "Stem-Streams konnten für {Track} nicht vorbereitet werden", track.FilePath);
-                StatusText.Text = "Stem-Streams konnten nicht vorbereitet werden.";
-                UpdateStemIndicatorsForTrack(track.Id, StemIndicatorState.None);
-            }
-            finally
-            {
-                // Cancelling here ends the playback watcher loop before it is awaited; without it
-                // the await on the next line would wait forever for a track that never plays.
-                await warmupCts.CancelAsync().ConfigureAwait(false);
-                await cancelWhenPlaybackStarts.ConfigureAwait(false);
-
-                // Removal happens only after the watcher has finished, so a new warmup for this
-                // track cannot overlap the old one.
-                lock (_stemWarmupSync)
-                    _stemWarmupQueued.Remove(track.Id);
-            }
+            // Fire-and-forget: exceptions are handled inside RunStemWarmupAsync, so the returned
+            // task is deliberately discarded.
+            _ = RunStemWarmupAsync(track, requireAiPlay, cancellationToken);
         }
 
         /// <summary>

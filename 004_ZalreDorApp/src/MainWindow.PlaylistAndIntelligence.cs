@@ -596,70 +596,7 @@ private void ApplyManualEqToDeck(DeckId deck)
         if (deck == DeckId.A) _deckAAutoEqCts = deckCts;
         else _deckBAutoEqCts = deckCts;
 
-        _ = AnalyzeAndApplyAutoEqAsync(deck, track, deckCts);
-    }
-
-    private async Task AnalyzeAndApplyAutoEqAsync(DeckId deck, TrackMetadata track, CancellationTokenSource ownerCts)
-    {
-        try
-        {
-            var token = ownerCts.Token;
-
-            // A profile cached on the track skips analysis. The service is not null here because
-            // the check above returns early when it is.
-            var profile = track.AutoEqProfile ?? await _autoEqService!.AnalyzeAsync(track, token)
-                .ConfigureAwait(false);
-            // Cancellation is checked after each await so a replaced or cancelled run never writes
-            // results.
-            if (token.IsCancellationRequested) return;
-
-            track.AutoEqProfile = profile;
-            var normalizationDb = await _loudnessNormalizationService.GetDeckGainDbAsync(track, deck, token).ConfigureAwait(false);
-            if (token.IsCancellationRequested) return;
-
-            // The result is applied on the UI thread at Background priority. The track check
-            // inside drops results for a track that has since been swapped off the deck.
-            _ = Dispatcher.InvokeAsync(() =>
-            {
-                try
-                {
-                    if ((deck == DeckId.A && !ReferenceEquals(_deckA.Track, track)) ||
-                        (deck == DeckId.B && !ReferenceEquals(_deckB.Track, track)))
-                    {
-                        return;
-                    }
-
-                    if (deck == DeckId.A) _deckAAutoEqProfile = profile;
-                    else _deckBAutoEqProfile = profile;
-
-                    if (_audio.IsRunning)
-                    {
-                        _audio.SetDeckAutoEq(
-                            deck,
-                            profile,
-                            AutoEqCheckBox.IsChecked == true,
-                            _autoEqTransitionSeconds);
-                    }
-
-                    UpdateAutoEqTooltip(deck, profile);
-                    // The gain applies at once only while the deck plays. The display changes only
-                    // when TryApply reports success.
-                    if (_deckGainController.TryApply(_audio, deck, normalizationDb, immediate: IsDeckActivelyPlaying(deck)))
-                        UpdateNormalizationDisplay(deck, normalizationDb);
-                }
-                catch (Exception applyEx)
-                {
-                    _diagnostics.SafeRecordException("Automatischer EQ konnte nicht angewendet werden.", applyEx);
-                }
-            }, DispatcherPriority.Background);
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        catch (Exception ex)
-        {
-            _ = Dispatcher.InvokeAsync(() => _diagnostics.SafeRecordException("Automatische EQ-Analyse fehlgeschlagen.", ex), DispatcherPriority.Background);
-        }
+        _ = RefreshDeckAutoEqAsync(deck, track, deckCts);
     }
 
     private void CancelAutoEqAnalysis(DeckId deck)
