@@ -73,6 +73,7 @@ public partial class MainWindow : Window
 
             try
             {
+                MarkActiveAnalysisFile(filePath);
                 return await _analyzer.AnalyzeAsync(filePath, existingId, fileCts.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!scanCancellation.IsCancellationRequested && stopOnPlaybackCts.IsCancellationRequested)

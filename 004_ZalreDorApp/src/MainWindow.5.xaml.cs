@@ -553,6 +553,7 @@ public partial class MainWindow : Window
             var normalizationNeeded = 0;
             var normalizationOk = 0;
             AnalysisProgress.IsIndeterminate = false;
+            AnalysisProgress.Maximum = pendingFiles.Length;
             AnalysisProgress.Value = 0;
             await Dispatcher.InvokeAsync(() =>
                 StatusText.Text = $"Audioanalyse startet: {pendingFiles.Length} Titel · {workerCount} parallele Arbeiter · {analysisBackend} · nur Dateien ohne erfolgreiche Analyse.");
@@ -570,7 +571,7 @@ public partial class MainWindow : Window
                     existingTracks.TryGetValue(filePath, out var existing);
                     metadata = await AnalyzeFilePlaybackSafeAsync(filePath, existing?.Id, cancellationToken);
 
-                    if (_writeLoudnessTags && metadata.AcoustID?.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase) == true)
+                    if (_writeOriginalMp3Tags && metadata.AcoustID?.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase) == true)
                     {
                         await WaitForInventorySafeWindowAsync(cancellationToken).ConfigureAwait(false);
                         var enriched = await _analyzer.BuildLoudnessMetadataAsync(metadata, cancellationToken);
@@ -676,7 +677,7 @@ public partial class MainWindow : Window
                         // Average analysis time per finished file: total analysis ticks divided by
                         // the number done. Guarded so zero files done gives zero.
                         var speed = done > 0 ? TimeSpan.FromTicks(diagnostics.AnalysisTime.Ticks / done) : TimeSpan.Zero;
-                        var normalizationPhase = _writeLoudnessTags
+                        var normalizationPhase = _writeOriginalMp3Tags
                             ? $" · Normalisierung: {normalizationOk} neu geprüft/geschrieben · {normalizationNeeded} ohne Lufs"
                             : $" · Normalisierung: {normalizationNeeded} Titel brauchen ohne Schreiben Analyse";
                         StatusText.Text = $"Prüfe, analysiere und importiere {completed} von {pendingFiles.Length} Titeln · {errors} Fehler{normalizationPhase} · E1 Decode {diagnostics.ProbeTime:mm\\:ss\\.f}/E2 Loudness {diagnostics.LoudnessTime:mm\\:ss\\.f}/E3 BPM {diagnostics.BpmTime:mm\\:ss\\.f}/pHash {diagnostics.PhashTime:mm\\:ss\\.f} · Mittel {speed.TotalSeconds:F1} Sek/Titel.{nowLine}";
