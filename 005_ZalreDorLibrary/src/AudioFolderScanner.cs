@@ -2,7 +2,7 @@ namespace ZalreDor.Library;
 
 public static class AudioFolderScanner
 {
-    private static readonly HashSet<string> Extensions = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> Extensions = new(StringComparer.OrdinalIgnoreCase)
     {
         ".mp3", ".wav", ".flac", ".aac", ".m4a", ".wma", ".ogg", ".aiff", ".aif"
     };

@@ -307,7 +307,7 @@ public sealed class TrackRepository
         return deleted;
     }
 
-    private static string? TryNormalizeDirectory(string folder)
+    internal static string? TryNormalizeDirectory(string folder)
     {
         if (string.IsNullOrWhiteSpace(folder)) return null;
         // Trailing separators are removed so that "C:\Music\" and "C:\Music" store and compare
@@ -316,7 +316,7 @@ public sealed class TrackRepository
         catch { return null; }
     }
 
-    private static bool IsFileInFolder(string filePath, string normalizedFolder)
+    internal static bool IsFileInFolder(string filePath, string normalizedFolder)
     {
         try
         {
