@@ -5,7 +5,6 @@ using ZalreDor.Core.Models;
 using ZalreDor.Decks;
 using ZalreDor.Library;
 using ZalreDor.Mixer;
-using ZalreDor.Playback;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using ZalreDor.Analysis;
 using ZalreDor.Audio;
-using ZalreDor.Core.Abstractions;
 using ZalreDor.Core.Models;
 using ZalreDor.Decks;
 using ZalreDor.Devices;
@@ -29,6 +28,7 @@ public partial class MainWindow : Window
     [Flags]
     private enum ExecutionState : uint
     {
+        None = 0x00000000,
         SystemRequired = 0x00000001,
         DisplayRequired = 0x00000002,
         Continuous = 0x80000000
@@ -47,7 +47,8 @@ public partial class MainWindow : Window
         NotReady,
         Preparing,
         Ready,
-        Disabled
+        Disabled,
+        None
     }
     private async Task<(bool Compatible, string Reason)> EvaluateAutomaticTransitionCompatibilityAsync(
         DeckId source,

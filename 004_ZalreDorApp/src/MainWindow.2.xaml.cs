@@ -21,7 +21,6 @@ using ZalreDor.Intelligence;
 using ZalreDor.Library;
 using ZalreDor.Mixer;
 using ZalreDor.Recording;
-using ZalreDor.Stems.Mastering;
 using ZalreDor.Visuals;
 
 namespace ZalreDor.App;

@@ -3,7 +3,6 @@ using System.Windows;
 using Microsoft.Win32;
 using ZalreDor.Analysis;
 using ZalreDor.Audio;
-using ZalreDor.Core.Configuration;
 using ZalreDor.Core.Models;
 using ZalreDor.Decks;
 using ZalreDor.Devices;
@@ -23,7 +22,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using ZalreDor.Core.Services;
 
 namespace ZalreDor.App;
 

@@ -8,7 +8,6 @@ using System.Buffers.Binary;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Linq;
-using ZalreDor.App.Services;
 using ZalreDor.Analysis;
 using ZalreDor.Audio;
 using ZalreDor.Audio.Visualization;
@@ -21,7 +20,6 @@ using ZalreDor.Recording;
 using ZalreDor.Stems;
 using ZalreDor.Intelligence;
 using ZalreDor.Remix;
-using ZalreDor.Remix.AudioEngines.Bungee;
 using ZalreDor.Visuals;
 
 namespace ZalreDor.App

@@ -2,8 +2,6 @@ using ZalreDor.Analysis;
 using ZalreDor.Audio.Engine;
 using ZalreDor.Core.Models;
 using ZalreDor.Decks;
-using ZalreDor.Devices.Midi;
-using ZalreDor.Devices.MidiLearn;
 using ZalreDor.Library;
 using ZalreDor.Mixer;
 using ZalreDor.Remix;

@@ -4,14 +4,9 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using ZalreDor.Core.Extensions;
 using ZalreDor.Core.Models;
 using ZalreDor.Audio.Engine;
-using ZalreDor.Analysis.Services;
-using ZalreDor.Library.Services;
 using ZalreDor.Intelligence;
-using ZalreDor.Intelligence.Services;
-using ZalreDor.Devices.Services;
 
 namespace ZalreDor.App;
 

@@ -45,3 +45,7 @@ internal sealed record DeckStateSnapshot(
     double LowDb,
     double MidDb,
     double HighDb);
+/// <summary>
+/// Crossfader position (−1 deck A … 1 deck B) and headphone monitor gain.
+/// </summary>
+internal sealed record MixerStateSnapshot(double Crossfader, double MonitorGain);
