@@ -47,8 +47,7 @@ public partial class MainWindow : Window
         NotReady,
         Preparing,
         Ready,
-        Disabled,
-        None
+        Disabled
     }
     private async Task<(bool Compatible, string Reason)> EvaluateAutomaticTransitionCompatibilityAsync(
         DeckId source,
