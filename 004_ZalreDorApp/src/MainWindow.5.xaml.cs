@@ -328,7 +328,7 @@ public partial class MainWindow : Window
                 // A file is pending when there is no library row, or the row has neither cover
                 // bytes nor a cover path. When the lookup fails, existing is null, so the
                 // null-conditional CoverPath check is what returns true.
-                if ((!existingTracks.TryGetValue(path, out var existing) || existing.Cover is null || existing.Cover.Length == 0) && string.IsNullOrWhiteSpace(existing?.CoverPath))
+                if ((!existingTracks.TryGetValue(path, out var existing) || EmbeddedCoverReader.TryRead(existing.FilePath) is null) && string.IsNullOrWhiteSpace(existing?.CoverPath))
                 {
                     return true;
                 }
@@ -358,14 +358,14 @@ public partial class MainWindow : Window
                     metadata,
                     _analyzer.AnalysisRecipe,
                     _analyzer.AnalysisRecipeVersion,
-                    existing?.AnalysisRecipe is null);
+                    !(knownStates.TryGetValue(path, out var known) && known.HasCompleteAnalysis));
             }
 
             var pendingFiles = files.Where(path => IsPending(path))
                 .OrderBy(IsPlaybackFastSkipCandidate)
                 .ThenBy(path => path, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
-            // Only inventory mode revisits rows that lack genre or bio. Other modes use an empty
+            // Only inventory mode revisits rows that lack a genre. Other modes use an empty
             // array, so that phase is skipped and subtracts nothing from the skip count.
             var inventoryMaintenanceFiles = inventoryMode
                 ? files
@@ -374,8 +374,7 @@ public partial class MainWindow : Window
                     .ToArray()
                 : Array.Empty<string>();
             bool complete(string path) => existingTracks.TryGetValue(path, out var existing)
-                    && !string.IsNullOrWhiteSpace(existing.Genre)
-                    && !string.IsNullOrWhiteSpace(existing.Bio);
+                    && !string.IsNullOrWhiteSpace(existing.Genre);
             // A failed file counts as "not retested" only when its stored length and write time
             // still match the disk. A file that changed since it failed is counted elsewhere.
             var failedUnchangedCount = files.Count(path =>
@@ -383,8 +382,8 @@ public partial class MainWindow : Window
                 && existingTracks.TryGetValue(path, out var existing)
                 && !string.IsNullOrWhiteSpace(existing.Error)
                 && knownStates.TryGetValue(AudioFileTypes.NormalizePath(path), out var state)
-                && state.Length == new FileInfo(path).Length
-                && state.LastWriteTimeUtc == File.GetLastWriteTimeUtc(path));
+                && state.FileSize == new FileInfo(path).Length
+                && state.LastWriteUtcTicks == File.GetLastWriteTimeUtc(path).Ticks);
             // Estimate of files needing nothing, clamped at zero. The subtracted sets can overlap
             // (a pending file can also lack genre or bio), so the raw difference could go
             // negative. Example: 100 files, 60 pending, 50 maintenance, 0 failed gives -10, shown
@@ -571,28 +570,28 @@ public partial class MainWindow : Window
                     existingTracks.TryGetValue(filePath, out var existing);
                     metadata = await AnalyzeFilePlaybackSafeAsync(filePath, existing?.Id, cancellationToken);
 
-                    if (_writeOriginalMp3Tags && metadata.AcoustID?.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase) == true)
+                    if (_writeOriginalMp3Tags && !string.IsNullOrEmpty(metadata.Fingerprint))
                     {
                         await WaitForInventorySafeWindowAsync(cancellationToken).ConfigureAwait(false);
                         var enriched = await _analyzer.BuildLoudnessMetadataAsync(metadata, cancellationToken);
-                        if (!string.Equals(FormatDbfs(enriched.PeakAmplitude), FormatDbfs(metadata.PeakAmplitude), StringComparison.Ordinal))
+                        if (!string.Equals(FormatDbfs(enriched.TruePeakDbtp), FormatDbfs(metadata.TruePeakDbtp), StringComparison.Ordinal))
                         {
                             // normalizationOk and normalizationNeeded are updated with plain ++
                             // from parallel workers, unlike the interlocked counters.
                             normalizationOk++;
                         }
-                        else if ((FormatLufs(metadata.Loudness) is not "") && FormatDbfs(enriched.PeakAmplitude) == "")
+                        else if ((FormatLufs(metadata.IntegratedLufs) is not "") && FormatDbfs(enriched.TruePeakDbtp) == "")
                         {
                             normalizationNeeded++;
                         }
                         metadata = enriched;
                     }
-                    else if (FormatLufs(metadata.Loudness) == "")
+                    else if (FormatLufs(metadata.IntegratedLufs) == "")
                     {
                         normalizationNeeded++;
                     }
 
-                    if (_aiPlayEnabled && metadata.AiFeatures?.HasAiFeatures != true)
+                    if (_aiPlayEnabled && metadata.AnalyzedAt is null)
                     {
                         await WaitForInventorySafeWindowAsync(cancellationToken).ConfigureAwait(false);
                         var enriched = await _analyzer.BuildAiFeaturesMetadataAsync(metadata, cancellationToken);

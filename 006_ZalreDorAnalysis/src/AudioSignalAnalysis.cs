@@ -68,10 +68,10 @@ internal static class AudioSignalAnalysis
         var remaining = energies.Skip(Math.Min(10, energies.Count)).Take(Math.Min(20, Math.Max(0, energies.Count - 10))).DefaultIfEmpty(first).Average();
         // A near-silent start that rises at least threefold counts as a fade-in; it is tested
         // before the louder categories.
-        if (first < 0.008 && remaining > first * 3) return TrackStartType.Fade;
-        if (first > 0.12) return TrackStartType.Energetic;
-        if (first > 0.05) return TrackStartType.Intro;
-        return TrackStartType.Quiet;
+        if (first < 0.008 && remaining > first * 3) return TrackStartType.SoftStart;
+        if (first > 0.12) return TrackStartType.PowerStart;
+        if (first > 0.05) return TrackStartType.InstrumentalStart;
+        return TrackStartType.AtmosphericStart;
     }
 
     private static TrackEndType DetectEnd(IReadOnlyList<double> energies)
@@ -87,9 +87,9 @@ internal static class AudioSignalAnalysis
         var first = tail.Take(Math.Min(3, tail.Length)).Average();
         // A fall to below a quarter of the level within the tail counts as an abrupt end and takes
         // precedence.
-        if (first > 0 && tailAverage < first * 0.25) return TrackEndType.Abrupt;
-        if (previous > 0.04 && tailAverage < 0.005) return TrackEndType.Ending;
-        if (tailAverage > 0.05) return TrackEndType.EnergeticEnd;
-        return TrackEndType.Outro;
+        if (first > 0 && tailAverage < first * 0.25) return TrackEndType.AbruptEnd;
+        if (previous > 0.04 && tailAverage < 0.005) return TrackEndType.FadeOut;
+        if (tailAverage > 0.05) return TrackEndType.HardEnd;
+        return TrackEndType.SoftEnd;
     }
 }

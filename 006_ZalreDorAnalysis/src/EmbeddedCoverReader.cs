@@ -1,5 +1,3 @@
-using TagLib;
-
 namespace ZalreDor.Analysis;
 
 public static class EmbeddedCoverReader

@@ -3,6 +3,7 @@ using System.Buffers;
 using System.Text.RegularExpressions;
 using ZalreDor.Core.Models;
 using TagLib;
+using File = System.IO.File;
 
 namespace ZalreDor.Analysis;
 
@@ -84,7 +85,7 @@ public static partial class OriginalMp3TagWriter
         }
     }
 
-    private static Mp3TagWriteResult WriteIfNeededCore(TrackMetadata track, CancellationToken cancellationToken)
+    private static Mp3TagWriteResult WriteIfNeededCore(TrackMetadata track, CancellationToken cancellationToken, bool save = true)
     {
         cancellationToken.ThrowIfCancellationRequested();
 
@@ -176,7 +177,7 @@ public static partial class OriginalMp3TagWriter
         // Last cancellation point before the file is rewritten; no save happens after
         // cancellation.
         cancellationToken.ThrowIfCancellationRequested();
-        if (changed)
+        if (changed && save)
         {
             file.Save();
         }

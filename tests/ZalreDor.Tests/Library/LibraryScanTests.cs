@@ -5,14 +5,20 @@ namespace ZalreDor.Tests.Library;
 
 public class LibraryScanTests
 {
+    private static string Tone(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        return TestAudio.WriteWav(path, 1, t => TestAudio.Sine(t, 440, 0.5));
+    }
+
     [Fact]
     public async Task ScannedFolderIsStoredReadBackAndCanBeRemoved()
     {
         var root = TestAudio.NewFolder();
         var music = Path.Combine(root, "Music");
-        var analysed = TestAudio.WriteTone(Path.Combine(music, "a.wav"));
-        var inventoried = TestAudio.WriteTone(Path.Combine(music, "Sub", "b.wav"));
-        TestAudio.WriteTone(Path.Combine(music, "Work", "session.wav"));
+        var analysed = Tone(Path.Combine(music, "a.wav"));
+        var inventoried = Tone(Path.Combine(music, "Sub", "b.wav"));
+        Tone(Path.Combine(music, "Work", "session.wav"));
         File.WriteAllText(Path.Combine(music, "notes.txt"), "kein Audio");
 
         var files = AudioFolderScanner.Scan(music, Path.Combine(music, "Work"));

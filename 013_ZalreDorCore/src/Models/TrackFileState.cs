@@ -1,6 +1,4 @@
-using ZalreDor.Core.Models;
-
-namespace ZalreDor.Library;
+namespace ZalreDor.Core.Models;
 
 /// <summary>
 /// Immutable record with value equality, so two states compare equal when every field matches.
