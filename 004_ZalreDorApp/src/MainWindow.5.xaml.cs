@@ -358,7 +358,7 @@ public partial class MainWindow : Window
                     metadata,
                     _analyzer.AnalysisRecipe,
                     _analyzer.AnalysisRecipeVersion,
-                    !(knownStates.TryGetValue(path, out var known) && known.HasCompleteAnalysis));
+                    !(knownStates.TryGetValue(AudioFileTypes.NormalizePath(path), out var known) && known.HasCompleteAnalysis));
             }
 
             var pendingFiles = files.Where(path => IsPending(path))
