@@ -8,7 +8,7 @@ namespace ZalreDor.Stems;
 
 public sealed partial class DemucsStemSeparationService : IStemSeparationService
 {
-    private sealed record RuntimeProfile(
+    private sealed partial record RuntimeProfile(
         string DirectoryName,
         string DisplayName,
         string TorchVersion,

@@ -624,7 +624,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
                 IReadOnlyList<PythonRuntime> gpuRuntimes = Array.Empty<PythonRuntime>();
                 try
                 {
-                    gpuRuntimes = await ResolveRuntimesAsync(cancellationToken, requireCpu: false)
+                    gpuRuntimes = await ResolveRuntimeCandidatesAsync(requireCpu: false, cancellationToken)
                         .ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
@@ -696,7 +696,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
                 IReadOnlyList<PythonRuntime> gpuRuntimes = Array.Empty<PythonRuntime>();
                 try
                 {
-                    gpuRuntimes = await ResolveRuntimesAsync(cancellationToken, requireCpu: true)
+                    gpuRuntimes = await ResolveRuntimeCandidatesAsync(requireCpu: true, cancellationToken)
                         .ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
@@ -780,4 +780,170 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
         }
     }
 
+    // DJ-Play-Runner: lädt das Modell mit get_model, trennt mit apply_model und schreibt jede
+    // Quelle als <Ausgabe>/<Modell>/<Titel>/<quelle>.wav (16 Bit PCM). Argumente: Eingabe,
+    // Ausgabeordner, Modell, Gerät, Segmentlänge in Sekunden (leer = Modellvorgabe), Sparmodus.
+    private const string DemucsRunnerScript = @"import os
+import sys
+import types
+
+input_path, output_dir, model_name, device_name, segment_text, low_memory_text = sys.argv[1:7]
+low_memory = low_memory_text == '1'
+
+dora_module = types.ModuleType('dora')
+dora_log_module = types.ModuleType('dora.log')
+dora_log_module.fatal = lambda message: (_ for _ in ()).throw(RuntimeError(str(message)))
+dora_log_module.bold = lambda message: str(message)
+dora_module.log = dora_log_module
+sys.modules.setdefault('dora', dora_module)
+sys.modules.setdefault('dora.log', dora_log_module)
+
+omegaconf_module = types.ModuleType('omegaconf')
+class _OmegaConf:
+    @staticmethod
+    def to_container(value, resolve=False):
+        return value
+omegaconf_module.OmegaConf = _OmegaConf
+sys.modules.setdefault('omegaconf', omegaconf_module)
+
+def _unused_optional_dependency(*args, **kwargs):
+    raise RuntimeError('Dieser optionale Demucs-Pfad wird von htdemucs_6s nicht verwendet')
+
+julius_module = types.ModuleType('julius')
+julius_module.resample_frac = _unused_optional_dependency
+sys.modules.setdefault('julius', julius_module)
+
+openunmix_module = types.ModuleType('openunmix')
+openunmix_filtering_module = types.ModuleType('openunmix.filtering')
+openunmix_filtering_module.wiener = _unused_optional_dependency
+openunmix_module.filtering = openunmix_filtering_module
+sys.modules.setdefault('openunmix', openunmix_module)
+sys.modules.setdefault('openunmix.filtering', openunmix_filtering_module)
+
+import torch
+import torchaudio
+from demucs.apply import apply_model
+from demucs.pretrained import get_model
+
+if device_name == 'directml':
+    import torch_directml
+    device = torch_directml.device()
+else:
+    device = torch.device(device_name)
+
+model = get_model(model_name)
+model.eval()
+wav, rate = torchaudio.load(input_path)
+if rate != model.samplerate:
+    wav = torchaudio.functional.resample(wav, rate, model.samplerate)
+if wav.shape[0] < model.audio_channels:
+    wav = wav.repeat(model.audio_channels, 1)[:model.audio_channels]
+wav = wav[:model.audio_channels]
+
+# Wie die Demucs-Kommandozeile: Normalisierung über die Mittelspur.
+reference = wav.mean(0)
+mean = reference.mean()
+std = reference.std() + 1e-8
+mix = ((wav - mean) / std)[None]
+segment = float(segment_text) if segment_text else None
+with torch.no_grad():
+    sources = apply_model(model, mix, device=device, shifts=1, split=True,
+                          overlap=0.1 if low_memory else 0.25, progress=False, segment=segment)[0]
+sources = (sources * std + mean).cpu()
+if low_memory and device_name == 'cuda':
+    torch.cuda.empty_cache()
+
+track_name = os.path.splitext(os.path.basename(input_path))[0]
+target = os.path.join(output_dir, model_name, track_name)
+os.makedirs(target, exist_ok=True)
+for name, source in zip(model.sources, sources):
+    torchaudio.save(os.path.join(target, name + '.wav'), source.clamp(-1.0, 1.0), model.samplerate,
+                    encoding='PCM_S', bits_per_sample=16)
+print('ZALREDOR_STEMS=' + target, flush=True)";
+
+    /// <summary>
+    /// Runs the Demucs runner in the runtime's interpreter with its device; the model weights are
+    /// cached under ModelCacheDirectory (TORCH_HOME). Only cancellation is thrown.
+    /// </summary>
+    private Task<ProcessResult> RunDemucsAsync(string inputPath, string outputDirectory, PythonRuntime runtime,
+        CancellationToken cancellationToken, double? segmentSeconds = null, bool lowMemoryMode = false)
+    {
+        var arguments = new List<string>(runtime.Candidate.PrefixArguments)
+        {
+            "-c", DemucsRunnerScript, inputPath, outputDirectory, _options.Model, runtime.Device,
+            segmentSeconds?.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
+            lowMemoryMode ? "1" : "0"
+        };
+        var environment = new Dictionary<string, string> { ["TORCH_HOME"] = _options.ModelCacheDirectory };
+        return RunProcessAsync(runtime.Candidate.Executable, arguments, outputDirectory, environment,
+            Timeout.InfiniteTimeSpan, cancellationToken);
+    }
+
+    /// <summary>
+    /// Null keeps the model's own segment (htdemucs allows at most 7.8 s); cards under 6 GiB get
+    /// shorter segments, and unknown memory keeps the default.
+    /// </summary>
+    private static double? GetPreferredCudaSegmentSeconds(PythonRuntime runtime)
+    {
+        long memory = runtime.TotalVideoMemoryBytes;
+        if (!runtime.CudaReady || memory <= 0 || memory >= 6 * OneGibibyte) return null;
+        return memory >= 4 * OneGibibyte ? 6.0 : 4.0;
+    }
+
+    private static bool IsLowMemoryCudaRuntime(PythonRuntime runtime)
+        => runtime.CudaReady && runtime.TotalVideoMemoryBytes > 0 && runtime.TotalVideoMemoryBytes < 4 * OneGibibyte;
+
+    private static bool ShouldRetryCudaInReducedMemoryMode(string error)
+    {
+        string text = error.ToLowerInvariant();
+        return text.Contains("out of memory") || text.Contains("outofmemoryerror") ||
+               text.Contains("cublas_status_alloc_failed") || text.Contains("not enough memory") ||
+               text.Contains("cudnn_status_not_enough_workspace");
+    }
+
+    /// <summary>
+    /// Halves the segment that failed (the model default 7.8 s when none was set), never below 2 s.
+    /// </summary>
+    private static double GetReducedCudaSegmentSeconds(double? preferredSegmentSeconds)
+        => Math.Max(2.0, Math.Round((preferredSegmentSeconds ?? 7.8) / 2, 1));
+
+    private void AppendStemExecutionLog(TrackMetadata track, PythonRuntime runtime, string mode, double? segmentSeconds, ProcessResult result)
+    {
+        string segment = segmentSeconds is null ? "Modell" : segmentSeconds.Value.ToString("0.#") + " s";
+        string entry = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {(result.Success ? "OK" : "FEHLER")} | {mode} | Segment={segment} | " +
+                       $"Exitcode={result.ExitCode?.ToString() ?? "-"} | Titel={track.Artist} - {track.Title} | Datei={track.FilePath} | {runtime.Description}";
+        if (!result.Success)
+        {
+            entry += Environment.NewLine + result.Error.Trim();
+        }
+        AppendLogFile(GetStemExecutionLogPath(), entry);
+    }
+
+    private string GetStemExecutionLogPath() => Path.Combine(GetLogDirectory(), "StemExecution.log");
+
+    private void AppendRuntimeLog(string message)
+        => AppendLogFile(Path.Combine(GetLogDirectory(), "StemRuntime.log"), $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}");
+
+    /// <summary>
+    /// The first folder at or below workDirectory that holds all six stem files.
+    /// </summary>
+    private static string? FindResultDirectory(string workDirectory)
+        => new[] { workDirectory }
+            .Concat(Directory.EnumerateDirectories(workDirectory, "*", SearchOption.AllDirectories))
+            .FirstOrDefault(directory => Enum.GetValues<StemKind>()
+                .All(kind => File.Exists(Path.Combine(directory, GetStemFileName(kind)))));
+
+    /// <summary>
+    /// Demucs names its sources like the StemKind values in lower case, e.g. "vocals.wav".
+    /// </summary>
+    internal static string GetStemFileName(StemKind kind) => kind.ToString().ToLowerInvariant() + ".wav";
+
+    /// <summary>
+    /// Only the stems whose files exist, so a partial cache yields fewer than six.
+    /// </summary>
+    private static IReadOnlyList<StemFile> GetCachedStemFiles(string directory)
+        => Enum.GetValues<StemKind>()
+            .Select(kind => new StemFile(kind, Path.Combine(directory, GetStemFileName(kind))))
+            .Where(stem => File.Exists(stem.FilePath))
+            .ToArray();
 }
