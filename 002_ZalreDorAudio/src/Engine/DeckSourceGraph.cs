@@ -14,6 +14,7 @@ internal sealed class DeckSourceGraph : IDisposable
     private readonly List<TimeSpan> _readerDurations = [];
     private readonly List<ITempoSampleProvider> _tempoProviders = [];
     private readonly Dictionary<StemKind, VolumeSampleProvider> _stemVolumes = [];
+    private MixingSampleProvider? _stemMixer;
     private TimeSpan _position;
 
     private DeckSourceGraph(WaveFormat outputFormat)
@@ -68,11 +69,12 @@ internal sealed class DeckSourceGraph : IDisposable
         try
         {
             // ReadFully = false lets the mix end once every stem has run out instead of padding
-            // with silence forever.
+            // with silence forever. The mixer drops a stem that ends; Seek puts it back.
             var mixer = new MixingSampleProvider(outputFormat)
             {
                 ReadFully = false
             };
+            graph._stemMixer = mixer;
 
             // Every StemKind value must have an existing file, so a single missing stem fails the
             // whole deck.
@@ -150,6 +152,12 @@ internal sealed class DeckSourceGraph : IDisposable
             {
                 reader.CurrentTime = clamped;
             }
+        }
+
+        foreach (var volume in _stemVolumes.Values)
+        {
+            if (_stemMixer is not null && !_stemMixer.MixerInputs.Contains(volume))
+                _stemMixer.AddMixerInput(volume);
         }
 
         _position = position < TimeSpan.Zero

@@ -136,9 +136,10 @@ internal sealed class MasterMixRecordingProvider : ISampleProvider
         if (channel is null) return read;
 
         // The caller's buffer is reused by the audio pipeline, so the samples must be copied
-        // before queueing.
+        // before queueing. An output fed through NAudio's SampleToWaveProvider passes a byte[]
+        // seen as float[]; Array.Copy would convert its bytes, the span copy moves the samples.
         var copy = ArrayPool<float>.Shared.Rent(read);
-        Array.Copy(buffer, offset, copy, 0, read);
+        buffer.AsSpan(offset, read).CopyTo(copy);
 
         // TryWrite never blocks the audio callback; when 512 blocks are waiting, the recording is
         // ended instead of stalling playback.
@@ -162,6 +163,8 @@ internal sealed class MasterMixRecordingProvider : ISampleProvider
             {
                 try
                 {
+                    // The 16-bit conversion would wrap samples beyond ±1, so overs are clipped.
+                    for (var i = 0; i < block.Count; i++) block.Buffer[i] = Math.Clamp(block.Buffer[i], -1f, 1f);
                     writer.WriteSamples(block.Buffer, 0, block.Count);
                 }
                 finally
