@@ -88,19 +88,14 @@ public class WasapiOut : IWavePlayer
         {
             while (_playbackState != PlaybackState.Stopped)
             {
-                if (_playbackState == PlaybackState.Playing)
+                if (_playbackState == PlaybackState.Playing && source.Read(buffer, 0, buffer.Length) == 0)
                 {
-                    if (source.Read(buffer, 0, buffer.Length) == 0)
-                    {
-                        _playbackState = PlaybackState.Stopped;
-                        break;
-                    }
-                    due += blockTicks;
+                    _playbackState = PlaybackState.Stopped;
+                    break;
                 }
-                else
-                {
-                    due = clock.Elapsed.Ticks + blockTicks;
-                }
+
+                // Like a device buffer that ran dry, time lost to a late pull is not made up.
+                due = Math.Max(due, clock.Elapsed.Ticks) + blockTicks;
 
                 var wait = TimeSpan.FromTicks(due - clock.Elapsed.Ticks);
                 if (wait > TimeSpan.Zero)

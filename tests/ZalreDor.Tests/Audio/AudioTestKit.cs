@@ -1,39 +1,19 @@
-using NAudio.Wave;
 using ZalreDor.Audio.Engine;
 using ZalreDor.Core.Models;
 
 namespace ZalreDor.Tests.Audio;
 
 /// <summary>
-/// Writes the short WAV files the audio tests play and starts an engine on the stand-in output.
+/// An engine on the stand-in output plus a temporary folder for the WAV files a test writes.
 /// </summary>
 internal sealed class AudioTestKit : IAsyncDisposable
 {
-    public AudioTestKit()
-    {
-        Directory.CreateDirectory(Folder);
-    }
-
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "zalredor-audio-" + Guid.NewGuid().ToString("N"));
+    public string Folder { get; } = TestAudio.NewFolder();
     public AudioEngine Engine { get; } = new();
 
-    /// <summary>
-    /// Writes a 48 kHz stereo float WAV whose samples are signal(time in seconds).
-    /// </summary>
-    public string WriteWav(string name, double seconds, Func<double, double> signal)
-    {
-        var path = Path.Combine(Folder, name);
-        using var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2));
-        var frames = (int)(seconds * 48_000);
-        var block = new float[frames * 2];
-        for (var frame = 0; frame < frames; frame++)
-            block[2 * frame] = block[2 * frame + 1] = (float)signal(frame / 48_000d);
-        writer.WriteSamples(block, 0, block.Length);
-        return path;
-    }
-
-    public string WriteSine(string name, double seconds, double frequency, double amplitude = 0.5)
-        => WriteWav(name, seconds, t => amplitude * Math.Sin(2 * Math.PI * frequency * t));
+    /// <summary>Writes a 48 kHz mono sine WAV into the folder and returns its path.</summary>
+    public string Sine(string name, double seconds, double frequency, double amplitude = 0.5)
+        => TestAudio.WriteWav(Path.Combine(Folder, name), seconds, t => TestAudio.Sine(t, frequency, amplitude), 48_000);
 
     public static TrackMetadata Track(string path) => new(Guid.NewGuid(), path, Path.GetFileNameWithoutExtension(path), "Test");
 
@@ -41,6 +21,22 @@ internal sealed class AudioTestKit : IAsyncDisposable
     {
         await Engine.StartAsync();
         return Engine;
+    }
+
+    /// <summary>
+    /// Polls until the condition holds; false after the timeout. The output runs in real time, so
+    /// on a busy machine it may lag the test's own clock.
+    /// </summary>
+    public static async Task<bool> WaitUntilAsync(Func<bool> condition, int timeoutMilliseconds = 5000)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            if (waited >= timeoutMilliseconds)
+                return false;
+            await Task.Delay(20);
+        }
+
+        return true;
     }
 
     public async ValueTask DisposeAsync()
