@@ -12,7 +12,7 @@ internal sealed class AudioTestKit : IAsyncDisposable
     public AudioEngine Engine { get; } = new();
 
     /// <summary>Writes a 48 kHz mono sine WAV into the folder and returns its path.</summary>
-    public string Sine(string name, double seconds, double frequency, double amplitude = 0.5)
+    public string WriteSine(string name, double seconds, double frequency, double amplitude = 0.5)
         => TestAudio.WriteWav(Path.Combine(Folder, name), seconds, t => TestAudio.Sine(t, frequency, amplitude), 48_000);
 
     public static TrackMetadata Track(string path) => new(Guid.NewGuid(), path, Path.GetFileNameWithoutExtension(path), "Test");

@@ -9,7 +9,7 @@ public sealed class DeckPlaybackTests
     {
         await using var kit = new AudioTestKit();
         var engine = await kit.StartAsync();
-        await engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(kit.Sine("a.wav", 3, 440)));
+        await engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(kit.WriteSine("a.wav", 3, 440)));
 
         engine.Play(DeckId.A);
 
@@ -23,7 +23,7 @@ public sealed class DeckPlaybackTests
     {
         await using var kit = new AudioTestKit();
         var engine = await kit.StartAsync();
-        var path = kit.Sine("a.wav", 1.5, 440);
+        var path = kit.WriteSine("a.wav", 1.5, 440);
         await engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(path));
         await engine.LoadDeckAsync(DeckId.B, AudioTestKit.Track(path));
         engine.SetTempoPercent(DeckId.A, -16);
@@ -44,7 +44,7 @@ public sealed class DeckPlaybackTests
     {
         await using var kit = new AudioTestKit();
         var engine = await kit.StartAsync();
-        await engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(kit.Sine("bass.wav", 10, 60, 0.5)));
+        await engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(kit.WriteSine("bass.wav", 10, 60, 0.5)));
         engine.Play(DeckId.A);
 
         Task<bool> PeakReachesAsync(double low, double high)
@@ -68,7 +68,7 @@ public sealed class DeckPlaybackTests
         await using var kit = new AudioTestKit();
         var engine = await kit.StartAsync();
         var stems = Enum.GetValues<StemKind>()
-            .Select(kind => new StemFile(kind, kit.Sine(kind + ".wav", 1, 220 * (1 + (int)kind), 0.1)))
+            .Select(kind => new StemFile(kind, kit.WriteSine(kind + ".wav", 1, 220 * (1 + (int)kind), 0.1)))
             .ToList();
         await engine.LoadDeckStemsAsync(DeckId.A, new StemPlaybackSet(Guid.NewGuid(), "stems", stems, TimeSpan.FromSeconds(1), null, null, 0, []));
         engine.Seek(DeckId.A, TimeSpan.FromSeconds(0.8));

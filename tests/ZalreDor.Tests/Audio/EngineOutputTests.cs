@@ -13,7 +13,7 @@ public sealed class EngineOutputTests
         await using var kit = new AudioTestKit();
         var engine = await kit.StartAsync();
         var device = Assert.Single(new AudioDeviceService().GetOutputDevices());
-        var path = kit.Sine("a.wav", 3, 440);
+        var path = kit.WriteSine("a.wav", 3, 440);
         await engine.LoadPreviewAsync(AudioTestKit.Track(path));
         await engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(path));
         engine.PlayPreview();
@@ -36,7 +36,7 @@ public sealed class EngineOutputTests
         await using var kit = new AudioTestKit();
         var engine = await kit.StartAsync();
         engine.SetCrossfader(-1);
-        var samples = await RecordDeckAsync(kit, kit.Sine("a.wav", 3, 440, 0.5));
+        var samples = await RecordDeckAsync(kit, kit.WriteSine("a.wav", 3, 440, 0.5));
 
         Assert.InRange(samples.Length / 48_000d, 0.4, 2);
         Assert.InRange(samples.Max(Math.Abs), 0.48, 0.52);
@@ -51,7 +51,7 @@ public sealed class EngineOutputTests
         var engine = await kit.StartAsync();
         engine.SetCrossfader(-1);
         engine.SetDeckGain(DeckId.A, 2);
-        var samples = await RecordDeckAsync(kit, kit.Sine("a.wav", 3, 440, 0.8));
+        var samples = await RecordDeckAsync(kit, kit.WriteSine("a.wav", 3, 440, 0.8));
 
         Assert.True(samples.Max() > 0.99);
         // A 440 Hz sine at 1.6 moves at most 0.1 per sample; a wrapped over jumps by about 2.

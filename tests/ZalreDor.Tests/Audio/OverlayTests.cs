@@ -9,7 +9,7 @@ public sealed class OverlayTests
     {
         await using var kit = new AudioTestKit();
         var engine = await kit.StartAsync();
-        var clip = kit.Sine("clip.wav", 1, 440);
+        var clip = kit.WriteSine("clip.wav", 1, 440);
 
         var played = engine.PlayRemixClipAsync(clip, TimeSpan.FromSeconds(0.2), TimeSpan.FromSeconds(0.3));
         Assert.True(engine.IsRemixClipPlaying);
