@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Threading;
 using System.Windows;
 using Microsoft.Win32;

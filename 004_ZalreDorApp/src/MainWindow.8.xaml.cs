@@ -11,7 +11,6 @@ using ZalreDor.Mixer;
 using ZalreDor.Recording;
 using ZalreDor.Remix;
 using ZalreDor.Stems;
-using WinForms = System.Windows.Forms;
 
 namespace ZalreDor.App;
 
