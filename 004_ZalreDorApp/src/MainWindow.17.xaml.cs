@@ -203,10 +203,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Applies a changed stem separation setting: switched off, every queued or running
-    /// separation stops; switched on, the runtime is probed and idle decks are queued again.
-    /// Existing caches stay usable either way.
+    /// separation stops; switched on, the runtime probe starts in the background and idle decks
+    /// are queued again. Existing caches stay usable either way.
     /// </summary>
-    private async Task ApplyStemSeparationSettingAsync()
+    private Task ApplyStemSeparationSettingAsync()
     {
         if (!_stemSeparationEnabled)
         {
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            await RefreshStemAccelerationStatusAsync();
+            _ = RefreshStemAccelerationStatusAsync();
             if (_aiPlayEnabled)
                 _aiStemCts ??= CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCts.Token);
             QueueIdleLoadedDeckStems();
@@ -233,6 +233,7 @@ public partial class MainWindow : Window
 
         UpdateDeckStemIndicator(DeckId.A);
         UpdateDeckStemIndicator(DeckId.B);
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -488,9 +489,12 @@ public partial class MainWindow : Window
             _aiTransitionRunning = false;
             if (ReferenceEquals(_aiTransitionCts, transitionCts)) _aiTransitionCts = null;
             transitionCts.Dispose();
-            UpdateDeckDisplays();
-            RefreshDeckWaveformMarkers(DeckId.A);
-            RefreshDeckWaveformMarkers(DeckId.B);
+            if (_audio.IsRunning)
+            {
+                UpdateDeckDisplays();
+                RefreshDeckWaveformMarkers(DeckId.A);
+                RefreshDeckWaveformMarkers(DeckId.B);
+            }
         }
 
         void FinishAutomaticTransition(DeckId from, DeckId to)
