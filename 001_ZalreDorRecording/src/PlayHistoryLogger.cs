@@ -98,37 +98,11 @@ public sealed class PlayHistoryLogger : IPlayHistoryLogger
         var builder = new StringBuilder();
         // Semicolon separators and German headers suit spreadsheet programs in German locales;
         // every field is quoted by Csv so embedded semicolons are safe.
-        builder.AppendLine("Nr.;Titel;Interpret;Album;Komponist;Textdichter;Bearbeiter;Version;Verlag;Werknummer;ISRC;Datum;Beginn;Ende;Spieldauer;Verwendung;Deck/Quelle;Tempo %;Tonhöhe %;Stem/Hook;KI-Auswahl;Max. Masteranteil;Datei;Eintrag-ID;Session-ID");
+        builder.AppendLine(string.Join(';', ExportHeaders));
 
         for (var index = 0; index < entries.Length; index++)
         {
-            var entry = entries[index];
-            builder.Append(index + 1).Append(';')
-                .Append(Csv(entry.Title)).Append(';')
-                .Append(Csv(entry.Artist)).Append(';')
-                .Append(Csv(entry.Album)).Append(';')
-                .Append(Csv(entry.Composer)).Append(';')
-                .Append(Csv(entry.Lyricist)).Append(';')
-                .Append(Csv(entry.Arranger)).Append(';')
-                .Append(Csv(entry.Version)).Append(';')
-                .Append(Csv(entry.Publisher)).Append(';')
-                .Append(Csv(entry.WorkNumber)).Append(';')
-                .Append(Csv(entry.Isrc)).Append(';')
-                .Append(Csv(entry.StartedAt.ToString("yyyy-MM-dd"))).Append(';')
-                .Append(Csv(entry.StartedAt.ToString("HH:mm:ss.fff"))).Append(';')
-                .Append(Csv(entry.EndedAt.ToString("HH:mm:ss.fff"))).Append(';')
-                .Append(Csv(FormatDuration(entry.AudibleDuration))).Append(';')
-                .Append(Csv(FriendlyUse(entry.Use))).Append(';')
-                .Append(Csv(entry.Deck?.ToString() ?? entry.Source)).Append(';')
-                .Append(Csv(entry.TempoPercent.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture))).Append(';')
-                .Append(Csv(entry.PitchPercent.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture))).Append(';')
-                .Append(Csv(entry.StemUsage)).Append(';')
-                .Append(Csv(entry.AiSelected ? "Ja" : "Nein")).Append(';')
-                .Append(Csv(entry.MaxMasterGain.ToString("0.######", CultureInfo.InvariantCulture))).Append(';')
-                .Append(Csv(entry.FilePath)).Append(';')
-                .Append(Csv(entry.EntryId.ToString())).Append(';')
-                .Append(Csv(entry.SessionId.ToString()))
-                .AppendLine();
+            builder.Append(index + 1).Append(';').AppendJoin(';', ExportCells(entries[index]).Select(Csv)).AppendLine();
         }
 
         // The UTF-8 byte order mark lets spreadsheet programs detect the encoding of umlauts and
@@ -209,6 +183,23 @@ public sealed class PlayHistoryLogger : IPlayHistoryLogger
         var directory = Path.GetDirectoryName(Path.GetFullPath(targetPath));
         if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
     }
+
+    /// <summary>
+    /// Column headers of the CSV and Excel exports; the first column is the running number.
+    /// </summary>
+    internal static readonly string[] ExportHeaders = ["Nr.", "Titel", "Interpret", "Album", "Komponist", "Textdichter", "Bearbeiter", "Version", "Verlag", "Werknummer", "ISRC", "Datum", "Beginn", "Ende", "Spieldauer", "Verwendung", "Deck/Quelle", "Tempo %", "Tonhöhe %", "Stem/Hook", "KI-Auswahl", "Max. Masteranteil", "Datei", "Eintrag-ID", "Session-ID"];
+
+    /// <summary>
+    /// The values of one entry for the CSV and Excel exports, every column after the number.
+    /// </summary>
+    internal static string?[] ExportCells(PlayHistoryEntry entry) =>
+    [
+        entry.Title, entry.Artist, entry.Album, entry.Composer, entry.Lyricist, entry.Arranger, entry.Version, entry.Publisher, entry.WorkNumber, entry.Isrc,
+        entry.StartedAt.ToString("yyyy-MM-dd"), entry.StartedAt.ToString("HH:mm:ss.fff"), entry.EndedAt.ToString("HH:mm:ss.fff"),
+        FormatDuration(entry.AudibleDuration), FriendlyUse(entry.Use), entry.Deck?.ToString() ?? entry.Source,
+        entry.TempoPercent.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture), entry.PitchPercent.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture),
+        entry.StemUsage, entry.AiSelected ? "Ja" : "Nein", entry.MaxMasterGain.ToString("0.######", CultureInfo.InvariantCulture), entry.FilePath, entry.EntryId.ToString(), entry.SessionId.ToString()
+    ];
 
     internal static string FriendlyUse(PlaybackUse use) => use switch
     {

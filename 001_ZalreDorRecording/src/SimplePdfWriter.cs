@@ -15,6 +15,7 @@ public static class SimplePdfWriter
     private const double Margin = 40;
     private const double FontSize = 9;
     private const double Leading = 12;
+    private static readonly Encoding WinAnsiEncoding = CreateWinAnsiEncoding();
 
     public static void Write(string path, PlayHistoryEntry[] entries)
     {
@@ -77,8 +78,11 @@ public static class SimplePdfWriter
     /// backslashes and parentheses are escaped.
     /// </summary>
     private static byte[] WinAnsi(string text)
+        => WinAnsiEncoding.GetBytes(text.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)"));
+
+    private static Encoding CreateWinAnsiEncoding()
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        return Encoding.GetEncoding(1252).GetBytes(text.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)"));
+        return Encoding.GetEncoding(1252);
     }
 }

@@ -12,15 +12,13 @@ namespace ZalreDor.Recording;
 /// </summary>
 public static class XlsxWriter
 {
-    private static readonly string[] Headers = ["Nr.", "Titel", "Interpret", "Album", "Komponist", "Textdichter", "Bearbeiter", "Version", "Verlag", "Werknummer", "ISRC", "Datum", "Beginn", "Ende", "Spieldauer", "Verwendung", "Deck/Quelle", "Tempo %", "Tonhöhe %", "Stem/Hook", "KI-Auswahl", "Max. Masteranteil", "Datei", "Eintrag-ID", "Session-ID"];
-
     public static void Write(string path, PlayHistoryEntry[] entries)
     {
         var sheet = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>");
-        AppendRow(sheet, Headers);
+        AppendRow(sheet, PlayHistoryLogger.ExportHeaders);
         for (var index = 0; index < entries.Length; index++)
         {
-            AppendRow(sheet, Cells(index + 1, entries[index]));
+            AppendRow(sheet, [(index + 1).ToString(CultureInfo.InvariantCulture), .. PlayHistoryLogger.ExportCells(entries[index])]);
         }
         sheet.Append("</sheetData></worksheet>");
 
@@ -32,18 +30,6 @@ public static class XlsxWriter
         AddPart(zip, "xl/_rels/workbook.xml.rels", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
         AddPart(zip, "xl/worksheets/sheet1.xml", sheet.ToString());
     }
-
-    /// <summary>
-    /// The values of one entry, formatted as in the CSV export.
-    /// </summary>
-    private static string?[] Cells(int number, PlayHistoryEntry entry) =>
-    [
-        number.ToString(CultureInfo.InvariantCulture), entry.Title, entry.Artist, entry.Album, entry.Composer, entry.Lyricist, entry.Arranger, entry.Version, entry.Publisher, entry.WorkNumber, entry.Isrc,
-        entry.StartedAt.ToString("yyyy-MM-dd"), entry.StartedAt.ToString("HH:mm:ss.fff"), entry.EndedAt.ToString("HH:mm:ss.fff"),
-        PlayHistoryLogger.FormatDuration(entry.AudibleDuration), PlayHistoryLogger.FriendlyUse(entry.Use), entry.Deck?.ToString() ?? entry.Source,
-        entry.TempoPercent.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture), entry.PitchPercent.ToString("+0.00;-0.00;0.00", CultureInfo.InvariantCulture),
-        entry.StemUsage, entry.AiSelected ? "Ja" : "Nein", entry.MaxMasterGain.ToString("0.######", CultureInfo.InvariantCulture), entry.FilePath, entry.EntryId.ToString(), entry.SessionId.ToString()
-    ];
 
     /// <summary>
     /// Every cell is an inline string, so no shared-string table is needed.
