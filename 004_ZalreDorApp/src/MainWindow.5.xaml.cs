@@ -327,8 +327,10 @@ public partial class MainWindow : Window
             {
                 // A file is pending when there is no library row, or the row has neither cover
                 // bytes nor a cover path. When the lookup fails, existing is null, so the
-                // null-conditional CoverPath check is what returns true.
-                if ((!existingTracks.TryGetValue(path, out var existing) || EmbeddedCoverReader.TryRead(existing.FilePath) is null) && string.IsNullOrWhiteSpace(existing?.CoverPath))
+                // null-conditional CoverPath check is what returns true. The file is read for
+                // embedded cover bytes only when the row has no cover path.
+                var hasRow = existingTracks.TryGetValue(path, out var existing);
+                if (string.IsNullOrWhiteSpace(existing?.CoverPath) && (!hasRow || EmbeddedCoverReader.TryRead(existing!.FilePath) is null))
                 {
                     return true;
                 }
