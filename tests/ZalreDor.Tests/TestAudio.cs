@@ -3,7 +3,8 @@ using NAudio.Wave;
 namespace ZalreDor.Tests;
 
 /// <summary>
-/// Writes the WAV files the tests run on, and gives each test its own temporary folder.
+/// Writes the WAV files the tests run on, gives each test its own temporary folder and finds the
+/// repository's stand-ins.
 /// </summary>
 internal static class TestAudio
 {
@@ -12,6 +13,18 @@ internal static class TestAudio
         var folder = Path.Combine(Path.GetTempPath(), "zalredor-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
+    }
+
+    /// <summary>A file or folder of the repository, found by walking up from the test binaries.</summary>
+    public static string RepositoryPath(params string[] parts)
+    {
+        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
+        {
+            var candidate = Path.Combine([folder.FullName, .. parts]);
+            if (File.Exists(candidate) || Directory.Exists(candidate)) return candidate;
+        }
+
+        throw new FileNotFoundException(Path.Combine(parts));
     }
 
     /// <summary>Writes a mono float WAV whose sample at each time (in seconds) comes from the function.</summary>

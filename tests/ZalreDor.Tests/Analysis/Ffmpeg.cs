@@ -7,19 +7,7 @@ namespace ZalreDor.Tests.Analysis;
 /// </summary>
 internal static class Ffmpeg
 {
-    public static string StandInPath
-    {
-        get
-        {
-            for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
-            {
-                var candidate = Path.Combine(folder.FullName, "stubs", "ffmpeg", "ffmpeg.exe");
-                if (File.Exists(candidate)) return candidate;
-            }
-
-            throw new FileNotFoundException("stubs/ffmpeg/ffmpeg.exe");
-        }
-    }
+    public static string StandInPath => TestAudio.RepositoryPath("stubs", "ffmpeg", "ffmpeg.exe");
 
     /// <summary>Runs ffmpeg with the arguments and returns the last one (the output file).</summary>
     public static string Run(params string[] arguments)

@@ -7,7 +7,7 @@ public sealed class DemucsRuntimeProbeTests
     [Fact]
     public async Task ProbeAccelerationAsync_ReportsTheCpuRuntimeAndNoGpu()
     {
-        string root = StemTestSetup.CreateTempRoot();
+        string root = TestAudio.NewFolder();
         try
         {
             await using var cache = new StemCacheService(StemTestSetup.CreateOptions(root));
@@ -27,7 +27,7 @@ public sealed class DemucsRuntimeProbeTests
     [Fact]
     public async Task ProbeAccelerationAsync_ReportsBrokenCandidatesAsErrors()
     {
-        string root = StemTestSetup.CreateTempRoot();
+        string root = TestAudio.NewFolder();
         try
         {
             // A managed CPU runtime whose interpreter starts but fails, and a configured one that

@@ -8,7 +8,7 @@ namespace ZalreDor.Tests.Stems;
 /// </summary>
 public sealed class SeparatedTrackFixture : IAsyncLifetime
 {
-    public string Root { get; } = StemTestSetup.CreateTempRoot();
+    public string Root { get; } = TestAudio.NewFolder();
     public TrackMetadata Track { get; private set; } = null!;
     public StemPlaybackSet Result { get; private set; } = null!;
 
@@ -60,7 +60,7 @@ public sealed class StemCacheServiceTests : IClassFixture<SeparatedTrackFixture>
     [Fact]
     public async Task CancelPreparation_CancelsARunningSeparation()
     {
-        string root = StemTestSetup.CreateTempRoot();
+        string root = TestAudio.NewFolder();
         try
         {
             TrackMetadata track = StemTestSetup.CreateTrack(root);

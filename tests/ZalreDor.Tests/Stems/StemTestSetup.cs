@@ -12,10 +12,7 @@ internal static class StemTestSetup
 {
     public static DemucsOptions CreateOptions(string root, string python = "/usr/bin/python3")
     {
-        string? directory = AppContext.BaseDirectory;
-        while (directory is not null && !Directory.Exists(Path.Combine(directory, "stubs", "python", "demucs")))
-            directory = Path.GetDirectoryName(directory);
-        Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(directory!, "stubs", "python"));
+        Environment.SetEnvironmentVariable("PYTHONPATH", TestAudio.RepositoryPath("stubs", "python"));
         return new DemucsOptions
         {
             PythonExecutable = python,
@@ -27,9 +24,6 @@ internal static class StemTestSetup
             CacheDirectory = Path.Combine(root, "Stems"),
         };
     }
-
-    public static string CreateTempRoot()
-        => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalredor-stems-" + Guid.NewGuid().ToString("N"))).FullName;
 
     /// <summary>
     /// Three seconds of stereo: an 80 Hz bass throughout and a centred 440 Hz "voice" from 0.5 s
