@@ -39,24 +39,17 @@ internal static class AudioSignalAnalysis
                 && (peaks.Count == 0 || index - peaks[^1] >= 1))
                 peaks.Add(index);
 
-        // At least six peaks are needed so the median rests on five or more intervals.
+        // At least six peaks are needed so the period rests on five or more intervals.
         if (peaks.Count < 6) return null;
-        var candidates = new List<double>();
-        for (var index = 1; index < peaks.Count; index++)
-        {
-            // Example: peaks 3 blocks apart at 0.2 s give 0.6 s, i.e. 100 BPM.
-            var period = (peaks[index] - peaks[index - 1]) * blockSeconds;
-            if (period <= 0) continue;
-            var bpm = 60.0 / period;
-            while (bpm < 70) bpm *= 2;
-            while (bpm > 180) bpm /= 2;
-            // Octave folding can overshoot a narrow band, so the range is checked again before the
-            // value is kept.
-            if (bpm is >= 70 and <= 180) candidates.Add(bpm);
-        }
-        // Median of the folded candidates, rounded to one decimal; for an even count the upper
-        // middle value is taken.
-        return candidates.Count == 0 ? null : Math.Round(candidates.OrderBy(value => value).ElementAt(candidates.Count / 2), 1);
+        // The period is taken over the whole run of peaks, so gaps of whole blocks average out.
+        // Example: 10 gaps over 25 blocks at 0.2 s give 0.5 s, i.e. 120 BPM.
+        var period = (peaks[^1] - peaks[0]) * blockSeconds / (peaks.Count - 1);
+        var bpm = 60.0 / period;
+        while (bpm < 70) bpm *= 2;
+        while (bpm > 180) bpm /= 2;
+        // Octave folding can overshoot a narrow band, so the range is checked again before the
+        // value is kept; it is rounded to one decimal.
+        return bpm is >= 70 and <= 180 ? Math.Round(bpm, 1) : null;
     }
 
     private static TrackStartType DetectStart(IReadOnlyList<double> energies)

@@ -159,9 +159,9 @@ internal sealed class TempoPreservingSampleProvider : ITempoSampleProvider
         var frames = Math.Min(SynthesisHopFrames, remainingFrames);
         AppendCrossfadedFrames(candidate, frames);
         PrepareTail(candidate, availableFrames);
-        // The next nominal position is taken from the chosen candidate rather than the nominal
-        // frame, so the alignment correction carries forward.
-        _analysisPosition = candidate + (SynthesisHopFrames * _speedRatio);
+        // The nominal position advances by the scaled hop on its own, so the input is read at the
+        // speed ratio; the candidate only aligns this block.
+        _analysisPosition += SynthesisHopFrames * _speedRatio;
         if (_sourceEnded && candidate + frames >= availableFrames)
         {
             _finished = true;

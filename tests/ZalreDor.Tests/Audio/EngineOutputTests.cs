@@ -59,6 +59,32 @@ public sealed class EngineOutputTests
     }
 
     [Fact]
+    public async Task Key_locked_deck_plays_at_the_set_tempo_with_the_pitch_kept()
+    {
+        await using var kit = new AudioTestKit();
+        var engine = await kit.StartAsync();
+        engine.SetCrossfader(-1);
+        engine.SetKeyLock(DeckId.A, true);
+        engine.SetTempoPercent(DeckId.A, 16);
+        // 500, 700, 900 and 1100 Hz, one second each.
+        var steps = TestAudio.WriteWav(Path.Combine(kit.Folder, "steps.wav"), 4, t => TestAudio.Sine(t, 500 + 200 * (int)t, 0.5), 48_000);
+        var samples = await RecordDeckAsync(kit, steps, 2.5);
+
+        // The frequency heard in each 50 ms window, from its zero crossings, and the tone step it is.
+        var heard = samples.Chunk(2400).SkipLast(1)
+            .Select(window => window.Zip(window.Skip(1)).Count(pair => pair.First < 0 != pair.Second < 0) * 10.0)
+            .ToList();
+        var step = heard.Select(frequency => (int)Math.Round((frequency - 500) / 200)).ToList();
+        var changes = Enumerable.Range(1, step.Count - 1).Where(index => step[index] != step[index - 1]).ToList();
+
+        // At +16 % each one-second step lasts 1 / 1.16 = 0.862 s.
+        Assert.True(changes.Count >= 2);
+        Assert.InRange((changes[1] - changes[0]) * 0.05, 0.8, 0.93);
+        Assert.All(Enumerable.Range(1, heard.Count - 2).Where(index => !changes.Contains(index) && !changes.Contains(index + 1)),
+            index => Assert.InRange(heard[index], 470 + 200 * step[index], 530 + 200 * step[index]));
+    }
+
+    [Fact]
     public async Task Outputs_cannot_change_during_a_master_recording()
     {
         await using var kit = new AudioTestKit();
@@ -87,10 +113,10 @@ public sealed class EngineOutputTests
     }
 
     /// <summary>
-    /// Plays the file on deck A, records about half a second of the master and returns the left
-    /// channel of the recording.
+    /// Plays the file on deck A, records the master while the deck advances by the given seconds
+    /// (half a second by default) and returns the left channel of the recording.
     /// </summary>
-    private static async Task<float[]> RecordDeckAsync(AudioTestKit kit, string path)
+    private static async Task<float[]> RecordDeckAsync(AudioTestKit kit, string path, double seconds = 0.5)
     {
         var engine = kit.Engine;
         await engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(path));
@@ -99,7 +125,7 @@ public sealed class EngineOutputTests
         var recording = Path.Combine(kit.Folder, "mix.wav");
         engine.StartMasterRecording(recording);
         var start = engine.GetPosition(DeckId.A);
-        Assert.True(await AudioTestKit.WaitUntilAsync(() => engine.GetPosition(DeckId.A) > start + TimeSpan.FromSeconds(0.5)));
+        Assert.True(await AudioTestKit.WaitUntilAsync(() => engine.GetPosition(DeckId.A) > start + TimeSpan.FromSeconds(seconds)));
         engine.StopMasterRecording();
 
         using var reader = new WaveFileReader(recording);
