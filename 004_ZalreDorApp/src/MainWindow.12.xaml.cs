@@ -253,6 +253,8 @@ public partial class MainWindow : Window
         // The previous tracker's entries are flushed before the new session id takes over.
         await FlushPlayHistoryAsync();
         _recorder.BaseDirectory = Path.Combine(_folders.WorkFolder, "Sessions", "Recordings");
+        // Recordings cut off by a crash get their WAV lengths back before a new one starts.
+        await _recorder.RepairIncompleteRecordingsAsync(_lifetimeCts.Token);
         await _recorder.StartAsync(sessionInfo, _lifetimeCts.Token);
         _lastSessionEventInfo = sessionInfo;
 

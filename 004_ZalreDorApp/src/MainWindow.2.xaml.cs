@@ -200,8 +200,11 @@ public partial class MainWindow : Window
         }
         _audio.SetDeckGain(deck, Math.Clamp(state.Gain, 0, 1.5));
         _audio.SetKeyLock(deck, state.KeyLock);
-        // Tempo is restricted to ±16 percent.
-        SetTempoSlider(deck, Math.Clamp(state.TempoPercent, -16, 16));
+        // Tempo is restricted to ±16 percent; engine, deck model and slider are set together.
+        var tempo = Math.Clamp(state.TempoPercent, -16, 16);
+        _audio.SetTempoPercent(deck, tempo);
+        (deck == DeckId.A ? _deckA : _deckB).TempoPercent = tempo;
+        SetTempoSlider(deck, tempo);
         ApplyManualEqToDeck(deck);
     }
 

@@ -95,7 +95,7 @@ public class WasapiOut : IWavePlayer
                 }
 
                 // Like a device buffer that ran dry, time lost to a late pull is not made up.
-                due = Math.Max(due, clock.Elapsed.Ticks) + blockTicks;
+                due = Math.Max(due + blockTicks, clock.Elapsed.Ticks);
 
                 var wait = TimeSpan.FromTicks(due - clock.Elapsed.Ticks);
                 if (wait > TimeSpan.Zero)
