@@ -72,7 +72,8 @@ public partial class MainWindow : Window
             {
                 CacheDirectory = _folders.StemsPath,
                 ModelCacheDirectory = _folders.DemucsModelsPath,
-                RuntimeRootDirectory = _folders.StemRuntimeRootPath
+                RuntimeRootDirectory = _folders.StemRuntimeRootPath,
+                FallBackToCpu = true
             });
             _stemCache.RuntimeSetupProgressChanged += StemCache_RuntimeSetupProgressChanged;
 
@@ -137,7 +138,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Probes the stem runtimes; stems count as ready when any accelerator or the CPU fallback can
-    /// run. A newer probe cancels an older one.
+    /// run. A probe that is still running, and the runtime setup inside it, is left to finish.
     /// </summary>
     private async Task RefreshStemAccelerationStatusAsync()
     {
@@ -147,7 +148,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        _stemRuntimeProbeCts?.Cancel();
+        if (_stemRuntimeProbeCts is { IsCancellationRequested: false }) return;
         var probeCts = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCts.Token);
         _stemRuntimeProbeCts = probeCts;
         var led = AccelerationLedState.Checking;

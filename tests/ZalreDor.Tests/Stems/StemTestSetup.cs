@@ -5,8 +5,9 @@ using ZalreDor.Stems;
 namespace ZalreDor.Tests.Stems;
 
 /// <summary>
-/// Options for Debian's python3 with the demucs stand-in (stubs/python) on PYTHONPATH, CPU only,
-/// no auto-install, every folder in a fresh temporary directory.
+/// Options for Debian's python3 with the demucs stand-in (stubs/python) on PYTHONPATH, the default
+/// device with the CPU fallback as the App sets them, no auto-install, every folder in a fresh
+/// temporary directory.
 /// </summary>
 internal static class StemTestSetup
 {
@@ -16,7 +17,7 @@ internal static class StemTestSetup
         return new DemucsOptions
         {
             PythonExecutable = python,
-            Device = "cpu",
+            FallBackToCpu = true,
             AutoInstallCudaRuntime = false,
             AutoInstallCpuRuntime = false,
             RuntimeRootDirectory = Path.Combine(root, "Runtime"),
