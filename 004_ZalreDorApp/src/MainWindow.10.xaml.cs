@@ -382,9 +382,14 @@ public partial class MainWindow : Window
         // swap.
         SetAutomatedEq(target, new DeckEqSnapshot(-24.0, firstMix.TargetEq.MidDb, firstMix.TargetEq.HighDb));
 
-        StartDeckPlayback(target);
-
         var targetTrack = target == DeckId.A ? _deckA.Track : _deckB.Track;
+        var sourceBpm = (source == DeckId.A ? _deckA : _deckB).Track?.Bpm;
+        // The target starts on the source's next bass beat, its beat phase lined up again with
+        // the source's at that moment.
+        await WaitForNextBassBeatAsync(source, timing, token);
+        if (targetTrack?.Bpm is > 0 && sourceBpm is > 0)
+            AlignBeatPhase(target, source, targetTrack.Bpm.Value, sourceBpm.Value);
+        StartDeckPlayback(target);
 
         if (targetTrack is not null)
         {

@@ -162,8 +162,13 @@ public partial class MainWindow : Window
         AutomaticTransitionTiming timing,
         CancellationToken cancellationToken)
     {
-        TimeSpan grid = _automaticTransition.GetDelayUntilNextBeat(_audio.GetPosition(source), timing.EffectiveBpm);
         TrackMetadata track = source == DeckId.A ? _deckA.Track! : _deckB.Track!;
+        // Factor from the tempo percent, floored at 0.01 so the divisions below never divide by
+        // zero or flip sign; -8 % gives 0.92.
+        double tempo = Math.Max(0.01d, 1d + _audio.GetTempoPercent(source) / 100d);
+        // The beat grid lies in file time at the track's own BPM; its delay in real time is that
+        // divided by the playback ratio.
+        TimeSpan grid = _automaticTransition.GetDelayUntilNextBeat(_audio.GetPosition(source), track?.Bpm ?? timing.EffectiveBpm) / tempo;
         StemPlaybackSet? stems = GetDeckStemSet(source);
         string? drumPath = stems?.GetPath(StemKind.Drums);
         // Uses the drum stem when available, otherwise the mixed source file.
@@ -180,9 +185,6 @@ public partial class MainWindow : Window
         }
 
         TimeSpan deckPosition = _audio.GetPosition(source);
-        // Factor from the tempo percent, floored at 0.01 so the division below never divides by
-        // zero or flips sign; -8 % gives 0.92.
-        double tempo = Math.Max(0.01d, 1d + _audio.GetTempoPercent(source) / 100d);
         double beatSeconds = 60d / track.Bpm.Value;
         // Starts the search slightly past the playhead, at most 55 ms or 12 % of a beat, so the
         // hit just played is not found again; at 128 BPM 12 % is 0.056 s, so 0.055 s is used.
@@ -213,7 +215,7 @@ public partial class MainWindow : Window
             drumPath,
             searchStart,
             searchWindow,
-            requireEnergyRise: false,
+            requireEnergyRise: true,
             cancellationToken);
 
         if (trackDrumHit is null)
