@@ -52,12 +52,13 @@ CREATE INDEX IF NOT EXISTS IX_TrackWishes_TrackIdStatus ON TrackWishes(TrackId, 
         lookup.CommandText = """
 SELECT Id, RequestedBy, Priority, Timing, Status, Votes, CompatibilityScore, Note, CreatedAt, PlayedAt
 FROM TrackWishes
-WHERE TrackId=$trackId AND Status NOT IN ($played,$skipped)
+WHERE TrackId=$trackId AND Status NOT IN ($played,$skipped,$notFound)
 ORDER BY CreatedAt DESC LIMIT 1;
 """;
         lookup.Parameters.AddWithValue("$trackId", track.Id.ToString());
         lookup.Parameters.AddWithValue("$played", (int)WishStatus.Played);
         lookup.Parameters.AddWithValue("$skipped", (int)WishStatus.Skipped);
+        lookup.Parameters.AddWithValue("$notFound", (int)WishStatus.NotFound);
         await using (var reader = await lookup.ExecuteReaderAsync())
         {
             if (await reader.ReadAsync())

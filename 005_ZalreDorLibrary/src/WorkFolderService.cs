@@ -41,10 +41,12 @@ public sealed class WorkFolderService
     {
         // Stored as a full path so a relative argument does not later resolve against a different
         // current directory.
+        var previous = WorkFolder;
         WorkFolder = Path.GetFullPath(path);
-        // Folders are created before the setting is saved, so a path that cannot be created throws
-        // and is never persisted.
-        EnsureFolders();
+        // Folders are created before the setting is saved, so a path that cannot be created throws,
+        // keeps the previous work folder and is never persisted.
+        try { EnsureFolders(); }
+        catch { WorkFolder = previous; throw; }
         var json = JsonSerializer.Serialize(new Settings(WorkFolder), new JsonSerializerOptions { WriteIndented = true });
         await File.WriteAllTextAsync(_settingsPath, json).ConfigureAwait(false);
     }

@@ -32,5 +32,10 @@ public class WishRepositoryTests
         var all = await repository.GetAllAsync();
         Assert.Equal(played.Id, all[^1].Id);
         Assert.NotNull(all[^1].PlayedAt);
+
+        // A wish closed as not found is not voted up again: the new request is a new wish.
+        await repository.UpdateStatusAsync(wish.Id, WishStatus.NotFound);
+        var again = await repository.AddOrVoteAsync(first, null, WishPriority.Normal, WishTiming.Flexible);
+        Assert.NotEqual(wish.Id, again.Id);
     }
 }
