@@ -98,9 +98,9 @@ public sealed class AutomaticTransitionEngine
         var targetHigh = -treble * (1 - crossfaderProgress);
 
         // Vocal protection stops after 90% progress so the target ends with its normal mids and
-        // highs.
+        // highs; the source keeps yielding to the end, so its mids and highs do not jump back.
         var vocalSafeActive = vocalSafe && clamped < 0.9;
-        if (vocalSafeActive) {
+        if (vocalSafe) {
             var restore = SmoothStep(Normalize(clamped, 0.55, 0.9));
             // Target mids start an extra 12 dB down and are restored only between 55% and 90%,
             // keeping two vocals from overlapping.

@@ -54,5 +54,12 @@ public sealed class AutomaticTransitionEngineTests
         Assert.True(safe.TargetEq.MidDb < plain.TargetEq.MidDb - 10);
         Assert.False(late.VocalSafeActive);
         Assert.Equal("Basswechsel", plain.Stage);
+
+        // When the protection ends at 90 %, neither deck's mids or highs jump.
+        var before = _engine.CreateMixSnapshot(DeckId.A, 0.899, TransitionStyle.Club, vocalSafe: true);
+        var after = _engine.CreateMixSnapshot(DeckId.A, 0.901, TransitionStyle.Club, vocalSafe: true);
+        Assert.InRange(after.SourceEq.MidDb - before.SourceEq.MidDb, -0.3, 0.3);
+        Assert.InRange(after.SourceEq.HighDb - before.SourceEq.HighDb, -0.3, 0.3);
+        Assert.InRange(after.TargetEq.MidDb - before.TargetEq.MidDb, -0.3, 0.3);
     }
 }
