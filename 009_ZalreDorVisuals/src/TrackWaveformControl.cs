@@ -199,7 +199,7 @@ public sealed class TrackWaveformControl : FrameworkElement
         // otherwise every 64. For 384 beats over 1000 px a beat is about 2.6 px, so the spacing is
         // 16.
         var denominator = beatWidth >= 5d ? 4 : beatWidth * 4d >= 5d ? 16 : 64;
-        var lineCount = (int)Math.Ceiling(beatCount / denominator);
+        var lineCount = (int)Math.Floor(beatCount / denominator);
 
         for (var line = 0; line <= lineCount; line++)
         {

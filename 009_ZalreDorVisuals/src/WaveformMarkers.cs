@@ -36,5 +36,5 @@ public sealed record WaveformTimelineMarker(
         => new(Math.Max(0d, timeSeconds), Math.Max(0d, timeSeconds), kind, label, confidence);
 
     public static WaveformTimelineMarker Range(double startSeconds, double endSeconds, WaveformMarkerKind kind, string label, double confidence = 1d)
-        => new(Math.Max(0d, startSeconds), Math.Max(startSeconds, endSeconds), kind, label, confidence);
+        => new(Math.Max(0d, startSeconds), Math.Max(0d, Math.Max(startSeconds, endSeconds)), kind, label, confidence);
 }
