@@ -105,7 +105,9 @@ public sealed partial class TrackAnalysisService : ITrackAnalysisService
         }
         catch
         {
-            // Some audio files may have no readable embedded tags. Continue with filename-based metadata.
+            // Some audio files may have no readable embedded tags. Continue with filename-based metadata;
+            // a cover that could not be written is not referenced.
+            coverPath = null;
         }
 
         // The lookup runs only when the file has no embedded picture. An embedded cover that was
