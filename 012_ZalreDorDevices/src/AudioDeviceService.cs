@@ -17,7 +17,8 @@ public sealed class AudioDeviceService : IAudioDeviceService
         {
             // Failure here leaves the ID null, so no device is flagged as default, but enumeration
             // still runs.
-            defaultDeviceId = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia).ID;
+            using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia);
+            defaultDeviceId = defaultDevice.ID;
         }
         catch
         {
@@ -25,13 +26,16 @@ public sealed class AudioDeviceService : IAudioDeviceService
 
         foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
         {
+            // Each endpoint and the audio client made for it are COM objects, released once listed.
+            using var endpoint = device;
             var channelCount = 2;
             var sampleRate = 48000;
             try
             {
                 // Reading the mix format can throw for some endpoints; the catch keeps the stereo,
                 // 48000 Hz defaults so one unreadable device still gets listed.
-                var wave = device.AudioClient.MixFormat;
+                using var audioClient = device.AudioClient;
+                var wave = audioClient.MixFormat;
                 // Clamped to at least 1 so a zero from the format never reaches the descriptor.
                 channelCount = Math.Max(1, wave.Channels);
                 sampleRate = Math.Max(1, wave.SampleRate);
