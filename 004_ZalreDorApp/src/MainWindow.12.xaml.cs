@@ -206,11 +206,12 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void SessionActions_Click(object sender, RoutedEventArgs e)
+    private void SessionActions_Click(object sender, RoutedEventArgs e)
     {
         if (_recorder.IsRecording)
         {
-            await StopSessionRecordingAsync();
+            // Record_Click stops the session and shows a failed stop or export in a message box.
+            Record_Click(sender, e);
             return;
         }
 

@@ -80,10 +80,11 @@ public partial class MainWindow : Window
             {
                 // Wiedergabe hat Vorrang. Die Datei wird danach erneut analysiert.
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !scanCancellation.IsCancellationRequested)
             {
-                // Any failure other than a playback pause yields a placeholder record marked
-                // Failed with the error message, so the scan continues instead of aborting.
+                // Any failure other than a playback pause or a cancelled scan yields a placeholder
+                // record marked Failed with the error message, so the scan continues instead of
+                // aborting; a cancelled scan's cancellation reaches the caller and stops the scan.
                 return new ZalreDor.Core.Models.TrackMetadata(
                     existingId ?? Guid.NewGuid(),
                     filePath,

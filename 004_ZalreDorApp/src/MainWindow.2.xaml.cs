@@ -402,9 +402,9 @@ public partial class MainWindow : Window
                 {
                     // Reading a relative entry name proves the complete directory-listing API works.
                     _ = child.Current;
-                    return (string?)null;
                 }
-                return "Der ausgewählte Ordner ist zugänglich, enthält aber keine Unterordner.";
+                // A folder without subfolders is accessible too: its listing opened without error.
+                return (string?)null;
             }
             catch (Exception ex)
             {

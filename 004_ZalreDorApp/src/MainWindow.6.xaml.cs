@@ -87,7 +87,7 @@ public partial class MainWindow : Window
 
         var deck = value == "A" ? DeckId.A : DeckId.B;
         await RefreshActiveWishesAsync();
-        var added = await FillAiPlaylistAsync(deck, AutomaticStyleChangeIntervalTitles);
+        var added = await FillAiPlaylistAsync(deck, AiPlaylistTargetCount);
         StatusText.Text = added == 0
             ? $"Für Playlist {deck} wurden keine weiteren ungespielten Titel gefunden."
             : $"KI hat Playlist {deck} mit {added} passenden Titeln ergänzt · Wünsche wurden bevorzugt.";

@@ -142,6 +142,9 @@ public partial class MainWindow {
         _monitorCLoadCts?.Dispose();
         var loadCts = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCts.Token);
         _monitorCLoadCts = loadCts;
+        // The token is taken now: a superseding call disposes loadCts, and reading its Token
+        // afterwards would throw ObjectDisposedException.
+        var token = loadCts.Token;
 
         try {
             MonitorCTitle.Text = $"Lade: {track.Artist} – {track.Title}";
@@ -152,10 +155,10 @@ public partial class MainWindow {
             }
             // Monitor C has its own transport/stream and is normalized to a -14 dBFS loudness target.
             var normalizedPreviewGain = _normalization.CalculateLinearGain(track, -14d, 1d);
-            await _audio.LoadPreviewAsync(track, normalizedPreviewGain, loadCts.Token);
+            await _audio.LoadPreviewAsync(track, normalizedPreviewGain, token);
             // Cancellation raised after LoadPreviewAsync returns still ends up in the
             // OperationCanceledException branch.
-            loadCts.Token.ThrowIfCancellationRequested();
+            token.ThrowIfCancellationRequested();
             // A newer load replaced this one while the await was pending. Its result is dropped so
             // the newer track is not overwritten.
             if (!ReferenceEquals(_monitorCLoadCts, loadCts)) return false;

@@ -224,7 +224,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        await LoadPlaylistItemAsync(deck, playlist[0], false, true);
+        // A failed load leaves the deck empty, so nothing is warmed up and no preload is claimed.
+        if (!await LoadPlaylistItemAsync(deck, playlist[0], false, true))
+        {
+            return;
+        }
+
         QueueAiStemWarmup();
         StatusText.Text = $"Deck {deck}: nächster Titel wurde vorgeladen und wartet auf den nächsten Wechsel.";
     }

@@ -372,18 +372,27 @@ public partial class WishWindow : Window
         var priority = (PriorityCombo.SelectedItem as Choice<WishPriority>)?.Value ?? WishPriority.Normal;
         var timing = (TimingCombo.SelectedItem as Choice<WishTiming>)?.Value ?? WishTiming.Flexible;
 
-        var result = await _repository.AddOrVoteAsync(track, RequestedByText.Text, priority, timing, NoteText.Text);
-        await LoadWishesAsync();
-        // A vote count above 1 means AddOrVoteAsync merged the request into an existing wish
-        // instead of creating a new row.
-        StatusText.Text = result.Votes > 1 ? $"Mehrfachwunsch erkannt: {result.Artist} – {result.Title} ({result.Votes} Wünsche)" : "Wunsch eingetragen: " + result.Artist + " – " + result.Title;
-        // The form is reset only after a successful add. RequestedByText, PriorityCombo and
-        // TimingCombo keep their values, so several requests from the same guest can be entered in
-        // a row.
-        TrackCombo.SelectedItem = null;
-        TrackSearchText.Clear();
-        NoteText.Clear();
-        WishesChanged?.Invoke(this, EventArgs.Empty);
+        try
+        {
+            var result = await _repository.AddOrVoteAsync(track, RequestedByText.Text, priority, timing, NoteText.Text);
+            await LoadWishesAsync();
+            // A vote count above 1 means AddOrVoteAsync merged the request into an existing wish
+            // instead of creating a new row.
+            StatusText.Text = result.Votes > 1 ? $"Mehrfachwunsch erkannt: {result.Artist} – {result.Title} ({result.Votes} Wünsche)" : "Wunsch eingetragen: " + result.Artist + " – " + result.Title;
+            // The form is reset only after a successful add. RequestedByText, PriorityCombo and
+            // TimingCombo keep their values, so several requests from the same guest can be entered in
+            // a row.
+            TrackCombo.SelectedItem = null;
+            TrackSearchText.Clear();
+            NoteText.Clear();
+            WishesChanged?.Invoke(this, EventArgs.Empty);
+        }
+        catch (Exception exception)
+        {
+            StatusText.Text = "Wunsch konnte nicht gespeichert werden: " + exception.Message;
+            MessageBox.Show(this, "Der Wunsch konnte nicht gespeichert werden.\n\n" + exception.Message,
+                "Gewünschte Titel", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private async Task LoadWishesAsync()
