@@ -398,8 +398,8 @@ public partial class MainWindow : Window
             StyleTarget.LowerTempo when anchor.Bpm is > 0 && candidate.Bpm is > 0 => Math.Clamp((anchor.Bpm.Value - candidate.Bpm.Value) * 1.2, -18d, 18d),
             StyleTarget.MoreEnergy => Math.Clamp((candidate.Energy - anchor.Energy) * 0.8, -18d, 20d),
             StyleTarget.Calmer => Math.Clamp((anchor.Energy - candidate.Energy) * 0.8, -18d, 20d),
-            StyleTarget.MoreVocals => Math.Clamp(NormalizeVocalDelta(candidate.VocalShare - anchor.VocalShare) * 0.7, -16d, 18d),
-            StyleTarget.LessVocals => Math.Clamp(NormalizeVocalDelta(anchor.VocalShare - candidate.VocalShare) * 0.7, -16d, 18d),
+            StyleTarget.MoreVocals => Math.Clamp(NormalizeVocalDelta(candidate.VocalShare - anchor.VocalShare, anchor, candidate) * 0.7, -16d, 18d),
+            StyleTarget.LessVocals => Math.Clamp(NormalizeVocalDelta(anchor.VocalShare - candidate.VocalShare, anchor, candidate) * 0.7, -16d, 18d),
             StyleTarget.Surprise => IsMeaningfullyDifferent(anchor, candidate) ? 18d : -10d,
             _ => 0d
         };
@@ -427,8 +427,8 @@ public partial class MainWindow : Window
             StyleTarget.LowerTempo => candidate.Bpm is > 0 && anchor.Bpm is > 0 && candidate.Bpm <= anchor.Bpm + 3d,
             StyleTarget.MoreEnergy => candidate.Energy >= anchor.Energy - 8d,
             StyleTarget.Calmer => candidate.Energy <= anchor.Energy + 8d,
-            StyleTarget.MoreVocals => candidate.VocalShare >= anchor.VocalShare - GetVocalTolerance(anchor, candidate) || !ContainsInstrumentalMarker(candidate),
-            StyleTarget.LessVocals => candidate.VocalShare <= anchor.VocalShare + GetVocalTolerance(anchor, candidate) || ContainsInstrumentalMarker(candidate),
+            StyleTarget.MoreVocals => HasUsefulVocalAnalysis(anchor, candidate) ? candidate.VocalShare >= anchor.VocalShare - GetVocalTolerance(anchor, candidate) : !ContainsInstrumentalMarker(candidate),
+            StyleTarget.LessVocals => HasUsefulVocalAnalysis(anchor, candidate) ? candidate.VocalShare <= anchor.VocalShare + GetVocalTolerance(anchor, candidate) : ContainsInstrumentalMarker(candidate),
             StyleTarget.MoreGuitars => ContainsStyleKeyword(candidate, GuitarStyleKeywords),
             StyleTarget.MoreElectronic => ContainsStyleKeyword(candidate, ElectronicStyleKeywords),
             StyleTarget.Modern => ContainsStyleKeyword(candidate, ModernStyleKeywords),
@@ -452,11 +452,11 @@ public partial class MainWindow : Window
         return Math.Max(first.VocalShare, second.VocalShare) <= 1.5 ? 0.08 : 8d;
     }
 
-    private static double NormalizeVocalDelta(double delta)
+    private static double NormalizeVocalDelta(double delta, TrackMetadata first, TrackMetadata second)
     {
-        // A delta within ±1.5 is taken as a fraction and changed to percent points, so 0.1 becomes
-        // 10. A true percent delta of 1 gets inflated to 100 before the clamp.
-        return Math.Abs(delta) <= 1.5 ? delta * 100d : delta;
+        // The delta follows the same fraction-or-percent rule as the tolerance: on a 0–1 scale it
+        // is changed to percent points, so 0.1 becomes 10.
+        return Math.Max(first.VocalShare, second.VocalShare) <= 1.5 ? delta * 100d : delta;
     }
 
     private static bool IsMeaningfullyDifferent(TrackMetadata current, TrackMetadata candidate)

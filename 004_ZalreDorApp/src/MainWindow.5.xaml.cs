@@ -217,9 +217,8 @@ public partial class MainWindow : Window
         {
             // This run clears the shared fields only if it still owns them. The token source is
             // always disposed here.
-            if (ReferenceEquals(_coverBackfillCts, owner))
+            if (ReferenceEquals(Interlocked.CompareExchange(ref _coverBackfillCts, null, owner), owner))
             {
-                _coverBackfillCts = null;
                 _coverBackfillTask = null;
             }
             owner.Dispose();
@@ -276,7 +275,7 @@ public partial class MainWindow : Window
             // Choosing a folder explicitly removes any exclusion on it before enumerating.
             await _repository.RemoveFolderExclusionAsync(folder, token);
             var files = await Task.Run(() => Directory
-                .EnumerateFiles(folder, "*.*", SearchOption.AllDirectories)
+                .EnumerateFiles(folder, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(AudioFileTypes.IsSupported)
                 .OrderBy(path => path)
                 .ToArray(), token);
@@ -578,19 +577,17 @@ public partial class MainWindow : Window
                         var enriched = await _analyzer.BuildLoudnessMetadataAsync(metadata, cancellationToken);
                         if (!string.Equals(FormatDbfs(enriched.TruePeakDbtp), FormatDbfs(metadata.TruePeakDbtp), StringComparison.Ordinal))
                         {
-                            // normalizationOk and normalizationNeeded are updated with plain ++
-                            // from parallel workers, unlike the interlocked counters.
-                            normalizationOk++;
+                            Interlocked.Increment(ref normalizationOk);
                         }
                         else if ((FormatLufs(metadata.IntegratedLufs) is not "") && FormatDbfs(enriched.TruePeakDbtp) == "")
                         {
-                            normalizationNeeded++;
+                            Interlocked.Increment(ref normalizationNeeded);
                         }
                         metadata = enriched;
                     }
                     else if (FormatLufs(metadata.IntegratedLufs) == "")
                     {
-                        normalizationNeeded++;
+                        Interlocked.Increment(ref normalizationNeeded);
                     }
 
                     if (_aiPlayEnabled && metadata.AnalyzedAt is null)

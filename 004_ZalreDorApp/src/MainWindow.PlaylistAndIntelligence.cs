@@ -52,7 +52,7 @@ public partial class MainWindow
         var genreScore = !string.IsNullOrWhiteSpace(current.Genre) &&
                          string.Equals(current.Genre, candidate.Genre, StringComparison.OrdinalIgnoreCase)
             ? 20
-            : AutomaticStyleChangeIntervalTitles;
+            : 10;
         return Math.Clamp(10 + bpmScore + energyScore + genreScore, 0, 99);
     }
 
