@@ -195,8 +195,11 @@ public sealed partial class DemucsStemSeparationService : IStemSeparationService
             var message = requireCpu
                 ? $"Keine verwendbare CPU-Demucs-Laufzeit wurde gefunden. {diagText}"
                 : $"Keine zur installierten Grafikkarte passende GPU-Demucs-Laufzeit wurde gefunden.{blackwellHint} Erkannte Hardware: {hardwareDescription}. {diagText}";
-            _lastFailedProbeUtc = DateTime.UtcNow;
-            _lastFailedProbeMessage = message;
+            if (!requireCpu)
+            {
+                _lastFailedProbeUtc = DateTime.UtcNow;
+                _lastFailedProbeMessage = message;
+            }
             throw new InvalidOperationException(message);
         }
         finally

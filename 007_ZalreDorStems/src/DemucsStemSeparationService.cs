@@ -610,9 +610,9 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
         // Each run gets its own work folder with a fresh Guid, so two runs for the same track
         // never write to the same output.
         string workDirectory = Path.Combine(_options.CacheDirectory, ".work", GetCacheKey(track) + "_" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(workDirectory);
         try
         {
+            Directory.CreateDirectory(workDirectory);
             string requestedDevice = _options.Device.Trim().ToLowerInvariant();
             var attempts = new List<string>();
             ProcessResult? successfulResult = null;
@@ -759,11 +759,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
         {
             // The entry is removed only if it still holds this call's source; if a newer run for
             // the same track replaced it, that run's entry stays.
-            if (_activeSeparations.TryGetValue(track.Id, out CancellationTokenSource? active) &&
-                ReferenceEquals(active, linkedCts))
-            {
-                _activeSeparations.TryRemove(track.Id, out _);
-            }
+            _activeSeparations.TryRemove(new KeyValuePair<Guid, CancellationTokenSource>(track.Id, linkedCts));
             // The work folder is deleted on success, failure and cancellation alike; only the
             // copies in the cache stay.
             TryDeleteDirectory(workDirectory);
