@@ -189,6 +189,8 @@ internal sealed class DeckInputProvider : IDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
         lock (_gate)
         {
+            // Kept so that a track that cannot be opened leaves the loaded one as it was.
+            var previous = (_filePath, _stemSet, _normalizationGain, _isPlaying, _playbackPosition, Gains: _stemGains.ToDictionary());
             _filePath = filePath;
             _stemSet = null;
             _normalizationGain = normalizationGain;
@@ -196,7 +198,16 @@ internal sealed class DeckInputProvider : IDisposable
             ResetStemGainsCore();
             _isPlaying = false;
             _playbackPosition = TimeSpan.Zero;
-            RebuildSources(TimeSpan.Zero);
+            try
+            {
+                RebuildSources(TimeSpan.Zero);
+            }
+            catch
+            {
+                (_filePath, _stemSet, _normalizationGain, _isPlaying, _playbackPosition, _) = previous;
+                foreach (var (kind, gain) in previous.Gains) _stemGains[kind] = gain;
+                throw;
+            }
         }
     }
 
@@ -209,13 +220,24 @@ internal sealed class DeckInputProvider : IDisposable
 
         lock (_gate)
         {
+            // Kept so that a track that cannot be opened leaves the loaded one as it was.
+            var previous = (_filePath, _stemSet, _normalizationGain, _isPlaying, _playbackPosition, Gains: _stemGains.ToDictionary());
             _filePath = null;
             _stemSet = stemSet;
             _normalizationGain = normalizationGain;
             ResetStemGainsCore();
             _isPlaying = false;
             _playbackPosition = TimeSpan.Zero;
-            RebuildSources(TimeSpan.Zero);
+            try
+            {
+                RebuildSources(TimeSpan.Zero);
+            }
+            catch
+            {
+                (_filePath, _stemSet, _normalizationGain, _isPlaying, _playbackPosition, _) = previous;
+                foreach (var (kind, gain) in previous.Gains) _stemGains[kind] = gain;
+                throw;
+            }
         }
     }
 

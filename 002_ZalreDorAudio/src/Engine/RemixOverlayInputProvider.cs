@@ -80,13 +80,17 @@ internal sealed class RemixOverlayInputProvider : IDisposable
                 _completion = completion;
             }
 
-            // The callback may run synchronously inside Cancel. It only queues Stop, so it never
-            // takes _gate or disposes its own registration from inside the callback.
+            // The callback may run synchronously inside Cancel. It only queues the stop, so it never
+            // takes _gate or disposes its own registration from inside the callback. The queued stop
+            // ends this clip only, not one that replaced it in the meantime.
             var registration = cancellationToken.Register(static state =>
             {
-                var provider = (RemixOverlayInputProvider)state!;
-                ThreadPool.QueueUserWorkItem(static queued => ((RemixOverlayInputProvider)queued!).Stop(), provider);
-            }, this);
+                ThreadPool.QueueUserWorkItem(static queued =>
+                {
+                    var (provider, clip) = ((RemixOverlayInputProvider, TaskCompletionSource<bool>))queued!;
+                    lock (provider._gate) if (provider._completion == clip) provider.StopCore(canceled: true);
+                }, state);
+            }, (this, completion));
             // If the clip already ended or was replaced while registering, the registration
             // belongs to nothing and is dropped.
             lock (_gate)

@@ -63,6 +63,23 @@ public sealed class DeckPlaybackTests
     }
 
     [Fact]
+    public async Task Track_that_cannot_be_opened_leaves_the_loaded_track_playing()
+    {
+        await using var kit = new AudioTestKit();
+        var engine = await kit.StartAsync();
+        await engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(kit.WriteSine("a.wav", 3, 440)));
+        engine.Play(DeckId.A);
+        Assert.True(await AudioTestKit.WaitUntilAsync(() => engine.GetPosition(DeckId.A) > TimeSpan.FromSeconds(0.3)));
+        var gain = engine.GetDeckMasterGain(DeckId.A);
+
+        await Assert.ThrowsAnyAsync<IOException>(() => engine.LoadDeckAsync(DeckId.A, AudioTestKit.Track(Path.Combine(kit.Folder, "missing.wav")), 2));
+
+        Assert.True(engine.IsPlaying(DeckId.A));
+        Assert.True(engine.GetPosition(DeckId.A) > TimeSpan.FromSeconds(0.3));
+        Assert.Equal(gain, engine.GetDeckMasterGain(DeckId.A));
+    }
+
+    [Fact]
     public async Task Stem_deck_plays_again_after_cue_once_its_stems_have_ended()
     {
         await using var kit = new AudioTestKit();

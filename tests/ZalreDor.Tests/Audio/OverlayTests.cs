@@ -23,6 +23,28 @@ public sealed class OverlayTests
     }
 
     [Fact]
+    public async Task Cancelling_a_clip_does_not_stop_the_clip_started_right_after_it()
+    {
+        await using var kit = new AudioTestKit();
+        var engine = await kit.StartAsync();
+        var clip = kit.WriteSine("clip.wav", 1, 440);
+
+        // The cancelled clip's queued stop mostly runs after the next clip has started; three
+        // tries make that near certain.
+        for (var attempt = 0; attempt < 3; attempt++)
+        {
+            using var cancel = new CancellationTokenSource();
+            var cancelled = engine.PlayRemixClipAsync(clip, TimeSpan.Zero, TimeSpan.FromSeconds(1), cancellationToken: cancel.Token);
+            cancel.Cancel();
+            _ = engine.PlayRemixClipAsync(clip, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+            await Task.Delay(50);
+            Assert.True(engine.IsRemixClipPlaying);
+        }
+    }
+
+    [Fact]
     public async Task Drum_bridge_finds_the_first_hit_and_plays_the_drum_section()
     {
         await using var kit = new AudioTestKit();
