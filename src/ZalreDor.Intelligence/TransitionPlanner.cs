@@ -117,7 +117,7 @@ public sealed class TransitionPlanner : ITransitionPlanner
                 "Kurzer Wechsel mit markantem Hook oder Drum-Fill",
             _ => "Taktsynchroner Standardübergang"
         };
-        // Fixed lengths per strength; unknown strength values get the same 24 s as Rhythmic.
+        // Fixed lengths per strength; unknown strength values get the same 24 s as Noticeable.
         var length = request.Strength switch {
             TransitionStrength.Gentle => TimeSpan.FromSeconds(32),
             TransitionStrength.Noticeable => TimeSpan.FromSeconds(24),
