@@ -69,7 +69,7 @@ public sealed class TrackRepository
 
         // Stamps rows that are fully analysed but still carry version 0 with the current version,
         // so they are not analysed again. Stamped rows no longer match the filter, so running this
-        // on every start changes nothing further. It must run after the columns below exist.
+        // on every start changes nothing further. It must run after the columns above exist.
         var legacy = connection.CreateCommand();
         legacy.CommandText = """
         UPDATE Tracks
