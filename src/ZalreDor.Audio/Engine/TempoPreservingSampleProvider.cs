@@ -176,16 +176,16 @@ internal sealed class TempoPreservingSampleProvider : ITempoSampleProvider
         while (!_sourceEnded && (_input.Count / _channels) < requiredFrames)
         {
             // Reads at least 1024 frames at a time. The source's return value counts samples, not
-            // frames, despite the variable name.
+            // frames.
             var temp = new float[Math.Max(1024, requiredFrames - (_input.Count / _channels)) * _channels];
-            var frames = _source.Read(temp, 0, temp.Length);
-            if (frames <= 0)
+            var samplesRead = _source.Read(temp, 0, temp.Length);
+            if (samplesRead <= 0)
             {
                 _sourceEnded = true;
                 return;
             }
 
-            for (var i = 0; i < frames; i++)
+            for (var i = 0; i < samplesRead; i++)
             {
                 _input.Add(temp[i]);
             }
