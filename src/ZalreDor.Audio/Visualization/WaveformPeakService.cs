@@ -108,11 +108,11 @@ public sealed class WaveformPeakService
         var high = new float[peakCount];
         // Cutoffs are capped at 45 % of the sample rate so each one stays below Nyquist; at 8000
         // Hz the cap is 3600 Hz, which leaves 2800/2400 unchanged.
-        var lowFrequency = sampleRate * 0.45f;
-        var bassLow = Math.Min(180f, lowFrequency);
-        var bassHigh = Math.Min(160f, lowFrequency);
-        var midLow = Math.Min(2800f, lowFrequency);
-        var midHigh = Math.Min(2400f, lowFrequency);
+        var maximumCutoff = sampleRate * 0.45f;
+        var bassLow = Math.Min(180f, maximumCutoff);
+        var bassHigh = Math.Min(160f, maximumCutoff);
+        var midLow = Math.Min(2800f, maximumCutoff);
+        var midHigh = Math.Min(2400f, maximumCutoff);
         var lowPass = BiQuadFilter.LowPassFilter(sampleRate, bassLow, 0.78f);
         var bassHighPass = BiQuadFilter.HighPassFilter(sampleRate, bassHigh, 0.72f);
         var midLowPass = BiQuadFilter.LowPassFilter(sampleRate, midLow, 0.72f);
