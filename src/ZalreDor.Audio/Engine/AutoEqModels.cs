@@ -27,5 +27,5 @@ public sealed record AutoEqProfile(
     string Summary)
 {
     public static AutoEqProfile Flat(string summary = "keine Korrektur erforderlich")
-        => new(new double[8], 0d, false, 0d, summary);
+        => new(new double[AutoEqProfileService.BandCount], 0d, false, 0d, summary);
 }

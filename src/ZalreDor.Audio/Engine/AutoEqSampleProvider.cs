@@ -18,9 +18,9 @@ internal sealed class AutoEqSampleProvider : ISampleProvider
     /// Indexed [channel, band]: left uses row 0, right row 1, so each channel keeps its own filter
     /// state while both rows share coefficients.
     /// </summary>
-    private readonly Biquad[,] _filters = new Biquad[2, 8];
-    private readonly double[] _currentGains = new double[8];
-    private readonly double[] _targetGains = new double[8];
+    private readonly Biquad[,] _filters = new Biquad[2, AutoEqProfileService.BandCount];
+    private readonly double[] _currentGains = new double[AutoEqProfileService.BandCount];
+    private readonly double[] _targetGains = new double[AutoEqProfileService.BandCount];
     private double _currentPreampDb;
     private double _targetPreampDb;
     /// <summary>
@@ -41,7 +41,7 @@ internal sealed class AutoEqSampleProvider : ISampleProvider
         WaveFormat = source.WaveFormat;
         for (var channel = 0; channel < 2; channel++)
         {
-            for (var band = 0; band < 8; band++)
+            for (var band = 0; band < AutoEqProfileService.BandCount; band++)
             {
                 _filters[channel, band] = new Biquad();
             }
@@ -61,7 +61,7 @@ internal sealed class AutoEqSampleProvider : ISampleProvider
             // The lower bound keeps the exponent in Read finite and stops a near-zero time
             // constant from jumping instantly.
             _transitionSeconds = Math.Clamp(transitionSeconds, 0.2, 5);
-            for (var index = 0; index < 8; index++)
+            for (var index = 0; index < AutoEqProfileService.BandCount; index++)
             {
                 // Missing bands, a null profile or a disabled EQ all target 0 dB, so disabling
                 // fades to flat instead of cutting.
@@ -84,7 +84,7 @@ internal sealed class AutoEqSampleProvider : ISampleProvider
         {
             for (var channel = 0; channel < 2; channel++)
             {
-                for (var band = 0; band < 8; band++)
+                for (var band = 0; band < AutoEqProfileService.BandCount; band++)
                 {
                     _filters[channel, band].Reset();
                 }
@@ -113,7 +113,7 @@ internal sealed class AutoEqSampleProvider : ISampleProvider
             // 0.0077.
             var blend = 1 - Math.Exp(-(secondsPerBlock / _transitionSeconds));
             var coefficientsChanged = false;
-            for (var index = 0; index < 8; index++)
+            for (var index = 0; index < AutoEqProfileService.BandCount; index++)
             {
                 var nextGain = _currentGains[index] + ((_targetGains[index] - _currentGains[index]) * blend);
                 // Coefficients are recomputed only while some band still moves more than 0.0005 dB
@@ -138,7 +138,7 @@ internal sealed class AutoEqSampleProvider : ISampleProvider
             {
                 var left = buffer[index];
                 var right = buffer[index + 1];
-                for (var band = 0; band < 8; band++)
+                for (var band = 0; band < AutoEqProfileService.BandCount; band++)
                 {
                     left = _filters[0, band].Process(left);
                     right = _filters[1, band].Process(right);
@@ -157,7 +157,7 @@ internal sealed class AutoEqSampleProvider : ISampleProvider
     private void UpdateFilters()
     {
         var sampleRate = WaveFormat.SampleRate;
-        for (var band = 0; band < 8; band++)
+        for (var band = 0; band < AutoEqProfileService.BandCount; band++)
         {
             // Band centres are capped at 0.44 of the sample rate so omega stays below pi. Example:
             // at 22.05 kHz any centre above 9702 Hz is pulled down to it.
