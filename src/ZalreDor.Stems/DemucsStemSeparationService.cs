@@ -639,9 +639,8 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
                 }
 
                 int gpuAttemptIndex = 0;
-                foreach (PythonRuntime gpuRuntime in gpuRuntimes)
+                foreach (PythonRuntime runtime in gpuRuntimes)
                 {
-                    PythonRuntime runtime = gpuRuntime;
                     cancellationToken.ThrowIfCancellationRequested();
                     gpuAttemptIndex++;
 
@@ -693,10 +692,10 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
             if (successfulResult is null &&
                 (_options.FallBackToCpu || requestedDevice.Equals("cpu", StringComparison.OrdinalIgnoreCase)))
             {
-                IReadOnlyList<PythonRuntime> gpuRuntimes = Array.Empty<PythonRuntime>();
+                IReadOnlyList<PythonRuntime> cpuRuntimes = Array.Empty<PythonRuntime>();
                 try
                 {
-                    gpuRuntimes = await ResolveRuntimeCandidatesAsync(requireCpu: true, cancellationToken)
+                    cpuRuntimes = await ResolveRuntimeCandidatesAsync(requireCpu: true, cancellationToken)
                         .ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
@@ -708,11 +707,11 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
                     attempts.Add("CPU-Erkennung: " + TrimDiagnostic(ex.Message));
                 }
 
-                foreach (PythonRuntime gpuRuntime in gpuRuntimes)
+                foreach (PythonRuntime cpuRuntime in cpuRuntimes)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     // Each runtime is forced to "cpu" here even if it came from the GPU list.
-                    PythonRuntime runtime = gpuRuntime with { Device = "cpu" };
+                    PythonRuntime runtime = cpuRuntime with { Device = "cpu" };
                     // The folder number comes from attempts.Count, which grows with each failure,
                     // so folder names stay distinct within this loop.
                     string cpuWorkDirectory = Path.Combine(workDirectory, $"cpu-{attempts.Count + 1:00}");
