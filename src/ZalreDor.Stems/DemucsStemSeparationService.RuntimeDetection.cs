@@ -25,7 +25,7 @@ public sealed partial class DemucsStemSeparationService : IStemSeparationService
     {
         var cachedRuntimes = requireCpu
             ? _cachedCpuRuntimes
-            : _cachedCudaRuntimes;
+            : _cachedGpuRuntimes;
         // Fast path without the gate; a non-empty cache is final and is never re-probed.
         if (cachedRuntimes is { Count: > 0 })
         {
@@ -46,7 +46,7 @@ public sealed partial class DemucsStemSeparationService : IStemSeparationService
         {
             cachedRuntimes = requireCpu
                 ? _cachedCpuRuntimes
-                : _cachedCudaRuntimes;
+                : _cachedGpuRuntimes;
             // Re-check under the gate so that a caller who waited behind a successful probe reuses
             // its result.
             if (cachedRuntimes is { Count: > 0 })
@@ -156,7 +156,7 @@ public sealed partial class DemucsStemSeparationService : IStemSeparationService
                 }
                 else
                 {
-                    _cachedCudaRuntimes = runtimes;
+                    _cachedGpuRuntimes = runtimes;
                 }
 
                 LastRuntimeDescription = runtimes[0].Description;
@@ -363,7 +363,7 @@ public sealed partial class DemucsStemSeparationService : IStemSeparationService
     /// Drops a failed GPU runtime, so the next separation probes again instead of reusing it.
     /// </summary>
     private void InvalidateRuntime(PythonRuntime runtime)
-        => _cachedCudaRuntimes = _cachedCudaRuntimes?
+        => _cachedGpuRuntimes = _cachedGpuRuntimes?
             .Where(cached => !string.Equals(cached.Candidate.Key, runtime.Candidate.Key, StringComparison.OrdinalIgnoreCase))
             .ToArray();
 }

@@ -18,7 +18,7 @@ public sealed partial class DemucsStemSeparationService : IStemSeparationService
     private readonly DemucsOptions _options;
     private readonly SemaphoreSlim _runtimeProbeGate = new(1, 1);
     private readonly ConcurrentDictionary<Guid, CancellationTokenSource> _activeSeparations = new();
-    private IReadOnlyList<PythonRuntime>? _cachedCudaRuntimes;
+    private IReadOnlyList<PythonRuntime>? _cachedGpuRuntimes;
     private IReadOnlyList<PythonRuntime>? _cachedCpuRuntimes;
     private string? _lastFailedProbeMessage;
     private DateTime _lastFailedProbeUtc = DateTime.MinValue;
@@ -467,7 +467,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
             PythonRuntime? acceleratedRuntimeForSelection = bestCudaRuntime ?? bestDirectMlRuntime;
             if (acceleratedRuntimeForSelection is not null)
             {
-                _cachedCudaRuntimes = new[] { acceleratedRuntimeForSelection };
+                _cachedGpuRuntimes = new[] { acceleratedRuntimeForSelection };
             // An existing CPU cache is kept, so a CPU runtime found earlier is not replaced by
             // this GPU interpreter running in CPU mode.
             if (_cachedCpuRuntimes is null) _cachedCpuRuntimes = new[] { acceleratedRuntimeForSelection with { Device = "cpu" } };
