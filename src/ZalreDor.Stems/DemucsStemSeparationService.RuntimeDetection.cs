@@ -165,7 +165,6 @@ public sealed partial class DemucsStemSeparationService : IStemSeparationService
                 return runtimes;
             }
 
-            var environment = hardware;
             var hardwareDescription = hardware.Description;
             var diagnostics = probes
                 .Where(probe => !string.IsNullOrWhiteSpace(probe.Error))
@@ -182,11 +181,11 @@ public sealed partial class DemucsStemSeparationService : IStemSeparationService
                     StringComparison.OrdinalIgnoreCase);
             var blackwellHint = hasBlackwell
                 ? " Für RTX-50-/Blackwell-Grafikkarten wird eine PyTorch-Version mit CUDA 12.8 oder neuer benötigt."
-                : environment.NvidiaDetected && !environment.NvidiaCudaSupported
+                : hardware.NvidiaDetected && !hardware.NvidiaCudaSupported
                     ? " Die erkannte alte NVIDIA-GPU wird nicht als CUDA-Rechenkarte verwendet; DJ-Play richtet den CPU-Kompatibilitätsmodus ein."
-                    : environment.AmdDetected
+                    : hardware.AmdDetected
                         ? " Für ATI/AMD wird eine private PyTorch-DirectML-Laufzeit eingerichtet."
-                        : environment.IntelDetected
+                        : hardware.IntelDetected
                             ? " Für Intel-Grafik verwendet DJ-Play die private CPU-Kompatibilitätslaufzeit."
                             : " DJ-Play prüft NVIDIA/AMD und verwendet ohne passende Rechen-GPU den CPU-Fallback.";
             var diagText = diagnostics.Length == 0
