@@ -414,10 +414,10 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
                     // imports stays out of the GPU slots here.
                     if (preparedRuntime is not null && preparedRuntime.GpuReady)
                     {
-                            if (preparedRuntime.CudaReady)
-                            {
-                                bestCudaRuntime = preparedRuntime;
-                            }
+                        if (preparedRuntime.CudaReady)
+                        {
+                            bestCudaRuntime = preparedRuntime;
+                        }
                         else if (preparedRuntime.DirectMlReady)
                         {
                             bestDirectMlRuntime = preparedRuntime with { Device = "directml" };
@@ -468,9 +468,9 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
             if (acceleratedRuntimeForSelection is not null)
             {
                 _cachedGpuRuntimes = new[] { acceleratedRuntimeForSelection };
-            // An existing CPU cache is kept, so a CPU runtime found earlier is not replaced by
-            // this GPU interpreter running in CPU mode.
-            if (_cachedCpuRuntimes is null) _cachedCpuRuntimes = new[] { acceleratedRuntimeForSelection with { Device = "cpu" } };
+                // An existing CPU cache is kept, so a CPU runtime found earlier is not replaced by
+                // this GPU interpreter running in CPU mode.
+                if (_cachedCpuRuntimes is null) _cachedCpuRuntimes = new[] { acceleratedRuntimeForSelection with { Device = "cpu" } };
                 LastRuntimeDescription = acceleratedRuntimeForSelection.Description;
                 _lastFailedProbeMessage = null;
                 if (acceleratedRuntimeForSelection.CudaReady)
