@@ -234,14 +234,14 @@ public sealed class StemCacheService : IAsyncDisposable
         }
         // Near-silent blocks are left out of the percentiles so long silent stretches do not drag
         // the noise estimate to zero; the list is sorted because Percentile expects sorted input.
-        double[] numeric = rms.Where(value => value > 0.00001).OrderBy(value => value).ToArray();
-        if (numeric.Length == 0)
+        double[] sortedLevels = rms.Where(value => value > 0.00001).OrderBy(value => value).ToArray();
+        if (sortedLevels.Length == 0)
         {
             return new VocalAnalysis(reader.TotalTime, null, null, 0, []);
         }
 
-        double noise = Percentile(numeric, 0.2);
-        double peak = Percentile(numeric, 0.9);
+        double noise = Percentile(sortedLevels, 0.2);
+        double peak = Percentile(sortedLevels, 0.9);
         // The threshold is the largest of a fixed floor, 2.8 times the 20th-percentile level and
         // 7.5% of the 90th-percentile level. Example: noise 0.001 and peak 0.2 give max(0.0025,
         // 0.0028, 0.015) = 0.015.
