@@ -99,7 +99,7 @@ namespace ZalreDor.App
 
         private void UpdateLoadedTrack(DeckId deck, TrackMetadata track, byte[]? embeddedCoverBytes = null)
         {
-            var artist = $"{track.Artist} – {track.Title}";
+            var title = $"{track.Artist} – {track.Title}";
             var stemSet = GetDeckStemSet(deck);
             // The stem suffix shows the first vocal time as minutes:seconds, e.g. 01:23, and says
             // "instrumental" when the set has no vocal.
@@ -112,7 +112,7 @@ namespace ZalreDor.App
 
             if (deck == DeckId.A)
             {
-                DeckATitle.Text = artist;
+                DeckATitle.Text = title;
                 DeckAInfo.Text  = info;
                 // The slider maximum never drops below 1 so a zero or unknown duration still
                 // yields a usable range; metadata duration is preferred over the engine's.
@@ -121,7 +121,7 @@ namespace ZalreDor.App
             }
             else
             {
-                DeckBTitle.Text = artist;
+                DeckBTitle.Text = title;
                 DeckBInfo.Text  = info;
                 DeckBPosition.Maximum = Math.Max(1, track.Duration?.TotalSeconds ?? _audio.GetDuration(DeckId.B).TotalSeconds);
                 SetDeckCover(DeckBCover, DeckBCoverPlaceholder, DeckBDiscCoverBrush, DeckBDiscPlaceholder, track.CoverPath, track.FilePath, embeddedCoverBytes);
@@ -428,13 +428,13 @@ namespace ZalreDor.App
             var plannedStart = Math.Clamp(outgoingDuration - outgoingLead, 0.0, outgoingDuration);
 
             var useDrumBridge = DrumBridgeCheckBox.IsChecked == true;
-            var incomingTrack = (outgoingDeck == DeckId.A ? _deckA : _deckB).Track;
+            var outgoingTrack = (outgoingDeck == DeckId.A ? _deckA : _deckB).Track;
             var candidateTrack = (incomingDeck == DeckId.A ? _deckA : _deckB).Track;
             var outgoingBpm = GetEffectiveBpm(outgoingDeck);
             // Without a positive BPM on the candidate, the outgoing BPM is used, so the bridge is
             // computed as tempo-neutral.
             var candidateBpm = candidateTrack?.Bpm is > 0 ? candidateTrack.Bpm.Value : outgoingBpm;
-            var (introBars, mainBars, outroBars, _) = GetDrumBridgeDurations(
+            var (introSeconds, mainSeconds, outroSeconds, _) = GetDrumBridgeDurations(
                 timing,
                 outgoingBpm,
                 candidateBpm);
@@ -442,22 +442,22 @@ namespace ZalreDor.App
             var bridgeRatio = candidateTrack?.Bpm is > 0
                 ? Math.Clamp(outgoingBpm / candidateTrack.Bpm.Value, 0.84, 1.16)
                 : 1.0;
-            var outgoingElapsed = incomingTrack?.Bpm is > 0 && candidateTrack?.Bpm is > 0
-                ? Math.Clamp(candidateTrack.Bpm.Value / incomingTrack.Bpm.Value, 0.84, 1.16)
+            var targetRatio = outgoingTrack?.Bpm is > 0 && candidateTrack?.Bpm is > 0
+                ? Math.Clamp(candidateTrack.Bpm.Value / outgoingTrack.Bpm.Value, 0.84, 1.16)
                 : outgoingRatio;
             // Bridge length blends the tempo ratios across its phases: the intro at the outgoing
             // ratio, the main part at the average, the outro at the target ratio.
-            var bridgeBars = introBars * outgoingRatio
-                             + mainBars * ((outgoingRatio + outgoingElapsed) * 0.5)
-                             + outroBars * outgoingElapsed;
-            var incomingBridgeBars = introBars * bridgeRatio
-                                     + mainBars * ((bridgeRatio + 1.0) * 0.5)
-                                     + outroBars;
+            var bridgeSeconds = introSeconds * outgoingRatio
+                                + mainSeconds * ((outgoingRatio + targetRatio) * 0.5)
+                                + outroSeconds * targetRatio;
+            var incomingBridgeSeconds = introSeconds * bridgeRatio
+                                        + mainSeconds * ((bridgeRatio + 1.0) * 0.5)
+                                        + outroSeconds;
 
             // The bass swap sits after the whole bridge, or halfway through the transition scaled
             // by tempo, and always stays inside the outgoing track.
-            var required = useDrumBridge
-                ? Math.Clamp(plannedStart + bridgeBars, plannedStart, outgoingDuration)
+            var bassSwapSeconds = useDrumBridge
+                ? Math.Clamp(plannedStart + bridgeSeconds, plannedStart, outgoingDuration)
                 : Math.Clamp(plannedStart + timing.TransitionDuration.TotalSeconds * outgoingRatio * 0.5, plannedStart, outgoingDuration);
 
             if (deck == outgoingDeck)
@@ -466,7 +466,7 @@ namespace ZalreDor.App
                 {
                     markers.Add(WaveformTimelineMarker.Range(
                         plannedStart,
-                        Math.Min(outgoingDuration, plannedStart + bridgeBars),
+                        Math.Min(outgoingDuration, plannedStart + bridgeSeconds),
                         WaveformMarkerKind.DrumBridge,
                         "DRUM BRIDGE",
                         1.0));
@@ -479,7 +479,7 @@ namespace ZalreDor.App
                     1.0));
 
                 markers.Add(WaveformTimelineMarker.Point(
-                    required,
+                    bassSwapSeconds,
                     WaveformMarkerKind.BassSwap,
                     "BASS",
                     1.0));
@@ -509,7 +509,7 @@ namespace ZalreDor.App
                 {
                     markers.Add(WaveformTimelineMarker.Range(
                         0,
-                        Math.Min(durationSeconds, incomingBridgeBars),
+                        Math.Min(durationSeconds, incomingBridgeSeconds),
                         WaveformMarkerKind.DrumBridge,
                         "DRUM BRIDGE",
                         1.0));
