@@ -172,14 +172,14 @@ public partial class MainWindow : Window
         if (_activeWishesByTrackId.TryGetValue(candidate.Id, out var wish))
             score += GetWishPriorityScore(wish);
 
-        // Unanalysed tracks lose AiPlaylistTargetCount points, tracks with only tempo lose 4, and
+        // Unanalysed tracks lose 12 points, tracks with only tempo lose 4, and
         // tracks with full structure lose nothing. Example: a raw score of 60 for a track with
         // tempo only becomes 56. The clamp keeps the result in 0..99.
         score -= candidate.AnalysisState switch
         {
             AnalysisState.Ready => 0,
             AnalysisState.NeedsReview => 4,
-            _ => AiPlaylistTargetCount
+            _ => 12
         };
 
         return Math.Clamp(score, 0.0, 99.0);
@@ -407,8 +407,8 @@ public partial class MainWindow : Window
         var key = GetArtistKey(track);
         _recentPlayedArtistKeys.RemoveAll(value => string.Equals(value, key, StringComparison.OrdinalIgnoreCase));
         _recentPlayedArtistKeys.Insert(0, key);
-        if (_recentPlayedArtistKeys.Count > 6)
-            _recentPlayedArtistKeys.RemoveRange(6, _recentPlayedArtistKeys.Count - 6);
+        if (_recentPlayedArtistKeys.Count > RecentArtistDiversityWindow)
+            _recentPlayedArtistKeys.RemoveRange(RecentArtistDiversityWindow, _recentPlayedArtistKeys.Count - RecentArtistDiversityWindow);
     }
 
     /// <summary>
