@@ -370,11 +370,11 @@ public partial class MainWindow : Window
             // array, so that phase is skipped and subtracts nothing from the skip count.
             var inventoryMaintenanceFiles = inventoryMode
                 ? files
-                    .Where(path => !complete(path))
+                    .Where(path => !HasGenre(path))
                     .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
                     .ToArray()
                 : Array.Empty<string>();
-            bool complete(string path) => existingTracks.TryGetValue(path, out var existing)
+            bool HasGenre(string path) => existingTracks.TryGetValue(path, out var existing)
                     && !string.IsNullOrWhiteSpace(existing.Genre);
             // A failed file counts as "not retested" only when its stored length and write time
             // still match the disk. A file that changed since it failed is counted elsewhere.
