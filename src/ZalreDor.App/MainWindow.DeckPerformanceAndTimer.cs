@@ -304,7 +304,7 @@ public partial class MainWindow
             var button = buttons[index];
             var value = slots?[index];
             button.IsEnabled = track is not null;
-            button.Background = new SolidColorBrush(value is null ? MediaColor.FromRgb((byte)AutomaticStyleChangeIntervalTitles, 23, 36) : filled);
+            button.Background = new SolidColorBrush(value is null ? MediaColor.FromRgb(10, 23, 36) : filled);
             button.BorderBrush = new SolidColorBrush(value is null ? MediaColor.FromRgb(43, 76, 97) : filledBorder);
             button.Foreground = new SolidColorBrush(value is null ? MediaColor.FromRgb(150, 171, 184) : MediaColors.White);
             button.ToolTip = value is null

@@ -31,7 +31,7 @@ public partial class MainWindow {
         var reducedMotion = _lowPowerGraphicsMode;
         // In low-power mode the disc moves at most every 50 ms. Otherwise it updates on every
         // rendering frame.
-        var discMotionDue = !reducedMotion || firstDriscRender || deltaSeconds >= TimeSpan.FromMilliseconds(50);
+        var discMotionDue = !reducedMotion || firstDriscRender || deltaSeconds >= TimeSpan.FromMilliseconds(LowPowerDiscFrameIntervalMilliseconds);
         if (discMotionDue) {
             _lastDiscVisualTimestamp = timestamp;
             // A full position resync happens at most every 750 ms. Frames in between only advance
@@ -41,7 +41,7 @@ public partial class MainWindow {
             UpdateDeckDiscVisual(DeckId.A, positionA, deltaSeconds, syncDisc, firstDriscRender);
             UpdateDeckDiscVisual(DeckId.B, positionB, deltaSeconds, syncDisc, firstDriscRender);
         }
-        var minimumRenderIntervalMs = reducedMotion ? 100 : 40;
+        var minimumRenderIntervalMs = reducedMotion ? LowPowerWaveformFrameIntervalMilliseconds : WaveformFrameIntervalMilliseconds;
         // The waveform interval doubles while an analysis is running, for example 40 → 80 ms, or
         // 100 → 200 ms in low-power mode.
         var adaptiveRenderIntervalMs = _analysisCts is null ? minimumRenderIntervalMs : minimumRenderIntervalMs * 2;

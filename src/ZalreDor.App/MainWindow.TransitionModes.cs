@@ -182,7 +182,7 @@ public partial class MainWindow : Window
                     $"Drum-Bridge {timing.Bars} Takte · Einstieg bei {sourceEffectiveBpm:0.0} BPM",
                     false);
 
-                await Task.Delay(40, token);
+                await Task.Delay(TransitionControlIntervalMilliseconds, token);
             }
 
             // ---------------- 2. Tempo-Angleichung ----------------
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
                     $"Drum-Bridge {timing.Bars} Takte · Titel 1 {currentSourceBpm:0.0} → {nativeTargetBpm:0.0} BPM · Titel 2 bleibt Original",
                     false);
 
-                await Task.Delay(40, token);
+                await Task.Delay(TransitionControlIntervalMilliseconds, token);
             }
 
             SetDrumBridgeTempo(source, sourceTargetTempoPercent);
@@ -323,7 +323,7 @@ public partial class MainWindow : Window
                     $"Drum-Bridge {timing.Bars} Takte · {vocalPhase} · beide Decks {nativeTargetBpm:0.0} BPM",
                     false);
 
-                await Task.Delay(40, token);
+                await Task.Delay(TransitionControlIntervalMilliseconds, token);
             }
 
             SetTransitionCrossfader(targetSide, forceVisual: false);
@@ -454,7 +454,7 @@ public partial class MainWindow : Window
                 $"{AutomaticTransitionEngine.GetStyleLabel(style)} · {mix.Stage}{vocalText}{bassText} · {progress * 100.0:0}%",
                 force: false);
 
-            await Task.Delay(40, token);
+            await Task.Delay(TransitionControlIntervalMilliseconds, token);
         }
 
         // If the transition time ran out before 46 %, the swap is still made on a beat, so the
@@ -615,7 +615,7 @@ public partial class MainWindow : Window
                 warmupProgress * 55.0,
                 $"{introMessage} · alter Gesang bleibt voll · Bass/Kick noch auf Deck {source}",
                 false);
-            await Task.Delay(40, token);
+            await Task.Delay(TransitionControlIntervalMilliseconds, token);
         }
 
         // -------------------------------------------------------------
@@ -694,7 +694,7 @@ public partial class MainWindow : Window
                 $"{AutomaticTransitionEngine.GetStyleLabel(style)} · {voiceMessage} · Bass/Kick synchron auf Deck {target}",
                 force: false);
 
-            await Task.Delay(40, token);
+            await Task.Delay(TransitionControlIntervalMilliseconds, token);
         }
 
         if (sourceUsesStems)
