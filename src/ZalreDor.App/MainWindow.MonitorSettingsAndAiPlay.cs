@@ -24,22 +24,22 @@ public partial class MainWindow {
         var positionB = _audio.GetPosition(DeckId.B);
         // A zero timestamp means no disc frame has been drawn yet. Delta is then zero and the disc
         // is placed directly.
-        var firstDriscRender = _lastDiscVisualTimestamp == 0;
-        var deltaSeconds = firstDriscRender
+        var firstDiscRender = _lastDiscVisualTimestamp == 0;
+        var deltaSeconds = firstDiscRender
             ? TimeSpan.Zero
             : System.Diagnostics.Stopwatch.GetElapsedTime(_lastDiscVisualTimestamp, timestamp);
         var reducedMotion = _lowPowerGraphicsMode;
         // In low-power mode the disc moves at most every 50 ms. Otherwise it updates on every
         // rendering frame.
-        var discMotionDue = !reducedMotion || firstDriscRender || deltaSeconds >= TimeSpan.FromMilliseconds(LowPowerDiscFrameIntervalMilliseconds);
+        var discMotionDue = !reducedMotion || firstDiscRender || deltaSeconds >= TimeSpan.FromMilliseconds(LowPowerDiscFrameIntervalMilliseconds);
         if (discMotionDue) {
             _lastDiscVisualTimestamp = timestamp;
             // A full position resync happens at most every 750 ms. Frames in between only advance
             // by the elapsed delta.
-            var syncDisc = firstDriscRender || _lastDiscSyncTimestamp == 0 || System.Diagnostics.Stopwatch.GetElapsedTime(_lastDiscSyncTimestamp, timestamp) >= TimeSpan.FromMilliseconds(750);
+            var syncDisc = firstDiscRender || _lastDiscSyncTimestamp == 0 || System.Diagnostics.Stopwatch.GetElapsedTime(_lastDiscSyncTimestamp, timestamp) >= TimeSpan.FromMilliseconds(750);
             if (syncDisc) _lastDiscSyncTimestamp = timestamp;
-            UpdateDeckDiscVisual(DeckId.A, positionA, deltaSeconds, syncDisc, firstDriscRender);
-            UpdateDeckDiscVisual(DeckId.B, positionB, deltaSeconds, syncDisc, firstDriscRender);
+            UpdateDeckDiscVisual(DeckId.A, positionA, deltaSeconds, syncDisc, firstDiscRender);
+            UpdateDeckDiscVisual(DeckId.B, positionB, deltaSeconds, syncDisc, firstDiscRender);
         }
         var minimumRenderIntervalMs = reducedMotion ? LowPowerWaveformFrameIntervalMilliseconds : WaveformFrameIntervalMilliseconds;
         // The waveform interval doubles while an analysis is running, for example 40 → 80 ms, or

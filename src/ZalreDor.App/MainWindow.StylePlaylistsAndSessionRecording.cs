@@ -223,7 +223,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void Record_Click(object s, RoutedEventArgs e)
+    private async void Record_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
         // Exactly one of the two errors is set here, so the one present is rethrown unchanged;
         // when both failed they travel together as an AggregateException to the caller's message
         // box.
-        throw (Exception?)stopError ?? exportError!;
+        throw stopError ?? exportError!;
     }
 
     private void SessionReview_Click(object sender, RoutedEventArgs e)
