@@ -389,7 +389,7 @@ public partial class MainWindow
         SchedulePlayerStateSave();
     }
 
-private void ApplyManualEqToDeck(DeckId deck)
+    private void ApplyManualEqToDeck(DeckId deck)
     {
         var eq = deck == DeckId.A
             ? new DeckEqSnapshot(_manualALowDb, _manualAMidDb, _manualAHighDb)
