@@ -240,10 +240,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Handles both the folder tree context menu and the File menu; the clicked tree node takes
+    /// Handles both the folder tree context menu and the toolbar button; the clicked tree node takes
     /// precedence over the tree's selection.
     /// </summary>
-    private async void AnalyzeAndWriteFolderFromFileMenuAsync(object sender, RoutedEventArgs e)
+    private async void AnalyzeAndInventoryFolder_Click(object sender, RoutedEventArgs e)
     {
         LibraryFolderNode? node = null;
         if (sender is MenuItem menuItem)
