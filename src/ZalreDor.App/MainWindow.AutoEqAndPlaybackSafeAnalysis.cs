@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<ZalreDor.Core.Models.TrackMetadata> AnalyzeFilePlaybackSafeAsync(string filePath, Guid? existingId, CancellationToken scanCancellation)
+    private async Task<TrackMetadata> AnalyzeFilePlaybackSafeAsync(string filePath, Guid? existingId, CancellationToken scanCancellation)
     {
         if (_analyzer is null) throw new InvalidOperationException("Die Audioanalyse ist nicht initialisiert.");
 
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
                 // Any failure other than a playback pause or a cancelled scan yields a placeholder
                 // record marked Failed with the error message, so the scan continues instead of
                 // aborting; a cancelled scan's cancellation reaches the caller and stops the scan.
-                return new ZalreDor.Core.Models.TrackMetadata(
+                return new TrackMetadata(
                     existingId ?? Guid.NewGuid(),
                     filePath,
                     Path.GetFileNameWithoutExtension(filePath),

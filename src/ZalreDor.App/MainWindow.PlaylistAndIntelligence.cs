@@ -672,12 +672,12 @@ public partial class MainWindow
 
     private void KeyLock_Changed(object sender, RoutedEventArgs e)
     {
-        if (sender is not ToggleButton { Tag: string tag }) return;
+        if (sender is not ToggleButton { Tag: string tag } toggle) return;
         if (!_audio.IsRunning) return;
 
         var deck = tag == "A" ? DeckId.A : DeckId.B;
         // The tag selects the deck. A tag other than "A" means deck B.
-        var enabled = (sender as ToggleButton)?.IsChecked == true;
+        var enabled = toggle.IsChecked == true;
 
         try
         {
@@ -689,7 +689,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            (sender as ToggleButton)!.IsChecked = !enabled;
+            toggle.IsChecked = !enabled;
             MessageBox.Show($"Key Lock konnte auf Deck {deck} nicht umgeschaltet werden.\n\n{ex.Message}", "DJ-Play 4.0", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }

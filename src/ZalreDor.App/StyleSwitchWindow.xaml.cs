@@ -46,7 +46,7 @@ public partial class StyleSwitchWindow
     private void Start_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         // With nothing selected, the target defaults to a higher tempo and the strength to
-        // Distinct, because the combos start empty.
+        // Clear, because the combos start empty.
         var target = (TargetCombo.SelectedItem as Choice<StyleTarget>)?.Value ?? StyleTarget.HigherTempo;
         var genre = string.IsNullOrWhiteSpace(GenreText.Text) ? null : GenreText.Text.Trim();
         // Only a targeted genre change requires a genre; for other targets a typed genre is still
