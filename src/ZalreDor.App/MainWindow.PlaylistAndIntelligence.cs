@@ -467,7 +467,7 @@ public partial class MainWindow
         var now = Stopwatch.GetTimestamp();
         if (!forceVisual &&
             _lastCrossfaderVisualTimestamp != 0 &&
-            Stopwatch.GetElapsedTime(_lastCrossfaderVisualTimestamp, now) < TimeSpan.FromMilliseconds(80))
+            Stopwatch.GetElapsedTime(_lastCrossfaderVisualTimestamp, now) < TimeSpan.FromMilliseconds(CrossfaderVisualIntervalMilliseconds))
         {
             return;
         }
@@ -493,7 +493,7 @@ public partial class MainWindow
         // clamped to 0..100.
         if (!force &&
             _lastTransitionTextTimestamp != 0 &&
-            Stopwatch.GetElapsedTime(_lastTransitionTextTimestamp, now) < TimeSpan.FromMilliseconds(100))
+            Stopwatch.GetElapsedTime(_lastTransitionTextTimestamp, now) < TimeSpan.FromMilliseconds(TransitionTextIntervalMilliseconds))
         {
             return;
         }
