@@ -34,13 +34,13 @@ public sealed class Waveform3DControl : FrameworkElement
             {
                 // Dividing by 159 puts the last of the 160 points on the right edge.
                 double x=i*w/159;
-                // The weights 0.55, 0.30 and 0.15 sum to 1, so a stays within -1..1; only the
+                // The weights 0.55, 0.30 and 0.15 sum to 1, so wave stays within -1..1; only the
                 // first term moves with Phase.
-                double a=System.Math.Sin(i*.31+Phase)*.55+System.Math.Sin(i*.11)*.30+System.Math.Sin(i*.71)*.15;
+                double wave=Math.Sin(i*.31+Phase)*.55+Math.Sin(i*.11)*.30+Math.Sin(i*.71)*.15;
                 // The swing scales from a quarter at the left to full at the right, at most 24% of
                 // the height.
                 double depth=.25+.75*(i/159.0);
-                double y=horizonY+a*h*.24*depth;
+                double y=horizonY+wave*h*.24*depth;
                 if(i==0)c.BeginFigure(new Point(x,y),false,false); else c.LineTo(new Point(x,y),true,false);
             }
         }
