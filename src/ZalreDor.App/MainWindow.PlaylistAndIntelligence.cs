@@ -56,8 +56,8 @@ public partial class MainWindow
         return Math.Clamp(10 + bpmScore + energyScore + genreScore, 0, 99);
     }
 
-    private void DeckA_Play(object s, RoutedEventArgs e) => TogglePlay(DeckId.A);
-    private void DeckB_Play(object s, RoutedEventArgs e) => TogglePlay(DeckId.B);
+    private void DeckA_Play(object sender, RoutedEventArgs e) => TogglePlay(DeckId.A);
+    private void DeckB_Play(object sender, RoutedEventArgs e) => TogglePlay(DeckId.B);
 
     private bool IsDeckActivelyPlaying(DeckId deck)
     {
@@ -328,8 +328,8 @@ public partial class MainWindow
         _globalPauseRemixWasPlaying = false;
     }
 
-    private void DeckA_Cue(object s, RoutedEventArgs e) { StopAiPlayForManualStop(); _audio.Cue(DeckId.A); _deckA.Cue(); UpdateDeckDisplays(); StatusText.Text = "Deck A gestoppt. KI-Play wurde beendet."; }
-    private void DeckB_Cue(object s, RoutedEventArgs e) { StopAiPlayForManualStop(); _audio.Cue(DeckId.B); _deckB.Cue(); UpdateDeckDisplays(); StatusText.Text = "Deck B gestoppt. KI-Play wurde beendet."; }
+    private void DeckA_Cue(object sender, RoutedEventArgs e) { StopAiPlayForManualStop(); _audio.Cue(DeckId.A); _deckA.Cue(); UpdateDeckDisplays(); StatusText.Text = "Deck A gestoppt. KI-Play wurde beendet."; }
+    private void DeckB_Cue(object sender, RoutedEventArgs e) { StopAiPlayForManualStop(); _audio.Cue(DeckId.B); _deckB.Cue(); UpdateDeckDisplays(); StatusText.Text = "Deck B gestoppt. KI-Play wurde beendet."; }
 
     private void StopAiPlayForManualStop()
     {
