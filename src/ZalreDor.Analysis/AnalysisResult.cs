@@ -2,14 +2,14 @@ using ZalreDor.Core.Models;
 
 namespace ZalreDor.Analysis;
 
-/// <summary>分析結果。</summary>
-/// <param name="Bpm">BPM。検出失敗時は null。</param>
-/// <param name="Key">キー表記。未検出時 null。</param>
-/// <param name="Lufs">統合ラウドネス (LUFS)。未計測時 null。</param>
-/// <param name="TruePeak">トゥルーピーク (dBFS)。未計測時 null。</param>
-/// <param name="Cues">自動推定したキューマーカー。</param>
-/// <param name="Energy">エネルギー指標。</param>
-/// <param name="VocalShare">ボーカル含有率。</param>
+/// <summary>Result of a track analysis.</summary>
+/// <param name="Bpm">Tempo in BPM; null when it could not be detected.</param>
+/// <param name="Key">Musical key as written; null when not detected.</param>
+/// <param name="Lufs">Integrated loudness (LUFS); null when not measured.</param>
+/// <param name="TruePeak">True peak (dBFS); null when not measured.</param>
+/// <param name="Cues">Cue markers estimated automatically.</param>
+/// <param name="Energy">Energy measure.</param>
+/// <param name="VocalShare">Share of vocals.</param>
 public sealed record AnalysisResult(
     double? Bpm,
     string? Key,
