@@ -3,7 +3,7 @@ using NAudio.Wave;
 namespace ZalreDor.Audio.Engine
 {
     /// <summary>
-    /// テンポ調整可能。Reset で内部状態クリア。
+    /// A sample provider whose tempo can be changed; Reset clears its internal state.
     /// </summary>
     internal interface ITempoSampleProvider : ISampleProvider
     {
