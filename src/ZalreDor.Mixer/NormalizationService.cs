@@ -6,7 +6,7 @@ namespace ZalreDor.Mixer;
 
 public sealed class NormalizationService : INormalizationService
 {
-    public double LoudnessToleranceDb { get; set; } = 0.75; // si el LUFS de la pista esta dentro de la tolerancia respecto del objetivo y el headroom del peak es seguro, se aplica ganancia unitaria.
+    public double LoudnessToleranceDb { get; set; } = 0.75; // if the track's LUFS is within this tolerance of the target and the peak headroom is safe, unity gain is applied.
 
     public double CalculateLinearGain(TrackMetadata track, double targetLufs, double headroomDb)
     {
