@@ -410,7 +410,7 @@ public partial class MainWindow {
             _aiStemCts?.Cancel();
             _aiStemCts?.Dispose();
             _aiStemCts = _stemSeparationEnabled
-                ? System.Threading.CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCts.Token)
+                ? CancellationTokenSource.CreateLinkedTokenSource(_lifetimeCts.Token)
                 : null;
             QueueAiStemWarmup();
         }
@@ -421,7 +421,7 @@ public partial class MainWindow {
             ? (CrossfaderSlider.Value <= 0 ? DeckId.A : DeckId.B)
             : (playingA ? DeckId.A : DeckId.B);
         var target = source == DeckId.A ? DeckId.B : DeckId.A;
-        var releaseTrack = (target == DeckId.A ? _deckA : _deckB).Track;
+        var targetTrack = (target == DeckId.A ? _deckA : _deckB).Track;
         // When only one deck plays, the other must be loaded and prepared first. When both play,
         // the target must already hold a track.
         if (!playingA || !playingB) {
@@ -430,7 +430,7 @@ public partial class MainWindow {
                 return;
             }
         } else {
-            if (releaseTrack is null) {
+            if (targetTrack is null) {
                 StatusText.Text = $"Sofortwechsel nicht möglich: Deck {target} ist leer.";
                 return;
             }
