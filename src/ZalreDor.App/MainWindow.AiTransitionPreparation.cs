@@ -324,8 +324,8 @@ public partial class MainWindow : Window
             // One extra beat at the target tempo is added so the bridge lands on the next
             // displayed beat instead of mid-beat; the 20 BPM floor keeps this below 3 s per beat.
             double secondsUntilNextDisplayedBeat = 60.0 / Math.Max(20.0, bridgeTargetBpm) * targetWallClockRatio;
-            double requiredWallClockSeconds = requiredSourceTimelineSeconds + secondsUntilNextDisplayedBeat;
-            TimeSpan drumLead = TimeSpan.FromSeconds(requiredWallClockSeconds);
+            double requiredLeadSeconds = requiredSourceTimelineSeconds + secondsUntilNextDisplayedBeat;
+            TimeSpan drumLead = TimeSpan.FromSeconds(requiredLeadSeconds);
             return drumLead > lead ? drumLead : lead;
         }
 
