@@ -633,9 +633,9 @@ public partial class MainWindow : Window
             SetAutomatedEq(source, new DeckEqSnapshot(-24.0, sourceMid, sourceHigh));
         }
 
-        var beatSeconds = timing.BeatDuration;
+        var beatDuration = timing.BeatDuration;
         // The vocal crossfade lasts one beat, clamped to 0.25–1.5 s.
-        var vocalRampDuration = TimeSpan.FromSeconds(Math.Clamp(beatSeconds.TotalSeconds, 0.25, 1.5));
+        var vocalRampDuration = TimeSpan.FromSeconds(Math.Clamp(beatDuration.TotalSeconds, 0.25, 1.5));
         var preferredVocalSeconds = vocalRampDuration.TotalSeconds * 2.0;
         var remainingPlayable = _audio.GetDuration(source) - _audio.GetPosition(source);
         // The final phase lasts the configured duration, but no longer than the source still has
