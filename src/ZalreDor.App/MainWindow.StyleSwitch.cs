@@ -328,7 +328,7 @@ public partial class MainWindow : Window
         TrackMetadata candidate,
         StyleSwitchOptions options)
     {
-        var vocalTransitionMinimum = options.Strength switch
+        var minimumDelta = options.Strength switch
         {
             TransitionStrength.Gentle => 4d,
             TransitionStrength.Noticeable => 8d,
@@ -339,8 +339,8 @@ public partial class MainWindow : Window
         // VocalShare is treated as either a 0–1 fraction or a 0–100 percentage: when neither track
         // exceeds 1.5 the minimum is scaled by 0.01, so Noticeable asks for a rise of 0.08 instead of
         // 8.
-        var vocalScaleMinimum = Math.Max(current.VocalShare, candidate.VocalShare) <= 1.5 ? 0.01 : 1d;
-        var vocalMinimumDelta = vocalTransitionMinimum * vocalScaleMinimum;
+        var vocalScale = Math.Max(current.VocalShare, candidate.VocalShare) <= 1.5 ? 0.01 : 1d;
+        var vocalMinimumDelta = minimumDelta * vocalScale;
         var bpmMinimumDelta = options.Strength switch
         {
             TransitionStrength.Gentle => 1d,
@@ -354,8 +354,8 @@ public partial class MainWindow : Window
         {
             StyleTarget.HigherTempo => current.Bpm is > 0 && candidate.Bpm is > 0 && candidate.Bpm >= current.Bpm + bpmMinimumDelta,
             StyleTarget.LowerTempo => current.Bpm is > 0 && candidate.Bpm is > 0 && candidate.Bpm <= current.Bpm - bpmMinimumDelta,
-            StyleTarget.MoreEnergy => candidate.Energy >= current.Energy + vocalTransitionMinimum,
-            StyleTarget.Calmer => candidate.Energy <= current.Energy - vocalTransitionMinimum,
+            StyleTarget.MoreEnergy => candidate.Energy >= current.Energy + minimumDelta,
+            StyleTarget.Calmer => candidate.Energy <= current.Energy - minimumDelta,
             StyleTarget.MoreVocals => HasUsefulVocalAnalysis(current, candidate)
                                   ? candidate.VocalShare >= current.VocalShare + vocalMinimumDelta
                                   : !ContainsInstrumentalMarker(candidate),
