@@ -64,8 +64,8 @@ public partial class MainWindow : Window
 
         // Ratio of incoming to current analysed tempo as a percent change; 128 to 140 BPM gives
         // +9.4, and 128 to 150 gives +17.2, which is rejected.
-        double bpmDelta = (incoming!.Bpm!.Value / current!.Bpm!.Value - 1d) * 100d;
-        if (bpmDelta is < -16d or > 16d)
+        double bpmChangePercent = (incoming!.Bpm!.Value / current!.Bpm!.Value - 1d) * 100d;
+        if (bpmChangePercent is < -16d or > 16d)
         {
             return (
                 false,
@@ -75,9 +75,9 @@ public partial class MainWindow : Window
         // Unlike the check above, this uses the source deck's live tempo after pitch changes, so a
         // deck already pushed away from its analysed BPM can fail here even when the analysed
         // values are close.
-        double effectiveTempo = GetEffectiveBpm(source) / incoming.Bpm.Value;
+        double effectiveTempoRatio = GetEffectiveBpm(source) / incoming.Bpm.Value;
         // Ratio bounds 0.84 and 1.16 match the ±16 % range of the percent check.
-        if (effectiveTempo is < 0.84d or > 1.16d)
+        if (effectiveTempoRatio is < 0.84d or > 1.16d)
         {
             return (
                 false,
@@ -165,10 +165,10 @@ public partial class MainWindow : Window
         TrackMetadata track = source == DeckId.A ? _deckA.Track! : _deckB.Track!;
         // Factor from the tempo percent, floored at 0.01 so the divisions below never divide by
         // zero or flip sign; -8 % gives 0.92.
-        double tempo = Math.Max(0.01d, 1d + _audio.GetTempoPercent(source) / 100d);
+        double playbackRatio = Math.Max(0.01d, 1d + _audio.GetTempoPercent(source) / 100d);
         // The beat grid lies in file time at the track's own BPM; its delay in real time is that
         // divided by the playback ratio.
-        TimeSpan grid = _automaticTransition.GetDelayUntilNextBeat(_audio.GetPosition(source), track?.Bpm ?? timing.EffectiveBpm) / tempo;
+        TimeSpan grid = _automaticTransition.GetDelayUntilNextBeat(_audio.GetPosition(source), track?.Bpm ?? timing.EffectiveBpm) / playbackRatio;
         StemPlaybackSet? stems = GetDeckStemSet(source);
         string? drumPath = stems?.GetPath(StemKind.Drums);
         // Uses the drum stem when available, otherwise the mixed source file.
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         }
 
         // Converts track time to wall-clock time; a hit 0.5 s ahead at tempo 1.08 is 0.463 s away.
-        double playbackDelaySeconds = (trackDrumHit.Value - deckPosition).TotalSeconds / tempo;
+        double playbackDelaySeconds = (trackDrumHit.Value - deckPosition).TotalSeconds / playbackRatio;
         // A hit further than 2.5 beats, at least 1.2 s, and never beyond 4 s, is ignored in favour
         // of the grid.
         double maxDelaySeconds = Math.Max(timing.BeatDuration.TotalSeconds * 2.5d, 1.2d);
