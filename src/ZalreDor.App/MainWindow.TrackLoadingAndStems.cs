@@ -556,13 +556,13 @@ public partial class MainWindow : Window
     private void QueueNextDeckStemWarmup(DeckId deck)
     {
         if (_audio.IsPlaying(deck) || _aiStemCts is null) return;
-        var queuedTrack = deck == DeckId.A ? _deckA.Track : _deckB.Track;
+        var loadedTrack = deck == DeckId.A ? _deckA.Track : _deckB.Track;
         // A track already loaded on the deck takes priority over the deck playlist; otherwise the
         // first playlist entry is warmed without a deck binding.
-        if (queuedTrack is not null)
+        if (loadedTrack is not null)
         {
             // A loaded target is queued directly, even if it is not in the deck playlist.
-            QueueStemWarmup(queuedTrack, deck, _aiStemCts.Token, requireAiPlay: true);
+            QueueStemWarmup(loadedTrack, deck, _aiStemCts.Token, requireAiPlay: true);
             return;
         }
 
