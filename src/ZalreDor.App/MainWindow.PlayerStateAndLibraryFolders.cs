@@ -374,7 +374,7 @@ public partial class MainWindow : Window
         item.Focus();
     }
 
-    private async void LibraryFolderInventory_Click(object sender, RoutedEventArgs e)
+    private async void LibraryFolderAccessCheck_Click(object sender, RoutedEventArgs e)
     {
         if (LibraryFolderTree.SelectedItem is not LibraryFolderNode node || node.IsPlaceholder || string.IsNullOrWhiteSpace(node.FullPath) || !Directory.Exists(node.FullPath))
         {
