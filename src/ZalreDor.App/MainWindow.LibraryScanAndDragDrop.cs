@@ -154,7 +154,7 @@ public partial class MainWindow : Window
                     await Task.Delay(400, token).ConfigureAwait(false);
                 }
 
-                // Tracks loaded on a deck are skipped but still counted, so the progress total is
+                // Tracks playing on a deck are skipped but still counted, so the progress total is
                 // reached.
                 if (IsTrackCurrentlyPlaying(track.Id))
                 {
@@ -674,11 +674,11 @@ public partial class MainWindow : Window
                         var diagnostics = _analyzer.GetRunDiagnostics();
                         // Average analysis time per finished file: total analysis ticks divided by
                         // the number done. Guarded so zero files done gives zero.
-                        var speed = done > 0 ? TimeSpan.FromTicks(diagnostics.AnalysisTime.Ticks / done) : TimeSpan.Zero;
+                        var averagePerFile = done > 0 ? TimeSpan.FromTicks(diagnostics.AnalysisTime.Ticks / done) : TimeSpan.Zero;
                         var normalizationPhase = _writeOriginalMp3Tags
                             ? $" · Normalisierung: {normalizationOk} neu geprüft/geschrieben · {normalizationNeeded} ohne Lufs"
                             : $" · Normalisierung: {normalizationNeeded} Titel brauchen ohne Schreiben Analyse";
-                        StatusText.Text = $"Prüfe, analysiere und importiere {completed} von {pendingFiles.Length} Titeln · {errors} Fehler{normalizationPhase} · E1 Decode {diagnostics.ProbeTime:mm\\:ss\\.f}/E2 Loudness {diagnostics.LoudnessTime:mm\\:ss\\.f}/E3 BPM {diagnostics.BpmTime:mm\\:ss\\.f}/pHash {diagnostics.PhashTime:mm\\:ss\\.f} · Mittel {speed.TotalSeconds:F1} Sek/Titel.{nowLine}";
+                        StatusText.Text = $"Prüfe, analysiere und importiere {completed} von {pendingFiles.Length} Titeln · {errors} Fehler{normalizationPhase} · E1 Decode {diagnostics.ProbeTime:mm\\:ss\\.f}/E2 Loudness {diagnostics.LoudnessTime:mm\\:ss\\.f}/E3 BPM {diagnostics.BpmTime:mm\\:ss\\.f}/pHash {diagnostics.PhashTime:mm\\:ss\\.f} · Mittel {averagePerFile.TotalSeconds:F1} Sek/Titel.{nowLine}";
                     });
                 }
             });
@@ -738,7 +738,7 @@ public partial class MainWindow : Window
                     ClearActiveAnalysisFiles();
                     foreach (var item in AnalysisQueue)
                     {
-                        if (string.Equals(item.State, "Analyse läuft", StringComparison.Ordinal))
+                        if (string.Equals(item.State, AnalysisRunningState, StringComparison.Ordinal))
                         {
                             item.State = "Abgebrochen";
                         }
