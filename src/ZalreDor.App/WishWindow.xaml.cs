@@ -197,7 +197,7 @@ public partial class WishWindow : Window
             if (added > 0)
                 WishesChanged?.Invoke(this, EventArgs.Empty);
 
-            // Example status: 12 tracks found, 3 already active, 1 failing, gives "9 neue Titel ·
+            // Example status: 12 tracks found, 3 already active, 1 failing, gives "8 neue Titel ·
             // 3 bereits vorhanden · 1 …".
             StatusText.Text = failed == 0
                 ? $"Wunschordner übernommen: {added} neue Titel · {alreadyPresent} bereits vorhanden."
