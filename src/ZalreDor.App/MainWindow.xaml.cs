@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<Guid, TrackMetadata> _pendingLibraryLiveUpdates = new();
     private readonly HashSet<Guid> _removedLibraryTrackIds = new();
 
-public ObservableCollection<LibraryFolderNode> LibraryFolders { get; } = new();
+    public ObservableCollection<LibraryFolderNode> LibraryFolders { get; } = new();
     private string? _selectedLibraryFolder;
     public ObservableCollection<DeckPlaylistItem> DeckAPlaylist { get; } = new();
     public ObservableCollection<DeckPlaylistItem> DeckBPlaylist { get; } = new();
@@ -98,7 +98,7 @@ public ObservableCollection<LibraryFolderNode> LibraryFolders { get; } = new();
     private DeckId? _aiPreparedDeck;
     private DeckId _aiNextDeck;
     private Guid? _monitorCTrackId;
-    private ZalreDor.Audio.Engine.AutoEqProfileService _autoEqService;
+    private AutoEqProfileService _autoEqService;
     private bool _eqUiUpdate;
     private double _manualALowDb;
     private double _manualAMidDb;
@@ -110,7 +110,7 @@ public ObservableCollection<LibraryFolderNode> LibraryFolders { get; } = new();
     private bool _writeOriginalMp3Tags;
     private CancellationTokenSource? _deckAWaveformCts;
     private CancellationTokenSource? _deckBWaveformCts;
-    private ZalreDor.Analysis.TrackAnalysisService _analyzer;
+    private TrackAnalysisService _analyzer;
     private TrackRepository _repository;
     private WishRepository _wishRepository;
     private PlayHistoryLogger _playHistoryLogger;
