@@ -227,8 +227,8 @@ internal sealed class TempoPreservingSampleProvider : ITempoSampleProvider
         }
 
         double dot = 0;
-        double leftEnergy = 0;
-        double rightEnergy = 0;
+        double tailEnergy = 0;
+        double inputEnergy = 0;
         // Also steps by two frames, halving the correlation cost.
         for (var frame = 0; frame < frames; frame += 2)
         {
@@ -236,17 +236,17 @@ internal sealed class TempoPreservingSampleProvider : ITempoSampleProvider
             var tailBase = frame * _channels;
             for (var channel = 0; channel < _channels; channel++)
             {
-                var left = _previousTail[tailBase + channel];
-                var right = _input[inputBase + channel];
-                dot += left * right;
-                leftEnergy += left * left;
-                rightEnergy += right * right;
+                var tail = _previousTail[tailBase + channel];
+                var input = _input[inputBase + channel];
+                dot += tail * input;
+                tailEnergy += tail * tail;
+                inputEnergy += input * input;
             }
         }
 
         // Normalised cross-correlation lies roughly in [-1, 1]; the 1e-12 term avoids dividing by
         // zero on silence.
-        var denominator = Math.Sqrt(leftEnergy * rightEnergy) + 1e-12;
+        var denominator = Math.Sqrt(tailEnergy * inputEnergy) + 1e-12;
         return dot / denominator;
     }
 
@@ -272,9 +272,9 @@ internal sealed class TempoPreservingSampleProvider : ITempoSampleProvider
             var tailBase = frame * _channels;
             for (var channel = 0; channel < _channels; channel++)
             {
-                var left = _previousTail[tailBase + channel];
-                var right = _input[inputBase + channel];
-                _output.Add((left * (1 - t)) + (right * t));
+                var tail = _previousTail[tailBase + channel];
+                var input = _input[inputBase + channel];
+                _output.Add((tail * (1 - t)) + (input * t));
             }
         }
 
