@@ -236,10 +236,10 @@ public sealed class WaveformPeakService
         float[] high,
         double durationSeconds)
     {
-        // MaximumConsecutiveStreamTicks (32) doubles here as the minimum band length, and tracks
+        // Bands shorter than 32 peaks, and tracks
         // shorter than 25 seconds get no markers; peakCount is clamped to at least 256, so via the
         // public entry point only the duration test can fail.
-        if (durationSeconds < 25 || bass.Length < MaximumConsecutiveStreamTicks)
+        if (durationSeconds < 25 || bass.Length < 32)
         {
             return Array.Empty<WaveformStructureMarker>();
         }
