@@ -174,7 +174,7 @@ public sealed class WaveformPeakService
                 monoSample /= channels;
                 var bassSample = Math.Abs(lowPass.Transform(monoSample));
                 // The mid band is taken from a 160 Hz high-pass followed by a 2800 Hz low-pass;
-                // the bass band uses the low-pass alone and the high band the high-pass alone, so
+                // the bass band uses its own 180 Hz low-pass and the high band a 2400 Hz high-pass, so
                 // the bands overlap at their edges.
                 var midSample = Math.Abs(midLowPass.Transform(bassHighPass.Transform(monoSample)));
                 var highSample = Math.Abs(midHighPass.Transform(monoSample));
