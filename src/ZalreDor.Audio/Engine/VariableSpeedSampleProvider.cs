@@ -42,7 +42,7 @@ internal sealed class VariableSpeedSampleProvider : ITempoSampleProvider, ISampl
             return 0;
 
         // Frames needed to interpolate this block, e.g. position 0.3, 512 frames at 1.08 gives
-        // ceil(553.26)+2 = 555; the extra frames cover the right neighbour.
+        // ceil(553.26)+2 = 556; the extra frames cover the right neighbour.
         var requiredBufferFrames = (int)Math.Ceiling(_framePosition + requestedFrames * _speedRatio) + 2;
         EnsureFrames(requiredBufferFrames);
         var bufferedFrames = _buffer.Count / channels;
