@@ -118,7 +118,7 @@ internal sealed class DeckSourceGraph : IDisposable
 
     public void SetSpeedRatio(double ratio)
     {
-        // Limited to ±16%; the ratio passed when the chain is built is not limited like this.
+        // Limited to ±16%, the same range the tempo providers apply to the ratio passed when the chain is built.
         ratio = Math.Clamp(ratio, 0.84, 1.16);
         foreach (var provider in _tempoProviders)
         {
