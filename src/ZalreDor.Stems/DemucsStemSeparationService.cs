@@ -308,10 +308,10 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
             string hardware = detectedHardware.Description;
             bool hardwareIsModern = detectedHardware.NvidiaModern;
             bool nvidiaPhysicallyDetected = detectedHardware.NvidiaDetected;
-            bool hardwareIsNvidia = detectedHardware.NvidiaDetected && detectedHardware.NvidiaCudaSupported;
+            bool hardwareIsCudaNvidia = detectedHardware.NvidiaDetected && detectedHardware.NvidiaCudaSupported;
             bool amdDetected = detectedHardware.AmdDetected;
             bool intelDetected = detectedHardware.IntelDetected;
-            bool legacyDetected = hardwareIsNvidia && !hardwareIsModern;
+            bool legacyDetected = hardwareIsCudaNvidia && !hardwareIsModern;
             bool modernDetected = hardwareIsModern;
             PythonRuntime? bestCudaRuntime = null;
             PythonRuntime? bestDirectMlRuntime = null;
@@ -354,7 +354,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
                 // NVIDIA->CUDA wird bewusst nicht durch einen DirectML-Fallback
                 // überdeckt; die CPU bleibt der letzte Fallback, falls keine
                 // kompatible NVIDIA-/PyTorch-Laufzeit verfügbar ist.
-                if (acceleratedRuntime.DirectMlReady && amdDetected && !hardwareIsNvidia)
+                if (acceleratedRuntime.DirectMlReady && amdDetected && !hardwareIsCudaNvidia)
                 {
                     // DirectML is counted only for AMD hardware and never when a CUDA-capable
                     // NVIDIA card is present, so NVIDIA machines fall back to CPU rather than
@@ -370,7 +370,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
 
                 // CUDA runtimes are ignored unless the card is NVIDIA and CUDA is supported, even
                 // if the candidate reports CUDA as ready.
-                if (!hardwareIsNvidia || !acceleratedRuntime.CudaReady)
+                if (!hardwareIsCudaNvidia || !acceleratedRuntime.CudaReady)
                 {
                     continue;
                 }
@@ -391,7 +391,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
                 // none. Intel or unknown graphics get no GPU setup here and go on to the CPU path
                 // below.
                 RuntimeProfile? requiredProfile =
-                    hardwareIsNvidia
+                    hardwareIsCudaNvidia
                         ? (hardwareIsModern ? ModernRuntimeProfile : LegacyRuntimeProfile)
                         : (amdDetected ? AmdDirectMlRuntimeProfile : null);
 
@@ -512,7 +512,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
 
             // The reported flags come from the runtime that was actually chosen, not from hardware
             // detection, so "ready" means a working kernel test on that generation.
-            bool cudaCurrent = bestCudaRuntime?.CudaReady == true && bestCudaRuntime.CapabilityMajor < 12;
+            bool cudaLegacy = bestCudaRuntime?.CudaReady == true && bestCudaRuntime.CapabilityMajor < 12;
             bool cudaModern = bestCudaRuntime?.CudaReady == true && bestCudaRuntime.CapabilityMajor >= 12;
             // DirectML readiness also needs AMD hardware, matching the selection rule above.
             bool directMlCurrentReady = bestDirectMlRuntime?.DirectMlReady == true ||
@@ -555,7 +555,7 @@ print('ZALREDOR_JSON=' + json.dumps(result, ensure_ascii=False))";
             }
 
             _cachedAccelerationStatus = new StemAccelerationStatus(
-                cudaCurrent, cudaModern, directMlCurrentReady || directMlReady && amdDetected,
+                cudaLegacy, cudaModern, directMlCurrentReady || directMlReady && amdDetected,
                 legacyDetected, modernDetected, amdDetected, intelDetected,
                 cpuCurrentReady, string.Join(" · ", messages));
             // The timestamp starts the two-minute reuse window for statuses with nothing ready.

@@ -199,7 +199,7 @@ public sealed class StemCacheService : IAsyncDisposable
         int channels = reader.WaveFormat.Channels;
         const double blockSeconds = 0.05;
         // At least one whole frame per block: at 44100 Hz stereo, 44100*2*0.05 = 4410 samples,
-        // i.e. 2205 frames of 50 ms each.
+        // i.e. 2205 frames, one 50 ms block.
         int samplesPerBlock = Math.Max(channels, (int)(reader.WaveFormat.SampleRate * channels * blockSeconds));
         // Rounding down to a multiple of the channel count keeps every block frame-aligned, so
         // channels never drift between blocks.
