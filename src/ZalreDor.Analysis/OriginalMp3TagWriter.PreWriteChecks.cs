@@ -139,7 +139,7 @@ public static partial class OriginalMp3TagWriter
             position += frameHeaderSize + frameSize;
         }
 
-        // Whatever follows the last frame must be a frame header cut short by padding or padding.
+        // Whatever follows the last frame must be padding; anything else is a cut-short frame header.
         if (position < tagSize && tag[position] != 0)
         {
             error = "Das ID3v2-Tag endet mitten in einem Frame-Kopf.";

@@ -509,10 +509,10 @@ public sealed partial class TrackAnalysisService : ITrackAnalysisService
             Span<byte> header = stackalloc byte[12];
             if (stream.Read(header) != header.Length)
                 return false;
-            var isWav = header[0] == (byte)'R' && header[1] == (byte)'I' && header[2] == (byte)'F' && header[3] == (byte)'F';
+            var isRiff = header[0] == (byte)'R' && header[1] == (byte)'I' && header[2] == (byte)'F' && header[3] == (byte)'F';
             var isRf64 = header[0] == (byte)'R' && header[1] == (byte)'F' && header[2] == (byte)'6' && header[3] == (byte)'4';
             var isWave = header[8] == (byte)'W' && header[9] == (byte)'A' && header[10] == (byte)'V' && header[11] == (byte)'E';
-            return (isWav || isRf64) && isWave;
+            return (isRiff || isRf64) && isWave;
         }
         catch (IOException)
         {
