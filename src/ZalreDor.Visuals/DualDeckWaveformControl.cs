@@ -353,15 +353,15 @@ public sealed class DualDeckWaveformControl : FrameworkElement
             var marker = visible[index];
             var color = GetMarkerColor(marker.Kind);
             var x = TimeToX(half, marker.StartSeconds, startSeconds, endSeconds);
-            var isCueOrLoop = marker.Kind is WaveformMarkerKind.HotCue or WaveformMarkerKind.Loop
+            var isCueLoopOrTransition = marker.Kind is WaveformMarkerKind.HotCue or WaveformMarkerKind.Loop
                 or WaveformMarkerKind.TransitionStart or WaveformMarkerKind.BassSwap or WaveformMarkerKind.VocalHandover;
             // Cue, loop and transition markers are always solid and near-opaque. Others are
             // dashed, with alpha of 125 plus 100 times the confidence, capped at 225; a confidence
             // of 0.5 gives 175.
-            var lineAlpha = isCueOrLoop ? (byte)235 : (byte)Math.Clamp(125 + marker.Confidence * 100, 125, 225);
-            var lineThickness = isCueOrLoop ? 1.55 : 1.0;
+            var lineAlpha = isCueLoopOrTransition ? (byte)235 : (byte)Math.Clamp(125 + marker.Confidence * 100, 125, 225);
+            var lineThickness = isCueLoopOrTransition ? 1.55 : 1.0;
             var line = new Pen(new SolidColorBrush(Color.FromArgb(lineAlpha, color.R, color.G, color.B)), lineThickness);
-            if (!isCueOrLoop) line.DashStyle = new DashStyle(new double[] { 3, 2 }, 0);
+            if (!isCueLoopOrTransition) line.DashStyle = new DashStyle(new double[] { 3, 2 }, 0);
             line.Freeze();
             dc.DrawLine(line, new Point(x, half.Top + 1), new Point(x, half.Bottom - 1));
             var triangle = new StreamGeometry();
@@ -392,8 +392,8 @@ public sealed class DualDeckWaveformControl : FrameworkElement
         var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var text = new FormattedText(label, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
             new Typeface("Segoe UI Semibold"), compact ? 7.2 : 7.8, Brushes.White, dpi);
-        // The label box is cut at the control's right edge, leaving a 2 px gap. If 9 px or less
-        // would remain, nothing is drawn, and the clip keeps the text inside the box.
+        // The label box is cut at the control's right edge, leaving a 2 px gap, but stays at least
+        // 10 px wide; only a near-empty label is not drawn, and the clip keeps the text inside the box.
         var width = Math.Min(text.Width + 7, Math.Max(10, ActualWidth - x - 2));
         if (width <= 9) return;
 
