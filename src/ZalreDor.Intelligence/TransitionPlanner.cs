@@ -91,8 +91,7 @@ public sealed class TransitionPlanner : ITransitionPlanner
                 request.TargetGenre,
                 reasons,
                 warnings),
-            StyleTarget.Surprise => System.Random.Shared.NextDouble() *
-                                               28 - 4,
+            StyleTarget.Surprise => Random.Shared.NextDouble() * 28 - 4,
             _ => 0
         };
 
