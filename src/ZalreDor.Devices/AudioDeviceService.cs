@@ -17,7 +17,7 @@ public sealed class AudioDeviceService : IAudioDeviceService
         {
             // Failure here leaves the ID null, so no device is flagged as default, but enumeration
             // still runs.
-            using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, NAudio.CoreAudioApi.Role.Multimedia);
+            using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             defaultDeviceId = defaultDevice.ID;
         }
         catch
