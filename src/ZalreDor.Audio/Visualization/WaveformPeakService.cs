@@ -236,9 +236,8 @@ public sealed class WaveformPeakService
         float[] high,
         double durationSeconds)
     {
-        // Bands shorter than 32 peaks, and tracks
-        // shorter than 25 seconds get no markers; peakCount is clamped to at least 256, so via the
-        // public entry point only the duration test can fail.
+        // Bands shorter than 32 peaks and tracks shorter than 25 seconds get no markers; peakCount
+        // is clamped to at least 256, so via the public entry point only the duration test can fail.
         if (durationSeconds < 25 || bass.Length < 32)
         {
             return Array.Empty<WaveformStructureMarker>();
